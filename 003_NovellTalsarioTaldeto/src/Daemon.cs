@@ -77,7 +77,8 @@ namespace Novell.Talsario.Taldeto
 		{
 			IServerChannelSinkProvider serverSinkProvider;
 
-			serverSinkProvider = new BinaryServerFormatterSinkProvider ();
+			// Full, so that calls may pass the daemon's own remote objects back to it.
+			serverSinkProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
 			serverSinkProvider.Next = new AuthServerSinkProvider ();
 
 			Hashtable props = new Hashtable ();
@@ -261,7 +262,7 @@ namespace Novell.Talsario.Taldeto
 
 			SetProcessName ();
 
-			Catalog.Init ("taldeto", "/usr/share/locale");
+			Mono.Unix.Catalog.Init ("taldeto", "/usr/share/locale");
 
 			Thread.GetDomain ().SetThreadPrincipal (new Principal (Identity.SuperUser));
 
@@ -327,7 +328,7 @@ namespace Novell.Talsario.Taldeto
 			}
 
 			// Mount all existing services
-			Progress load_progress = ServiceManager.MountExisting ();
+			Progress load_progress = NoServices ? null : ServiceManager.MountExisting ();
 
 			// Wait for all services to mount first
 			if (IsSleepResume && load_progress != null) {

@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using log4net;
 
 using Novell.Talsario.Taldeto.Public;
+using Novell.Talsario.Utility;
 
 using Mono.Unix;
 using Mono.Unix.Native;

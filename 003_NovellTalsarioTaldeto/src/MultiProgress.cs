@@ -196,6 +196,40 @@ namespace Novell.Talsario.Taldeto
 		}
 
 		/// <summary>
+		/// Takes percent and status from the children: the mean of their percents; failed when
+		/// one failed, else aborted when one was aborted, else succeeded when all succeeded, else
+		/// running once work has started.
+		/// </summary>
+		void Update ()
+		{
+			if (numChildren == 0)
+				return;
+
+			double sum = 0;
+			int done = 0;
+			ProgressStatus stopped = ProgressStatus.Succeeded;
+			foreach (Progress p in children.Values) {
+				sum += p.Percent;
+				if (p.Status == ProgressStatus.Failed)
+					stopped = ProgressStatus.Failed;
+				else if (p.Status == ProgressStatus.Aborted && stopped != ProgressStatus.Failed)
+					stopped = ProgressStatus.Aborted;
+				if (p.IsStopped)
+					done++;
+			}
+
+			percent = sum / numChildren;
+			if (stopped != ProgressStatus.Succeeded || done == numChildren) {
+				status = stopped;
+				if (status == ProgressStatus.Succeeded)
+					percent = 100;
+			} else if (status == ProgressStatus.NotStarted && (percent > 0 || done > 0)) {
+				startTime = DateTime.Now;
+				status = ProgressStatus.Running;
+			}
+		}
+
+		/// <summary>
 		/// Siblings are aborted only when this progress failed or was aborted, and only if
 		/// KillChildren is set; a normal finish leaves them alone.
 		/// </summary>

@@ -18,7 +18,7 @@ namespace Novell.Talsario.Taldeto {
 			this.identity = identity;
 		}
 
-		public IIdentity Identity {
+		public System.Security.Principal.IIdentity Identity {
 			get { return identity; }
 		}
 

@@ -12,7 +12,7 @@ namespace Novell.Talsario.Taldeto {
 
 		string path;
 		bool use_crippled_handler;
-		Novell.Talsario.Taldeto.Public.UnixListener listener;
+		UnixListener listener;
 
 		public UnixWebServer (string path) : this (path, false)
 		{
@@ -27,7 +27,7 @@ namespace Novell.Talsario.Taldeto {
 
 		public override void Run ()
 		{
-			listener = new Novell.Talsario.Taldeto.Public.UnixListener (path);
+			listener = new UnixListener (path);
 			// The socket is made writable by everyone so any local user can connect.
 			Syscall.chmod (path, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR | FilePermissions.S_IRGRP | FilePermissions.S_IROTH | FilePermissions.S_IWOTH);
 			listener.Start ();
@@ -65,7 +65,7 @@ namespace Novell.Talsario.Taldeto {
 				// from accept ends the loop.
 				if (listener.Pending ())
 				{					
-					Novell.Talsario.Taldeto.Public.UnixClient client;
+					UnixClient client;
 					
 					try {
 						client = listener.AcceptUnixClient ();
@@ -82,7 +82,7 @@ namespace Novell.Talsario.Taldeto {
 		void HandleConnection (object data)
 		{
 			try {
-				Novell.Talsario.Taldeto.Public.UnixClient client = (Novell.Talsario.Taldeto.Public.UnixClient)data;
+				UnixClient client = (UnixClient)data;
 				
 				System.Net.Sockets.NetworkStream stream = client.GetStream ();
 				HttpHandler handler;

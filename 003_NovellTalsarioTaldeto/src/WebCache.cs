@@ -54,7 +54,6 @@ namespace Novell.Talsario.Taldeto
 
 		static WebCache ()
 		{
-			WebRequest.RegisterPrefix ("ftp://", new Novell.Talsario.Taldeto.Public.FtpRequestCreator ());
 			// All instances share one pool, so max-downloads limits concurrent async downloads
 			// across the whole process.
 			pool = new ZenThreadPool (0, PreferenceManager.GetInteger ("max-downloads"));
@@ -588,7 +587,7 @@ namespace Novell.Talsario.Taldeto
 
 		private string DownloadInternalFtp (Uri uri, DownloadProgress progress, CacheInfo info)
 		{
-			Novell.Talsario.Taldeto.Public.FtpWebRequest webRequest = (Novell.Talsario.Taldeto.Public.FtpWebRequest) WebRequest.Create (uri);
+			FtpWebRequest webRequest = (FtpWebRequest) WebRequest.Create (uri);
 			webRequest.UsePassive = true;
 			webRequest.KeepAlive = false;
 			webRequest.Timeout = 1000*PreferenceManager.GetInteger ("http-timeout");
@@ -598,12 +597,12 @@ namespace Novell.Talsario.Taldeto
 			if (proxy != null)
 				webRequest.Proxy = proxy;
 
-			Novell.Talsario.Taldeto.Public.FtpWebResponse webResponse;
+			FtpWebResponse webResponse;
 
 			try {
-				webResponse = (Novell.Talsario.Taldeto.Public.FtpWebResponse) webRequest.GetResponse ();
+				webResponse = (FtpWebResponse) webRequest.GetResponse ();
 			} catch (WebException e) {
-				webResponse = e.Response as Novell.Talsario.Taldeto.Public.FtpWebResponse;
+				webResponse = e.Response as FtpWebResponse;
 				if (webResponse != null)
 					webResponse.Close ();
 				info.Close ();
@@ -665,7 +664,6 @@ namespace Novell.Talsario.Taldeto
 				streamException = e;
 			}
 			
-			webRequest.Dispose ();
 			output.Flush ();
 			response.Close ();
 

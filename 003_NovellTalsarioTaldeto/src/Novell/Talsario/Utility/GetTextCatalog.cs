@@ -71,7 +71,7 @@ namespace Novell.Talsario.Utility
 
 		public static string GetPluralString(string singular, string plural, int n)
 		{
-			return Catalog.GetPluralString(singular, plural, n);
+			return Mono.Unix.Catalog.GetPluralString(singular, plural, n);
 		}
 	}
 }

@@ -1,0 +1,39 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Taldeto.Tests
+{
+	public class ProcessResult
+	{
+		public int ExitCode;
+		public string Output;
+		public string Error;
+	}
+
+	/// <summary>
+	/// Runs programs as their users do and collects what they print.
+	/// </summary>
+	public static class Run
+	{
+		public static ProcessResult Mono (string exe, params string [] args)
+		{
+			string path = Path.Combine (AppDomain.CurrentDomain.BaseDirectory, exe);
+			return Program ("mono", path + " " + string.Join (" ", args));
+		}
+
+		public static ProcessResult Program (string file, string args)
+		{
+			ProcessStartInfo info = new ProcessStartInfo (file, args);
+			info.UseShellExecute = false;
+			info.RedirectStandardOutput = true;
+			info.RedirectStandardError = true;
+			using (Process p = Process.Start (info)) {
+				string output = p.StandardOutput.ReadToEnd ();
+				string error = p.StandardError.ReadToEnd ();
+				p.WaitForExit ();
+				return new ProcessResult { ExitCode = p.ExitCode, Output = output, Error = error };
+			}
+		}
+	}
+}
