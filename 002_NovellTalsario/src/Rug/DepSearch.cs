@@ -142,6 +142,8 @@ namespace Novell.Talsario.Rug {
 		public override string Category {
 			get { return GetString ("Package management"); }
 		}
+
+		public override void Execute () { Execute (new DepDelegate (PackageManager.WhatConflicts)); }
 	}
 
 	class WhatProvidesCommand : DepSearchCommand {
@@ -165,6 +167,8 @@ namespace Novell.Talsario.Rug {
 		public override string Category {
 			get { return GetString ("Package management"); }
 		}
+
+		public override void Execute () { Execute (new DepDelegate (PackageManager.WhatProvides)); }
 	}
 
 	class WhatRequiresCommand : DepSearchCommand {
@@ -188,5 +192,7 @@ namespace Novell.Talsario.Rug {
 		public override string Category {
 			get { return GetString ("Package management"); }
 		}
+
+		public override void Execute () { Execute (new DepDelegate (PackageManager.WhatRequires)); }
 	}
 }

@@ -7,6 +7,7 @@ using Novell.Talsario.Taldeto.Packaging.Public;
 using Mono.Unix.Native;
 using System.IO;
 using Novell.Talsario.Utility;
+using ResolverInfo = Novell.Talsario.Taldeto.Packaging.Public.ResolverInfo;
 
 namespace Novell.Talsario.Rug {
 	/// <summary>

@@ -10,6 +10,7 @@ using System.Collections;
 using System.Text.RegularExpressions;
 using Novell.Talsario.Utility;
 using Convert = System.Convert;
+using ResolverInfo = Novell.Talsario.Taldeto.Packaging.Public.ResolverInfo;
 
 namespace Novell.Talsario.Rug {
 	/// <summary>

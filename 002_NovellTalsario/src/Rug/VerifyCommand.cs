@@ -2,6 +2,7 @@ using System;
 using Novell.Talsario.Taldeto.Public;
 using Novell.Talsario.Taldeto.Packaging.Public;
 using Novell.Talsario.Utility;
+using ResolverInfo = Novell.Talsario.Taldeto.Packaging.Public.ResolverInfo;
 
 namespace Novell.Talsario.Rug {
 	class VerifyCommand : TransactionCommand {

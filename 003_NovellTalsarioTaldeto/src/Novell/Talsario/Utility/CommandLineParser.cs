@@ -247,6 +247,7 @@ namespace Novell.Talsario.Utility
                         continue;
                     }
                     Console.WriteLine (GettextCatalog.GetString ("ERROR: Argument '{0}' is invalid"), arg);
+                    PrintUsage (app);
                     Environment.Exit (1);
                     break;
                 case ParseState.CommandOption:

@@ -1,0 +1,9 @@
+namespace Novell.Talsario.Rug {
+	/// <summary>
+	/// The column listings are sorted by.
+	/// </summary>
+	public enum SortOutput {
+		ByName,
+		ByCatalog
+	}
+}
