@@ -92,17 +92,16 @@ static void sleep_wait (long secs)
 }
 
 /* Binds the remote TCP listener as descriptor 4 if enabled in the preferences file. */
-static void open_remote (const char *conf)
+/* remote is set when the daemon's --remote-enabled option is given. */
+static void open_remote (const char *conf, int remote)
 {
 	char line[1024], bind_ip[256] = "", *key, *val, *eq;
-	int enabled = 0, port = DEFAULT_PORT, fd, one = 1;
+	int enabled = remote, port = DEFAULT_PORT, fd, one = 1;
 	long n;
 	struct sockaddr_in sa;
 	FILE *f = fopen (conf, "r");
 
-	if (f == NULL)
-		return;
-	while (fgets (line, sizeof line, f) != NULL) {
+	while (f != NULL && fgets (line, sizeof line, f) != NULL) {
 		key = trim (line);
 		if (*key == '#' || *key == '[' || (eq = strchr (key, '=')) == NULL)
 			continue;
@@ -110,13 +109,14 @@ static void open_remote (const char *conf)
 		key = trim (key);
 		val = trim (eq + 1);
 		if (strcmp (key, "remote-enabled") == 0)
-			enabled = !strcasecmp (val, "true") || !strcasecmp (val, "yes") || !strcmp (val, "1");
+			enabled = remote || !strcasecmp (val, "true") || !strcasecmp (val, "yes") || !strcmp (val, "1");
 		else if (strcmp (key, "bind-ip") == 0)
 			snprintf (bind_ip, sizeof bind_ip, "%s", val);
 		else if (strcmp (key, "remote-port") == 0)
 			port = parse_int (val, &n) && n > 0 && n < 65536 ? (int) n : DEFAULT_PORT;
 	}
-	fclose (f);
+	if (f != NULL)
+		fclose (f);
 	if (!enabled)
 		return;
 
@@ -150,7 +150,7 @@ int main (int argc, char **argv)
 	const char *mono = env_or ("TALDETO_MONO", DEFAULT_MONO);
 	char **args = calloc (argc + 3, sizeof *args);
 	char now[32];
-	int i, n = 0, sleeping = 0;
+	int i, n = 0, sleeping = 0, remote = 0;
 	long secs = 0, fd, maxfd;
 
 	if (args == NULL)
@@ -168,6 +168,7 @@ int main (int argc, char **argv)
 			if (i + 1 < argc && parse_int (argv[i + 1], &secs))
 				i++;
 		} else {
+			remote |= strcmp (argv[i], "--remote-enabled") == 0;
 			args[n++] = argv[i];
 		}
 	}
@@ -181,7 +182,7 @@ int main (int argc, char **argv)
 	}
 	args[n] = NULL;
 
-	open_remote (env_or ("TALDETO_CONF", DEFAULT_CONF));
+	open_remote (env_or ("TALDETO_CONF", DEFAULT_CONF), remote);
 
 	execv (mono, args);
 	fprintf (stderr, "taldeto: cannot exec %s: %s\n", mono, strerror (errno));

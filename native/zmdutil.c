@@ -22,21 +22,30 @@ static void on_signal (int signum)
 	errno = saved;
 }
 
-/* Reads signal numbers from the pipe and passes them to the callback. */
+/* Calls the callback on a short-lived thread, so the runtime can detach it when it ends;
+   a thread that stays attached while blocked in read() stops Mono from exiting. */
+static void *call_thread (void *arg)
+{
+	callback ((int) (long) arg);
+	return NULL;
+}
+
+/* Reads signal numbers from the pipe and hands each to a call thread, one at a time. */
 static void *forward_thread (void *arg)
 {
+	pthread_t thread;
 	int signum;
 	ssize_t n;
 
 	(void) arg;
 	for (;;) {
 		n = read (sig_pipe[0], &signum, sizeof signum);
-		if (n == sizeof signum)
-			callback (signum);
-		else if (n < 0 && errno != EINTR)
+		if (n == sizeof signum) {
+			if (pthread_create (&thread, NULL, call_thread, (void *) (long) signum) == 0)
+				pthread_join (thread, NULL);
+		} else if (n == 0 || (n < 0 && errno != EINTR)) {
 			break;
-		else if (n == 0)
-			break;
+		}
 	}
 	return NULL;
 }

@@ -13,6 +13,7 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
 		Language   = 7,
 		Atom       = 8,
 		SrcPackage = 9,
+		Source     = SrcPackage,
 		/// <summary>
 		/// Invalid is -1 so that 0 stays Package, the default for uninitialised fields.
 		/// </summary>
@@ -27,5 +28,8 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
 		Unneeded     = 1,
 		Satisfied    = 2,
                 Broken       = 3,
+		// The names rug shows for a patch's status.
+		NotApplicable = Unneeded,
+		Needed        = Broken,
 	};
 }

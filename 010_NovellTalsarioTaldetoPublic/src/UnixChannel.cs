@@ -6,6 +6,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 
 using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace Novell.Talsario.Taldeto.Public
 {
@@ -111,7 +112,7 @@ namespace Novell.Talsario.Taldeto.Public
 
 			listener = new UnixListener (path);
 			listener.Start ();
-			Mono.Unix.Native.Syscall.chmod (path, (Mono.Unix.Native.FilePermissions) 0x1b6);
+			Syscall.chmod (path, (FilePermissions) 0x1b6);
 
 			listenerThread = new Thread (new ThreadStart (Listen));
 			listenerThread.IsBackground = true;
@@ -150,7 +151,7 @@ namespace Novell.Talsario.Taldeto.Public
 					ITransportHeaders headers;
 					Stream body;
 					Read (stream, out headers, out body);
-					headers [PeerUidHeader] = client.PeerCredential.UserID.ToString ();
+					headers [PeerUidHeader] = GetPeerUid (client).ToString ();
 
 					ServerChannelSinkStack stack = new ServerChannelSinkStack ();
 					IMessage response;
@@ -162,11 +163,24 @@ namespace Novell.Talsario.Taldeto.Public
 					// A one-way call gets an empty answer.
 					Write (stream, responseHeaders, result == ServerProcessing.Complete ? responseStream : null);
 				}
+			} catch (EndOfStreamException) {
+				// A client that only checked the socket is there.
 			} catch (Exception e) {
 				Console.Error.WriteLine ("Remoting connection failed: " + e.Message);
 			} finally {
 				client.Close ();
 			}
+		}
+
+		// UnixClient.PeerCredential fails on Mono 6.8, so the peer's ucred is read directly.
+		static int GetPeerUid (UnixClient client)
+		{
+			byte [] cred = new byte [12];
+			long length = cred.Length;
+			if (Syscall.getsockopt ((int) client.Client.Handle, UnixSocketProtocol.SOL_SOCKET,
+						UnixSocketOptionName.SO_PEERCRED, cred, ref length) != 0)
+				throw new IOException ("Unable to identify the caller");
+			return BitConverter.ToInt32 (cred, 4);
 		}
 
 		static void Write (Stream stream, ITransportHeaders headers, Stream body)

@@ -63,21 +63,21 @@ namespace Novell.Talsario.Rug {
 			}
 		}
 
-		// The last column is not padded, so lines carry no trailing blanks.
+		// Lines carry no trailing blanks.
 		static void AppendRow (StringBuilder sb, int [] widths, string [] row)
 		{
+			StringBuilder line = new StringBuilder ();
+
 			for (int i = 0; i < widths.Length; i++) {
 				string cell = row [i] == null ? "" : row [i];
 
 				if (i > 0)
-					sb.Append (" | ");
+					line.Append (" | ");
 
-				if (i < widths.Length - 1)
-					sb.Append (cell.PadRight (widths [i]));
-				else
-					sb.Append (cell);
+				line.Append (cell.PadRight (widths [i]));
 			}
 
+			sb.Append (line.ToString ().TrimEnd (' '));
 			sb.Append ('\n');
 		}
 

@@ -2,13 +2,15 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net.Sockets;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Serialization.Formatters;
 using System.Threading;
 
-using Mono.Remoting.Channels.Unix;
 using Mono.Unix;
+
+using Novell.Talsario.Taldeto.Public;
 
 namespace Novell.Talsario.Rug {
 	/// <summary>
@@ -21,7 +23,11 @@ namespace Novell.Talsario.Rug {
 
 		static object sync = new object ();
 		static bool registered = false;
-		static ClientSponsor sponsor;
+		static ArrayList leases = new ArrayList ();
+		static Timer renewer;
+
+		static readonly TimeSpan RenewInterval = TimeSpan.FromSeconds (30);
+		static readonly TimeSpan LeaseTime = TimeSpan.FromMinutes (2);
 
 		public static bool IsDaemonSleeping {
 			get { return File.Exists (SleepingFile); }
@@ -33,7 +39,9 @@ namespace Novell.Talsario.Rug {
 				if (registered)
 					return;
 
-				// Full, so that objects the daemon passes back in calls are accepted.
+				// The daemon's own channel type, so both ends speak the same protocol. Without
+				// a "path" it does not listen; the server provider (Full, so that callers may
+				// pass remote objects) serves only a listening channel.
 				BinaryServerFormatterSinkProvider server = new BinaryServerFormatterSinkProvider ();
 				server.TypeFilterLevel = TypeFilterLevel.Full;
 
@@ -87,15 +95,34 @@ namespace Novell.Talsario.Rug {
 		}
 
 		/// <summary>
-		/// Keeps the remote object's lease renewed for as long as rug runs.
+		/// Keeps the remote object's lease alive while rug runs. Rug does not listen for calls, so
+		/// the daemon cannot reach a sponsor in rug; rug renews the lease itself instead.
 		/// </summary>
 		public static void Sponsor (MarshalByRefObject o)
 		{
-			lock (sync) {
-				if (sponsor == null)
-					sponsor = new ClientSponsor ();
+			ILease lease = (ILease) RemotingServices.GetLifetimeService (o);
+			if (lease == null)
+				return;
 
-				sponsor.Register (o);
+			lock (leases) {
+				leases.Add (lease);
+
+				if (renewer == null)
+					renewer = new Timer (new TimerCallback (RenewLeases), null,
+							     TimeSpan.Zero, RenewInterval);
+			}
+		}
+
+		static void RenewLeases (object state)
+		{
+			lock (leases) {
+				foreach (ILease lease in leases) {
+					try {
+						lease.Renew (LeaseTime);
+					} catch (Exception) {
+						// A daemon that is gone is reported by the command's own calls.
+					}
+				}
 			}
 		}
 	}
