@@ -17,3 +17,14 @@ install -m 755 native/taldeto /usr/sbin/taldeto
 install -m 644 002_NovellTalsario/bin/Debug/*.exe 002_NovellTalsario/bin/Debug/*.dll /usr/lib/rug/
 printf '#!/bin/sh\nexec mono /usr/lib/rug/rug.exe "$@"\n' > /usr/bin/rug
 chmod 755 /usr/bin/rug
+
+# Modules, and the web application that serves their SOAP methods.
+for module in 009_NovellTalsarioTaldetoRemote 006_NovellTalsarioTaldetoPackaging; do
+	if [ -d $module/bin/Debug ]; then
+		install -m 644 $module/bin/Debug/Novell.Talsario.Taldeto.*.dll /usr/lib/taldeto/modules/
+	fi
+done
+rm -f /usr/lib/taldeto/modules/Novell.Talsario.Taldeto.Public.dll
+if [ -d 009_NovellTalsarioTaldetoRemote/SOAP ]; then
+	install -m 644 009_NovellTalsarioTaldetoRemote/SOAP/* /usr/share/taldeto/SOAP/
+fi
