@@ -20,7 +20,7 @@ chmod 755 /usr/bin/rug
 
 # Modules, and the web application that serves their SOAP methods.
 for module in 009_NovellTalsarioTaldetoRemote 006_NovellTalsarioTaldetoPackaging; do
-	if [ -d $module/bin/Debug ]; then
+	if ls $module/bin/Debug/Novell.Talsario.Taldeto.*.dll > /dev/null 2>&1; then
 		install -m 644 $module/bin/Debug/Novell.Talsario.Taldeto.*.dll /usr/lib/taldeto/modules/
 	fi
 done

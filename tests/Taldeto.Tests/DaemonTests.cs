@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using Novell.Talsario.Taldeto.Public;
+using Xunit;
+
+namespace Taldeto.Tests
+{
+	[Collection ("daemon")]
+	public class DaemonTests
+	{
+		Daemon daemon;
+
+		public DaemonTests (Daemon daemon)
+		{
+			this.daemon = daemon;
+			daemon.Start ();
+		}
+
+		static IDaemonHealth Health {
+			get { return Daemon.Activate<IDaemonHealth> ("IDaemonHealth"); }
+		}
+
+		[Fact]
+		public void StartWritesItsFilesAndLoadsModulesUnlessTold ()
+		{
+			Assert.True (File.Exists ("/var/log/taldeto-messages.log"));
+			Assert.True (File.Exists (Daemon.Socket));
+			Assert.True (File.Exists ("/var/run/taldeto/taldeto-web.socket"));
+			Assert.Contains (Daemon.Activate<IModuleLoader> ("IModuleLoader").Modules, m => m.Name == "TalsaRio Server");
+
+			daemon.Restart ("--no-modules");
+			Assert.Empty (Daemon.Activate<IModuleLoader> ("IModuleLoader").Modules);
+			daemon.Restart ();
+		}
+
+		[Fact]
+		public void UnknownOptionExitsWithTheUsage ()
+		{
+			daemon.Stop ();
+			ProcessResult r = Run.Program ("/usr/sbin/taldeto", "--bogus");
+			Assert.Equal (1, r.ExitCode);
+			Assert.Contains ("Argument '--bogus' is invalid", r.Output);
+			Assert.Contains ("--no-modules", r.Output);
+		}
+
+		[Fact]
+		public void PingAndSchedulesDescribeTheRunningDaemon ()
+		{
+			DaemonInfo info = Health.Ping ();
+			Assert.StartsWith ("TALDETO 7.1.1", info.Version);
+			Assert.Equal ("debian-12-x86_64", info.Target.Name);
+			Assert.True (info.RssSize > 0);
+			Assert.True (DateTime.Now - info.Started < TimeSpan.FromHours (1));
+			Assert.NotNull (info.Modules);
+
+			string [] names = Daemon.Activate<IScheduleManager> ("IScheduleManager").Schedules.Select (s => s.Name).ToArray ();
+			Assert.Contains ("Maintenance", names);
+			Assert.Contains ("Sleep", names);
+		}
+
+		[Fact]
+		public void SignalsStopAndRestartTheDaemon ()
+		{
+			DateTime started = Health.Ping ().Started;
+			int pid = daemon.Pid;
+			System.Threading.Thread.Sleep (1100);
+			Run.Program ("kill", "-HUP " + pid);
+			Daemon.WaitUntil (() => Ping () != null && Ping ().Value.Started != started, "the restart");
+			Assert.Equal (pid, daemon.Pid);
+
+			Run.Program ("kill", "-INT " + pid);
+			Daemon.WaitUntil (() => !Directory.Exists ("/proc/" + pid), "SIGINT to stop the daemon");
+			Assert.False (File.Exists (Daemon.PidFile));
+		}
+
+		[Fact]
+		public void RemoteShutdownRestartAndSleep ()
+		{
+			IShutdown shutdown = Daemon.Activate<IShutdown> ("IShutdown");
+			DateTime started = Health.Ping ().Started;
+			System.Threading.Thread.Sleep (1100);
+			Call (() => shutdown.Restart (false));
+			Daemon.WaitUntil (() => Ping () != null && Ping ().Value.Started != started, "the restart");
+
+			Call (() => shutdown.Sleep (false));
+			Daemon.WaitUntil (() => File.Exists ("/var/run/taldeto/taldeto.sleeping"), "the sleep");
+			ProcessResult r = daemon.Rug ("get-prefs", "max-retries");
+			Assert.Equal (0, r.ExitCode);
+			Assert.StartsWith ("Waking up TALDETO...", r.Output);
+			Assert.False (File.Exists ("/var/run/taldeto/taldeto.sleeping"));
+
+			int pid = daemon.Pid;
+			Call (() => shutdown.Shutdown (false));
+			Daemon.WaitUntil (() => !Directory.Exists ("/proc/" + pid), "the shutdown");
+		}
+
+		[Fact]
+		public void TrustedCertificatesAreImportedAtStart ()
+		{
+			string dir = "/etc/taldeto/trusted-certs";
+			Directory.CreateDirectory (dir);
+			string tmp = Path.GetTempFileName ();
+			Run.Program ("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=taldeto-test -keyout " + tmp + ".key -outform DER -out " + dir + "/test.cer");
+			byte [] der = File.ReadAllBytes (dir + "/test.cer");
+			try {
+				daemon.Restart ();
+				string store = "/usr/share/.mono/certs/Trust";
+				Assert.Contains (Directory.GetFiles (store), f => File.ReadAllBytes (f).SequenceEqual (der));
+			} finally {
+				File.Delete (dir + "/test.cer");
+				File.Delete (tmp + ".key");
+			}
+		}
+
+		[Fact]
+		public void CleanCacheExpiresEntriesOlderThanTheMaximumAge ()
+		{
+			string dir = "/var/cache/taldeto";
+			Directory.CreateDirectory (dir + "/files/test");
+			Directory.CreateDirectory (dir + "/info/test");
+			string content = dir + "/files/test/old";
+			File.WriteAllText (content, "old");
+			Type t = typeof (Novell.Talsario.Taldeto.Daemon).Assembly.GetType ("Novell.Talsario.Taldeto.CacheInfo");
+			object ci = Activator.CreateInstance (t, content, dir + "/info/test/old.info");
+			t.GetField ("downloadDate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue (ci, DateTime.Now.AddDays (-60));
+			using (FileStream s = File.Create (dir + "/info/test/old.info"))
+				new BinaryFormatter ().Serialize (s, ci);
+
+			Health.CleanCache ();
+			Assert.False (File.Exists (content));
+		}
+
+		static DaemonInfo? Ping ()
+		{
+			try {
+				return Health.Ping ();
+			} catch (Exception) {
+				return null;
+			}
+		}
+
+		// A call that ends the daemon's process may lose its answer.
+		static void Call (Action a)
+		{
+			try {
+				a ();
+			} catch (Exception) {
+			}
+		}
+	}
+}
