@@ -22,13 +22,21 @@ namespace Taldeto.Tests
 			return Program ("mono", path + " " + string.Join (" ", args));
 		}
 
-		public static ProcessResult Program (string file, string args)
+		public static ProcessResult Program (string file, string args, string input = null, params string [] env)
 		{
 			ProcessStartInfo info = new ProcessStartInfo (file, args);
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
 			info.RedirectStandardError = true;
+			info.RedirectStandardInput = input != null;
+			// NAME=VALUE pairs for the program's environment.
+			foreach (string e in env)
+				info.EnvironmentVariables [e.Substring (0, e.IndexOf ('='))] = e.Substring (e.IndexOf ('=') + 1);
 			using (Process p = Process.Start (info)) {
+				if (input != null) {
+					p.StandardInput.Write (input);
+					p.StandardInput.Close ();
+				}
 				string output = p.StandardOutput.ReadToEnd ();
 				string error = p.StandardError.ReadToEnd ();
 				p.WaitForExit ();

@@ -25,17 +25,6 @@ namespace Novell.Talsario.Rug {
 		[Option ("Don't read the RUG_ARGS environment variable", "ignore-env")]
 		public static bool IgnoreEnv;
 
-		// Set by the parser when seen; prints the version and exits, as --help does.
-		[Option ("Print the version and exit", "version")]
-		public static bool Version {
-			get { return false; }
-			set {
-				Console.WriteLine ("rug {0}.{1}.{2}", BuildConfig.MAJOR_VERSION,
-						   BuildConfig.MINOR_VERSION, BuildConfig.MICRO_VERSION);
-				Environment.Exit (0);
-			}
-		}
-
 		/// <summary>
 		/// A size in bytes for display, e.g. "1.5 MB".
 		/// </summary>
