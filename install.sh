@@ -25,6 +25,18 @@ for module in 009_NovellTalsarioTaldetoRemote 006_NovellTalsarioTaldetoPackaging
 	fi
 done
 rm -f /usr/lib/taldeto/modules/Novell.Talsario.Taldeto.Public.dll
+# The stand-in for Mono.Data.SqliteClient that the packaging module uses, beside the daemon.
+install -m 644 stubs/Mono.Data.SqliteClient/bin/Debug/Mono.Data.SqliteClient.dll /usr/lib/taldeto/
 if [ -d 009_NovellTalsarioTaldetoRemote/SOAP ]; then
 	install -m 644 009_NovellTalsarioTaldetoRemote/SOAP/* /usr/share/taldeto/SOAP/
 fi
+
+# Package-system helper stand-ins (stubs/taldeto-helpers; need rpm and python3-rpm), and the rpm database
+# they work on: transact touches /var/lib/rpm/Packages, whose mtime the daemon compares with its stamp.
+install -m 644 stubs/taldeto-helpers/rpmhelpers.py /usr/lib/taldeto/
+for helper in query-system query-files find-file package-files parse-metadata update-status service-delete \
+		resolve-dependencies transact; do
+	install -m 755 stubs/taldeto-helpers/$helper /usr/lib/taldeto/
+done
+install -d /var/lib/rpm
+[ -e /var/lib/rpm/Packages ] || touch /var/lib/rpm/Packages

@@ -62,10 +62,11 @@ namespace Novell.Talsario.Taldeto
 			}
 		}
 
-		// Called with the queue locked.
+		// Called with the queue locked, so the threads started here cannot take an item yet;
+		// they are counted so that each waiting item gets one thread.
 		void StartThreads ()
 		{
-			while (queue.Count > idle && (maxThreads <= 0 || threads < maxThreads)) {
+			for (int started = 0; queue.Count > idle + started && (maxThreads <= 0 || threads < maxThreads); started++) {
 				threads++;
 				Thread t = new Thread (new ThreadStart (Work));
 				t.IsBackground = true;

@@ -30,7 +30,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		public override bool CanMount (string uristr)
 		{
 			Uri u = new Uri (uristr);
-			return (u.Scheme == Uri.UriSchemeFile);
+			return (u.Scheme == System.Uri.UriSchemeFile);
 		}
 		
 		public override Progress Mount (ServiceType service_type, string uri, IDictionary properties)

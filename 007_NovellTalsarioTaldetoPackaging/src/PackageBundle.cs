@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.Serialization;
-using Mono.Posix;
 
 using Novell.Talsario.Utility;
 using Novell.Talsario.Taldeto.Public;

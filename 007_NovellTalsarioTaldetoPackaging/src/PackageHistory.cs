@@ -345,7 +345,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			{
 				// Only equality is supported for operations. Any other query type throws at match
 				// time, not at construction.
-				if (queryType != QueryType.Equals)
+				if (queryType != QueryType.Equal)
 					throw new ArgumentException ("Invalid query type for PackageOperation");
 				return GetOperation (o) == this.value;
 			}

@@ -162,7 +162,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			public string FileName;
 			public int FileSize;
 			public string Description;
-			public PackPub.PackageImportance Importance;
+			public PackageImportance Importance;
 		}
 		private static PackageUpdate [] ParseHistory (XmlTextReader reader, RCEPackage pkg)
 		{

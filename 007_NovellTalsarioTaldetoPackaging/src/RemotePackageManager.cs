@@ -6,6 +6,7 @@ using System.Runtime.Remoting;
 
 using Novell.Talsario.Taldeto.Public;
 using Novell.Talsario.Taldeto.Packaging.Public;
+using ResolverInfo = Novell.Talsario.Taldeto.Packaging.Public.ResolverInfo;
 
 namespace Novell.Talsario.Taldeto.Packaging {
 	// This is our interface for remote clients.

@@ -9,9 +9,6 @@ using Utility=Novell.Talsario.Utility;
 using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Public;
 using Novell.Talsario.Taldeto.Packaging.Public;
-using Novell.Talsario.Taldeto.Sqlite;
-using Novell.Talsario.Taldeto.Network;
-using Engine=Novell.Talsario.Taldeto.Engine;
 
 /*
  * When the Transaction has been instantiated and all the pertinent

@@ -4,8 +4,6 @@ using Novell.Talsario.Taldeto.Public;
 
 namespace Novell.Talsario.Taldeto.Packaging
 {
-	public delegate void MediaChangeRequired(string mediaLabel, string message);
-
 	/// <summary>
 	/// Progress that can pause a transaction for a media change and record which media is wanted.
 	/// </summary>

@@ -9,9 +9,6 @@ using log4net;
 using Mono.Unix;
 
 using Novell.Talsario.Taldeto.Public;
-using Novell.Talsario.Taldeto.Network;
-using Novell.Talsario.Taldeto.Search;
-using Novell.Talsario.Taldeto.Sqlite;
 
 namespace Novell.Talsario.Taldeto.Packaging
 {	

@@ -7,11 +7,8 @@ using System.Xml.Serialization;
 
 using Mono.Unix.Native;
 
-using Prefs = Novell.Talsario.Preferences;
 using Novell.Talsario.Utility;
-using Novell.Talsario.Taldeto.Network;
 using Novell.Talsario.Taldeto.Public;
-using Novell.Talsario.Taldeto.Xmpp;
 
 using log4net;
 
@@ -230,7 +227,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			try {
 				u = new Uri (uri);
 				scheme = u.Scheme;
-				if (scheme != Uri.UriSchemeHttp && scheme != Uri.UriSchemeHttps && scheme != Uri.UriSchemeFtp)
+				if (scheme != System.Uri.UriSchemeHttp && scheme != System.Uri.UriSchemeHttps && scheme != System.Uri.UriSchemeFtp)
 						throw new ZenException ("Invalid uri scheme '{0}'", scheme);
 
 			} catch (UriFormatException) {

@@ -1,13 +1,6 @@
 using System;
 
-using Novell.Talsario.Taldeto.Network;
-using Novell.Talsario.Taldeto.Search;
 using Novell.Talsario.Taldeto.Public;
-using Novell.Talsario.Taldeto.Xmpp;
-using Queries = Novell.Talsario.Taldeto.Packaging.Queries;
-using PropKeys = Novell.Talsario.Taldeto.PropertyKeys;
-
-using Novell.Talsario.Taldeto.Sqlite;
 
 namespace Novell.Talsario.Taldeto.Packaging
 {

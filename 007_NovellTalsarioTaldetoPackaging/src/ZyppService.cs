@@ -3,7 +3,6 @@ using System.Collections;
 using System.Threading;
 
 using Novell.Talsario.Taldeto;
-using Novell.Talsario.Taldeto.Network;
 using Novell.Talsario.Taldeto.Public;
 
 

@@ -31,5 +31,7 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
 		// The names rug shows for a patch's status.
 		NotApplicable = Unneeded,
 		Needed        = Broken,
+		// An applied patch, as the packaging module names it.
+		Installed     = Satisfied,
 	};
 }

@@ -12,7 +12,14 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
 	None = 0,
         DryRun = 1 << 0,
         DownloadOnly = 1 << 1,
-	AllowReinstalls = 1 << 2
+	AllowReinstalls = 1 << 2,
+	NoHistory = 1 << 3,
+	// The names the packaging module uses for the same meanings.
+	Test = DryRun,
+	DryDown = DryRun,
+	DOWNLOAD_ONLY = DownloadOnly,
+	Verify = DownloadOnly,
+	Force = AllowReinstalls
     };
 
 
@@ -24,7 +31,8 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
         /// them by position.
         /// </summary>
         Upgrade = 2,
-        Remove = 1
+        Remove = 1,
+        Removal = Remove
     };
 
     [Serializable]
