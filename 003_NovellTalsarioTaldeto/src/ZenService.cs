@@ -154,7 +154,7 @@ namespace Novell.Talsario.Taldeto
 
 			foreach (ICapability cap in caps)
 			{
-				Progress capp = new Progress (string.Format (GettextCatalog.GetString ("Refreshing '{0}"), cap.Name));
+				Progress capp = new Progress (string.Format (GettextCatalog.GetString ("Refreshing '{0}'"), cap.Name));
 				p.Add (cap.Name, capp);
 			}
 

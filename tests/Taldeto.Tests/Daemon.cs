@@ -33,8 +33,10 @@ namespace Taldeto.Tests
 		/// </summary>
 		public void Start (string args = "")
 		{
-			if (IsRunning)
+			if (IsRunning) {
+				WaitUntil (() => Rug ("get-prefs", "max-retries").ExitCode == 0, "the daemon to answer");
 				return;
+			}
 
 			ProcessStartInfo info = new ProcessStartInfo ("/usr/sbin/taldeto", args);
 			info.UseShellExecute = false;

@@ -68,7 +68,7 @@ namespace Taldeto.Tests
 			int pid = daemon.Pid;
 			System.Threading.Thread.Sleep (1100);
 			Run.Program ("kill", "-HUP " + pid);
-			Daemon.WaitUntil (() => Ping () != null && Ping ().Value.Started != started, "the restart");
+			Daemon.WaitUntil (() => Started () > started, "the restart");
 			Assert.Equal (pid, daemon.Pid);
 
 			Run.Program ("kill", "-INT " + pid);
@@ -83,7 +83,7 @@ namespace Taldeto.Tests
 			DateTime started = Health.Ping ().Started;
 			System.Threading.Thread.Sleep (1100);
 			Call (() => shutdown.Restart (false));
-			Daemon.WaitUntil (() => Ping () != null && Ping ().Value.Started != started, "the restart");
+			Daemon.WaitUntil (() => Started () > started, "the restart");
 
 			Call (() => shutdown.Sleep (false));
 			Daemon.WaitUntil (() => File.Exists ("/var/run/taldeto/taldeto.sleeping"), "the sleep");
@@ -133,12 +133,12 @@ namespace Taldeto.Tests
 			Assert.False (File.Exists (content));
 		}
 
-		static DaemonInfo? Ping ()
+		static DateTime Started ()
 		{
 			try {
-				return Health.Ping ();
+				return Health.Ping ().Started;
 			} catch (Exception) {
-				return null;
+				return DateTime.MinValue;
 			}
 		}
 
