@@ -162,13 +162,13 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			    result = comp != 0;
 			    break;
 			case ResolvableOperation.GreaterThan:
-			    result = comp == 1;
+			    result = comp > 0;
 			    break;
 			case ResolvableOperation.GreaterThanEquals:
 			    result = comp >= 0;
 			    break;
 			case ResolvableOperation.LessThan:
-			    result = comp == -1;
+			    result = comp < 0;
 			    break;
 			case ResolvableOperation.LessThanEquals:
 			    result = comp <= 0;

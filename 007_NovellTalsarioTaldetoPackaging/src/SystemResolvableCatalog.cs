@@ -37,8 +37,9 @@ namespace Novell.Talsario.Taldeto.Packaging
 			if (!stamp.Exists)
 				return true;
 
-			UnixFileInfo rpmdb = new UnixFileInfo ("/var/lib/rpm/Packages");
-			return rpmdb.LastWriteTime > stamp.LastWriteTime;
+			// File's times, not UnixFileInfo's: Mono.Posix adds the nanoseconds of a time as if
+			// they were microseconds, which turns the order of two close times around.
+			return File.GetLastWriteTimeUtc ("/var/lib/rpm/Packages") > File.GetLastWriteTimeUtc (StampFile);
 		}
 
 		void WriteStamp ()

@@ -40,7 +40,8 @@ namespace Novell.Talsario.Rug {
       foreach (CatalogInfo catalog in Catalogs.GetCatalogs ()) {
         string serviceName = null;
         if (catalog.Service != null) {
-          serviceName = catalog.Service.Name;
+          // Read through object: Mono crashes calling a proxy taken straight from a struct field.
+          serviceName = ((IService) (object) catalog.Service).Name;
         }
         f.AddRow (new string[] {
           catalog.IsSubscribed ? GetString ("Yes") : "",
