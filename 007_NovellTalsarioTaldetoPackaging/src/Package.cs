@@ -47,7 +47,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 		public PackageFile [] Files
 		{
-			get { return new PackageFile [] {}; }
+			get { return Backend.Current.FileList (this); }
 		}
 
 		/// <summary>

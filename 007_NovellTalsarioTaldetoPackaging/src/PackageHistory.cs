@@ -176,6 +176,10 @@ namespace Novell.Talsario.Taldeto.Packaging
 		/// <summary> Get all entries after specified date </summary>
 		public static PackageHistoryEntry [] GetEntries (DateTime since)
 		{
+			// NativeConvert takes only local or UTC times; DateTime.MinValue and the dates rug
+			// parses have no kind, and count as local time.
+			if (since.Kind == DateTimeKind.Unspecified)
+				since = DateTime.SpecifyKind (since, DateTimeKind.Local);
 			return QueryEntries (string.Format (
 						"SELECT * FROM taldeto_package_history WHERE" +
 						" date >= {0} ORDER BY date", NativeConvert.FromDateTime(since)));

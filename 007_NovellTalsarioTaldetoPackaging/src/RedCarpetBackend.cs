@@ -826,6 +826,10 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 			void ParseVerify (string [] pieces)
 			{
+				if (pieces.Length < 2) {
+					log.Warn ("Can not parse transaction message line");
+					return;
+				}
 				log.Info (pieces [1]);
 			}
 			

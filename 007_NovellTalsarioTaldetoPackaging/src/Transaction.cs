@@ -278,10 +278,24 @@ namespace Novell.Talsario.Taldeto.Packaging
 		}
 		
 		/// <summary>
+		/// A start that throws fails the transaction, so its Stopped handlers run and the
+		/// transaction lock is let go.
+		/// </summary>
+		public void Start()
+		{
+			try {
+				StartDownloads ();
+			} catch (Exception e) {
+				transactionProgress.Fail (e, e.Message);
+				throw;
+			}
+		}
+
+		/// <summary>
 		/// The order matters: the space check may fail quietly through downloadProgress, while the
 		/// already-installed check throws before any fetch starts.
 		/// </summary>
-		public void Start()
+		private void StartDownloads()
 		{
 			if (!CheckDownloadSpace())
 				return;

@@ -47,7 +47,7 @@ def headers(out):
                 if not int(flags) & (1 << 24):  # rpmlib() requirements are rpm's own business
                     deps.append((t, name, SENSE.get(int(flags) & 14, 0)) + parse_evr(evr))
         yield dict(name=f[0], epoch=int(f[1]), version=f[2], release=f[3], arch=f[4], size=int(f[5]),
-                   summary=f[6], description=f[7], group=f[8], license=f[9], deps=deps)
+                   summary=f[6], description=f[7], group=f[8], deps=deps)
 
 
 def rpm_query(path, qf):
@@ -64,6 +64,7 @@ def rpm_file(path):
     return next(headers(rpm_query(path, QF) or ''), None)
 
 
+# A package's own License tag names its licence; only a licence text to accept goes in 'license'.
 def add_resolvable(con, kind, catalog, h, installed=0, local=0, category=None):
     return con.execute('INSERT INTO resolvables (name, version, release, epoch, arch, installed_size, catalog, installed,'
                        ' local, status, category, license, kind) VALUES (?,?,?,?,?,?,?,?,?,0,?,?,?)',
@@ -162,7 +163,7 @@ def xml_resolvable(e):
                 release=v.get('rel', ''), arch=text(e, 'arch', 'noarch'), summary=text(e, 'summary') or text(e, 'displayname'),
                 description=text(e, 'description'), deps=deps, size=int(size.get('installed', 0)) if size is not None else 0,
                 filesize=int(size.get('package', 0)) if size is not None else 0,
-                group=text(fmt, 'group') if fmt is not None else None, license=text(fmt, 'license') if fmt is not None else None)
+                group=text(fmt, 'group') if fmt is not None else None)
 
 
 def add_patch(con, e, catalog, patch_id):

@@ -142,10 +142,11 @@ namespace Novell.Talsario.Rug {
 			else if (dryrun)
 				flags = TransactionFlags.DryRun;
 
-			ITransaction trans = pkgMan.Rollback (date, flags);
+			PackageInfo[] installs, removals;
+			pkgMan.GetRollbackActions (date, out installs, out removals);
 
-			// An empty transaction exits before the confirmation prompt.
-			if (trans.Installs.Length == 0 && trans.Removals.Length == 0) {
+			// An empty plan exits before the confirmation prompt.
+			if (installs.Length == 0 && removals.Length == 0) {
 				Console.WriteLine (GetString ("There are no rollback actions to perform."));
 				Exit (0);
 			}
@@ -153,16 +154,16 @@ namespace Novell.Talsario.Rug {
 			Console.Write (GetString ("Rolling back to: "));
 			Console.WriteLine (date);
 
-			if (trans.Installs.Length > 0) {
+			if (installs.Length > 0) {
 				Console.WriteLine (GetString ("\nThe following packages will be installed:"));
-				foreach (ResolvableInfo pkg in trans.Installs)
+				foreach (ResolvableInfo pkg in installs)
 					Console.WriteLine ("\t{0}-{1}", pkg.Name, pkg.Version);
 				Console.WriteLine ();
 			}
 
-			if (trans.Removals.Length > 0) {
+			if (removals.Length > 0) {
 				Console.WriteLine (GetString ("\nThe following packages will be removed:"));
-				foreach (ResolvableInfo pkg in trans.Removals)
+				foreach (ResolvableInfo pkg in removals)
 					Console.WriteLine ("\t{0}-{1}", pkg.Name, pkg.Version);
 				Console.WriteLine ();
 			}
@@ -172,12 +173,15 @@ namespace Novell.Talsario.Rug {
 			string queryLetter = GetString ("y");
 			Console.Write (GetString ("Proceed with transaction? ({0}/N) "), queryLetter);
 			string tmp = Console.ReadLine ();
-			// ReadLine returns null at end of input, which would make ToLower throw.
-			if (tmp.ToLower () != queryLetter) {
+			// ReadLine returns null at end of input, which cancels too.
+			if (tmp == null || tmp.ToLower () != queryLetter) {
 				Console.WriteLine (GetString ("Transaction Cancelled."));
 				return;
 			}
 
+			// The transaction is made only after the answer: from then on it holds the daemon's
+			// transaction lock until it has run.
+			ITransaction trans = pkgMan.Rollback (date, flags);
 			trans.Start ();
 
 			// Installation progress is rendered only after the download stage reports Finished.
