@@ -73,10 +73,17 @@ namespace Novell.Talsario.Taldeto {
 			{
 				int fd = accept (4, System.IntPtr.Zero, 0);
 
-				// Only descriptors above zero are handed off; failed accepts return -1 and the
-				// loop simply retries.
+				// Only descriptors above zero are handed off. A failed accept is retried, unless
+				// descriptor 4 is no listening socket, where a retry would only spin.
 				if (fd > 0)
 					ZenThreadPool.SharedPool.RunThread (new WaitCallback (HandleConnection), new UnixStream (fd));
+				else {
+					Errno e = Stdlib.GetLastError ();
+					if (e == Errno.EBADF || e == Errno.ENOTSOCK || e == Errno.EINVAL) {
+						log.Error ("Descriptor 4 is no listening socket; the TCP web server stops");
+						break;
+					}
+				}
 			}
 		}
 
