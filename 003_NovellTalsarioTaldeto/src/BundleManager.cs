@@ -590,7 +590,7 @@ namespace Novell.Talsario.Taldeto {
 						
 						// Bundles that require this one are put in front of it, so dependents are
 						// removed before what they depend on. A dependent reached twice is listed
-						// twice.
+						// twice; ResolveRemovals keeps only its first place.
 						removals.InsertRange (0, ResolveRemoval (b));
 					}
 				}
@@ -618,7 +618,7 @@ namespace Novell.Talsario.Taldeto {
 				list.AddRange (ResolveRemoval (bundle));
 			}
 			
-			return (Bundle[]) list.ToArray (typeof (Bundle));
+			return FirstPlaces (list);
 		}
 		
 		// Resolve an install of a bundle (calls itself recursively to deal
@@ -683,7 +683,21 @@ namespace Novell.Talsario.Taldeto {
 				list.InsertRange (0, ResolveInstall (bundle));
 			}
 			
-			return (Bundle[]) list.ToArray (typeof (Bundle));
+			return FirstPlaces (list);
+		}
+
+		// A bundle reached by more than one request is transacted once, at its first place;
+		// that place is still before the bundles it must precede.
+		private static Bundle[] FirstPlaces (ArrayList list)
+		{
+			ArrayList result = new ArrayList ();
+			
+			foreach (Bundle bundle in list) {
+				if (!result.Contains (bundle))
+					result.Add (bundle);
+			}
+			
+			return (Bundle[]) result.ToArray (typeof (Bundle));
 		}
 
 		// Resolve the installs and removals for a given set of install and

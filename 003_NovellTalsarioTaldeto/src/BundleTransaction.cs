@@ -105,8 +105,9 @@ namespace Novell.Talsario.Taldeto
 			Thread.CurrentPrincipal = principal;
 			string removeBundle = null, installBundle = null;
 			string msgid = "";
+			bool dryRun = (flags & BundleTransactionFlags.DryRun) == BundleTransactionFlags.DryRun;
 			// Appends a suffix to the log message ids so dry runs log under separate ids.
-			if ((flags & BundleTransactionFlags.DryRun) == BundleTransactionFlags.DryRun)
+			if (dryRun)
 				msgid = "_DRYRUN";
 			try {
 				// Paired with Allow in the finally block so shutdown is held off even when a step
@@ -129,6 +130,12 @@ namespace Novell.Talsario.Taldeto
 					if (toRemove == null)
 						throw new ZenException (GettextCatalog.GetString ("No bundle with id '{0}' and version '{1}' was found"), 
 							data.Bundle.Id, data.Bundle.Version);
+					if (dryRun) {
+						SkipSteps (data);
+						removeIds.Add (removeBundle);
+						removeBundle = null;
+						continue;
+					}
 					
 					log.Info ("Executing premove scripts for " + toRemove);
 					toRemove.ExecuteScripts (BundleScriptType.PreRemove);
@@ -151,6 +158,12 @@ namespace Novell.Talsario.Taldeto
                 // Execute install of bundles
 				foreach (BundleData data in installs) {
 					installBundle = data.Bundle.Id;
+					if (dryRun) {
+						SkipSteps (data);
+						installIds.Add (installBundle);
+						installBundle = null;
+						continue;
+					}
 					// No need to reinstall a bundle because it needs to be repaired.
 					if (data.Bundle.Status != BundleStatus.Corrupt) {
 						log.Info ("Executing preinstall scripts for " + data.Bundle);
@@ -191,8 +204,9 @@ namespace Novell.Talsario.Taldeto
 					log.Info (installMessage);
 				}
 				// The history records every queued bundle, and is written only when all of them
-				// succeeded.
-				UpdateLog ();
+				// succeeded and the transaction was not a dry run.
+				if (!dryRun)
+					UpdateLog ();
 			} catch (Exception e) {
 				// A save failure here is swallowed so the original exception is the one reported.
 				try {
@@ -217,6 +231,16 @@ namespace Novell.Talsario.Taldeto
 			}
 			
 			log.Info ("Bundle transaction ended.");
+		}
+		
+		/// <summary>
+		/// A dry run finishes each step of a bundle without running its scripts or changing it.
+		/// </summary>
+		private void SkipSteps (BundleData data)
+		{
+			data.PreScriptProgress.Finish ();
+			data.TransactionProgress.Finish ();
+			data.PostScriptProgress.Finish ();
 		}
 		
 		/// <summary>

@@ -727,7 +727,11 @@ namespace Novell.Talsario.Taldeto
 			info.AddValue("subscribed", subscribed);
 			// The mandatory flag and the service are not stored, so they come back as false and
 			// null after loading.
-			info.AddValue("bundles", bundles);
+			// A synchronized table cannot be serialized on Mono, so a plain copy is stored.
+			lock(bundles)
+			{
+				info.AddValue("bundles", new Hashtable(bundles));
+			}
 		}
 		#endregion
 	}

@@ -167,9 +167,15 @@ namespace Novell.Talsario.Rug {
 				bundle = split[1];
 			}
 			
-			// Flat query list of field, operator, value triples joined by "or" and "and"; for
-			// "foo" it reads Name is foo or DisplayName is foo and IsInstalled is false.
+			// Flat query list of field, operator, value triples joined by "and" and "or"; for
+			// "foo" it reads IsInstalled is false and Name is foo or DisplayName is foo. The
+			// installed term comes first: the daemon's query drops a bundle at the first failing
+			// term that is followed by "and".
 			ArrayList bundle_query = new ArrayList ();
+			bundle_query.Add ("IsInstalled");
+			bundle_query.Add ("is");
+			bundle_query.Add (installed);
+			bundle_query.Add ("and");
 			bundle_query.Add ("Name");
 			bundle_query.Add ("is");
 			bundle_query.Add (bundle);
@@ -177,31 +183,22 @@ namespace Novell.Talsario.Rug {
 			bundle_query.Add ("DisplayName");
 			bundle_query.Add ("is");
 			bundle_query.Add (bundle);
-			bundle_query.Add ("and");
-			bundle_query.Add ("IsInstalled");
-			bundle_query.Add ("is");
-			bundle_query.Add (installed);
 
-			// The catalog term is appended last; an unknown catalog name stops inside FindCatalog
-			// before the query runs.
-			if (catalog_name != null) {
-				CatalogInfo catalog = Catalogs.FindCatalog(catalog_name);
-				
-				bundle_query.Add ("and");
-				bundle_query.Add ("CatalogId");
-				bundle_query.Add ("is");
-				bundle_query.Add (catalog.Id);
-			}
+			// The daemon's bundle query has no catalog field, so the results are filtered by
+			// catalog here; an unknown catalog name stops inside FindCatalog before the query runs.
+			string catalog_id = null;
+			if (catalog_name != null)
+				catalog_id = Catalogs.FindCatalog(catalog_name).Id;
 
 			BundleInfo[] results = manager.Query (bundle_query);
-			// Copies the query result into a fresh array of the same bundles.
-			if (results.Length > 0) {
-				ArrayList bundles = new ArrayList ();
-				foreach (BundleInfo b in results) {
+			// Copies the results in the named catalog, or all of them, into a fresh array.
+			ArrayList bundles = new ArrayList ();
+			foreach (BundleInfo b in results) {
+				if (catalog_id == null || Array.Exists (b.Catalogs, c => c.Id == catalog_id))
 					bundles.Add (b);
-				}
-				return (BundleInfo[]) bundles.ToArray (typeof (BundleInfo));
 			}
+			if (bundles.Count > 0)
+				return (BundleInfo[]) bundles.ToArray (typeof (BundleInfo));
 
 			if (catalog_name != null)
 				throw new ZenException(String.Format(GetString("Couldn't find bundle matching '{0}' in catalog '{1}'"), bundle, catalog_name), new object[0]);
@@ -379,7 +376,7 @@ namespace Novell.Talsario.Rug {
 		
 		public override void Execute() {
 			// With entire-catalog the arguments are catalog names and every public bundle in them
-			// is requested, installed or not; the resolver decides what actually changes.
+			// that is not installed yet is requested; the resolver refuses installed ones.
 			if (entireCatalog) {
 				ArrayList bundles = new ArrayList ();
 				
@@ -393,7 +390,10 @@ namespace Novell.Talsario.Rug {
 				foreach (string scatalog in RemainingArguments) {
 					CatalogInfo catalog = Catalogs.FindCatalog(scatalog);
 					
-					bundles.AddRange (manager.GetPublicBundles(catalog));
+					foreach (BundleInfo bundle in manager.GetPublicBundles(catalog)) {
+						if (!bundle.IsInstalled)
+							bundles.Add (bundle);
+					}
 				}
 				
 				Transact(manager, 
@@ -487,22 +487,24 @@ namespace Novell.Talsario.Rug {
 		private BundleInfo[] Search(IBundleManager manager, string[] queries) {
 			ArrayList list = new ArrayList ();
 			
-			// Searches the command arguments; the queries parameter is not read. Terms are joined
-			// with "or", so any term matching is enough.
-			foreach (string term in RemainingArguments) {
-				if (list.Count != 0) list.Add ("or");
-				
-				list.Add ("Name");
-				list.Add ("contains");
-				list.Add (term);
-			}
-
-			// The installed condition is appended without a joining "and".
+			// The installed condition comes first, joined with "and": the daemon's query drops a
+			// bundle at the first failing term that is followed by "and".
 			if (installedOnly) {
 				list.Add ("IsInstalled");
 				list.Add ("is");
 				list.Add (true);
 			};
+
+			// Searches the command arguments; the queries parameter is not read. Terms are joined
+			// with "or", so any term matching is enough.
+			foreach (string term in RemainingArguments) {
+				if (installedOnly && list.Count == 3) list.Add ("and");
+				else if (list.Count != 0) list.Add ("or");
+				
+				list.Add ("Name");
+				list.Add ("contains");
+				list.Add (term);
+			}
 			
 			return manager.Query (list);
 		}
