@@ -12,6 +12,7 @@ namespace Novell.Talsario.Taldeto {
 
                         AppDomain.CurrentDomain.SetData (".appVPath", vpath);
                         AppDomain.CurrentDomain.SetData (".appPath", path);
+                        AppDomain.CurrentDomain.SetData (".:!MonoAspNetHostedApp!:.", "yes");
                 }
 
                 public string Path {

@@ -13,11 +13,11 @@ namespace Novell.Talsario.Taldeto {
 
 		const string rpcUrl = "/taldeto/RPC2";
 		
-		PeerCred cred;
+		int uid;
 
-		public CrippledHttpHandler (NetworkStream stream, PeerCred cred) : base (stream)
+		public CrippledHttpHandler (NetworkStream stream, int uid) : base (stream)
 		{
-                        this.cred = cred;
+                        this.uid = uid;
 		}
 
 		public override void SendStatus (int code, string description)
@@ -49,12 +49,14 @@ namespace Novell.Talsario.Taldeto {
 			raw_url = rpcUrl;
 			requested_uri = rpcUrl;
 
-			string username = IdentityManager.Instance.LookupUserName (cred.UserID);
+			string username = IdentityManager.Instance.LookupUserName (uid);
 			
                         if (request_headers == null) {
 				request_headers = new Hashtable ();
                         }
-                        request_headers ["X-Local"] = username;
+                        // A uid without a user name gets no X-Local, so it has to log in.
+                        if (username != null)
+                                request_headers ["X-Local"] = username;
 
 			// Pump the body from the socket until a read ends with a blank line
 			int n;

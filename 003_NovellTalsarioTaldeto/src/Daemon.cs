@@ -68,8 +68,9 @@ namespace Novell.Talsario.Taldeto
 
 		private static void DefaultHandler (HttpHandler handler)
 		{
-            handler.SendHeader("Server", "TalsaRio Linux Management Daemon/" + BuildConfig.VERSION);
             handler.SendStatus(HttpStatusCode.Forbidden);
+            handler.SendHeader("Server", "TalsaRio Linux Management Daemon/" + BuildConfig.VERSION);
+            handler.SendBody (new byte [0], 0);	// ends the headers
 			handler.Done ();
 		}
 

@@ -176,12 +176,12 @@ namespace Novell.Talsario.Taldeto {
 				return false;
 			}
 
-			if (nv_pair [0] == "X-Local") {
+			if (String.Compare (nv_pair [0], "X-Local", true) == 0) {
 				return true;
 			}
                         
 			if (request_headers == null) {
-				request_headers = new Hashtable ();
+				request_headers = new Hashtable (StringComparer.OrdinalIgnoreCase);
 			}
 
 			request_headers [nv_pair [0]] = nv_pair [1].Trim ();

@@ -17,7 +17,7 @@ namespace Novell.Talsario.Taldeto
 		public event EndOfRequestHandler EndOfRequestEvent;
 		
 		public RcdWorkerRequest(HttpHandler handler, ApplicationHost host) :
-			base(host.VPath, host.Path, null, null, null)
+			base(host.VPath, host.Path, "", null, null)
 		{
 			this.handler = handler;
 			this.host = host;

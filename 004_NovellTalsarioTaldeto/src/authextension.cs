@@ -36,13 +36,14 @@ namespace Novell.Talsario.Taldeto
 
 		public override void ProcessMessage(SoapMessage message)
 		{
-			// Authorization runs only after deserialization; the BeforeSerialize stage is the
-			// outgoing response and is just logged.
+			// Authorization runs only after deserialization of an incoming call; the BeforeSerialize
+			// stage is the outgoing response and is just logged. The extension also sees the
+			// daemon's own calls to other servers (client messages), which are not checked.
 			if (message.Stage == SoapMessageStage.BeforeSerialize)
 			{
 				log.Info(String.Format("SOAP call processed"));
 			}
-			else if (message.Stage == SoapMessageStage.AfterDeserialize)
+			else if (message.Stage == SoapMessageStage.AfterDeserialize && message is SoapServerMessage)
 			{
 				log.Info(String.Format("SOAP method being called: {0}.{1}",
 					message.MethodInfo.DeclaringType.FullName, 

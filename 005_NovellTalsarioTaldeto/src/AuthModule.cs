@@ -29,7 +29,9 @@ namespace Novell.Talsario.Taldeto
 			if (app.Request.Headers ["X-Local"] != null) {
 				string username = app.Request.Headers ["X-Local"];
 
-				var identity = (Identity) IdentityManager.Instance.Lookup (username);
+				// IdentityManager.Lookup answers only callers with a principal, which this request
+				// has not yet; like Lookup, root is the superuser and others come from the password file.
+				var identity = username == "root" ? Identity.SuperUser : new PasswordBackend ().Lookup (username);
 				if (identity == null) {
 					identity = new Identity ();
 					identity.Name = username;

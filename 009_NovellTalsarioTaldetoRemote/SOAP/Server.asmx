@@ -1,0 +1,1 @@
+<%@ WebService Class="Novell.Talsario.Taldeto.Remote.Server, Novell.Talsario.Taldeto.Remote" %>
