@@ -89,7 +89,7 @@ namespace Novell.Talsario.Taldeto {
 
 				// The restricted handler is given the uid of the connecting client.
 				if (use_crippled_handler)
-					handler = new CrippledHttpHandler (stream, GetPeerUid (client));
+					handler = new CrippledHttpHandler (stream, Public.UnixChannel.GetPeerUid (client));
 				else
 					handler = new HttpHandler (stream);
 
@@ -102,17 +102,6 @@ namespace Novell.Talsario.Taldeto {
 			} catch (System.Exception e) {
 				log.Info ("Unix server failed to handle request: " + e);
 			}
-		}
-
-		// UnixClient.PeerCredential fails on Mono 6.8, so the peer's ucred is read directly.
-		static int GetPeerUid (UnixClient client)
-		{
-			byte [] cred = new byte [12];
-			long length = cred.Length;
-			if (Syscall.getsockopt ((int) client.Client.Handle, UnixSocketProtocol.SOL_SOCKET,
-						UnixSocketOptionName.SO_PEERCRED, cred, ref length) != 0)
-				throw new IOException ("Unable to identify the caller");
-			return BitConverter.ToInt32 (cred, 4);
 		}
 	}
 }

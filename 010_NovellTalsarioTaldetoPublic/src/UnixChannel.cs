@@ -173,7 +173,7 @@ namespace Novell.Talsario.Taldeto.Public
 		}
 
 		// UnixClient.PeerCredential fails on Mono 6.8, so the peer's ucred is read directly.
-		static int GetPeerUid (UnixClient client)
+		public static int GetPeerUid (UnixClient client)
 		{
 			byte [] cred = new byte [12];
 			long length = cred.Length;
