@@ -1,9 +1,11 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Novell.Talsario.Taldeto.Public;
 using Xunit;
 
 namespace Taldeto.Tests
@@ -121,6 +123,26 @@ namespace Taldeto.Tests
 			string answer;
 			Assert.Equal (HttpStatusCode.InternalServerError, Call ("RefreshService", "<id>x</id><capabilities/>", Device, out answer));
 			Assert.Contains ("No service of type 'talsario' was found.", answer);
+		}
+
+		[Fact]
+		public void RefreshServiceRefreshesAMountedTalsarioService ()
+		{
+			daemon.Rug ("set-prefs", "require-verified-certs", "false");
+			IServiceManager services = Daemon.Activate<IServiceManager> ("IServiceManager");
+			using (ManagementServer server = new ManagementServer ()) {
+				IProgress mount = services.Mount (services.LookupServiceType ("talsario"), server.Uri, new Hashtable ());
+				Daemon.WaitUntil (() => mount.IsStopped, "the mount");
+				try {
+					string answer;
+					Assert.Equal (HttpStatusCode.OK, Call ("RefreshService", "<id>x</id><capabilities/>", Device, out answer));
+					Assert.Equal (HttpStatusCode.InternalServerError,
+						      Call ("RefreshService", "<id>x</id><capabilities><string>no-such-capability</string></capabilities>", Device, out answer));
+				} finally {
+					services.Unmount (server.Uri);
+					daemon.Rug ("set-prefs", "require-verified-certs", "true");
+				}
+			}
 		}
 
 		[Theory]
