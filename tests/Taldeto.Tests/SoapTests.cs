@@ -136,6 +136,8 @@ namespace Taldeto.Tests
 				try {
 					string answer;
 					Assert.Equal (HttpStatusCode.OK, Call ("RefreshService", "<id>x</id><capabilities/>", Device, out answer));
+					// The refresh goes on after the answer; it must end before the unmount.
+					Daemon.WaitUntil (() => !services.IsRefreshing, "the refresh");
 					Assert.Equal (HttpStatusCode.InternalServerError,
 						      Call ("RefreshService", "<id>x</id><capabilities><string>no-such-capability</string></capabilities>", Device, out answer));
 				} finally {
