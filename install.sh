@@ -40,3 +40,8 @@ for helper in query-system query-files find-file package-files parse-metadata up
 done
 install -d /var/lib/rpm
 [ -e /var/lib/rpm/Packages ] || touch /var/lib/rpm/Packages
+
+# Stand-in for YaST's online_update, which patch bundles run, and the product database folder that
+# PatchBundle reads (empty: patches go to the default folder).
+install -m 755 stubs/online_update/online_update /usr/bin/online_update
+install -d /var/adm/YaST/ProdDB

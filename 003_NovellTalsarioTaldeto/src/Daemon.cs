@@ -289,6 +289,9 @@ namespace Novell.Talsario.Taldeto
 			if (! IsSleepResume && PreferenceManager.GetBoolean ("cache-cleanup-enabled"))
 			        WebCache.Expire ();
 
+			// Adds the module directory to the places where the installed bundles' types are found.
+			ModuleLoader.ModuleLoaded += new ModuleHandler (OnModuleLoaded);
+
 			BundleManager.Register (typeof (NoopBundle), "noop");
 			BundleManager.Register (typeof (FileBundle), "file");
 
@@ -316,7 +319,6 @@ namespace Novell.Talsario.Taldeto
 
 			WebRequest.RegisterPrefix ("zhttps", new ZHttpWebRequestCreator ());
 
-			ModuleLoader.ModuleLoaded += new ModuleHandler (OnModuleLoaded);
 			if (! NoModules) {
 				ModuleLoader.Load ();
 			} else {

@@ -131,7 +131,12 @@ namespace Novell.Talsario.Taldeto
 		}
 
 		protected virtual void OnExit(object sender, EventArgs args)
-		{}
+		{
+			if (success)
+				Finish();
+			else
+				Fail(String.Format("Exited with code {0}", ExitCode));
+		}
 
 		public event System.EventHandler GotOutput;
 

@@ -4,12 +4,14 @@
 A loopback HTTPS server with a self-signed certificate made at start. It serves the files under
 DIRECTORY for HEAD and GET, like a static file server, and answers the two SOAP posts the daemon
 sends: registerDevice (a RegistrationResponse naming the device by the host name it sent) and
-logEvent (a logEventResponse). Every request is appended to DIRECTORY/server.log, one line each,
-fields separated by tabs:
+logEvent (a logEventResponse), and the update server's XML-RPC rcserver.activate (a fault when the
+key is empty). Every request is appended to DIRECTORY/server.log, one line each, fields separated
+by tabs:
 
     GET     /path
     POST    /path   registerDevice  <GUID>  <RegistrationCode>  <OS>  <DeviceType>
     POST    /path   logEvent        <component>  <severity>  <message id>
+    POST    /path   activate        <device id>  <key>  <hostname>
 
 Usage: server.py DIRECTORY [PORT]. It prints the port it listens on (PORT 0 or none: any free
 port) as its first line of output, and runs until SIGTERM.
@@ -22,6 +24,7 @@ import subprocess
 import sys
 import tempfile
 import threading
+import xmlrpc.client
 import xml.etree.ElementTree as ET
 
 SOAP = "http://schemas.xmlsoap.org/soap/envelope/"
@@ -68,6 +71,8 @@ class Handler(http.server.SimpleHTTPRequestHandler):
 
     def do_POST(self):
         length = int(self.headers.get("Content-Length", 0))
+        if self.path.endswith("/RPC2/redcarpet-client.php"):
+            return self.activate(self.rfile.read(length))
         try:
             body = ET.fromstring(self.rfile.read(length)).find("{%s}Body" % SOAP)
             request = body[0]
@@ -96,6 +101,15 @@ class Handler(http.server.SimpleHTTPRequestHandler):
         else:
             self.record("unknown", request.tag)
             self.reply(500, fault("Unknown request %s" % request.tag))
+
+    def activate(self, data):
+        (device, _password, info), method = xmlrpc.client.loads(data)
+        self.record("activate", device, info.get("key", ""), info.get("hostname", ""))
+        if method != "rcserver.activate" or not info.get("key"):
+            answer = xmlrpc.client.Fault(1, "Invalid activation key")
+        else:
+            answer = (True,)
+        self.reply(200, xmlrpc.client.dumps(answer, methodresponse=True).encode("utf-8"))
 
     def reply(self, status, data):
         self.send_response(status)
