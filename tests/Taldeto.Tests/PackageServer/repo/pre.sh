@@ -1,0 +1,1 @@
+echo pre-patch > /var/lib/YaST2/you/pre.log

@@ -1,0 +1,213 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Novell.Talsario.Taldeto;
+using Novell.Talsario.Taldeto.Packaging;
+using Novell.Talsario.Taldeto.Public;
+using Xunit;
+
+namespace Taldeto.Tests
+{
+	/// <summary>
+	/// Package services over the network and package and patch bundles, against the management
+	/// server stand-in serving the PackageServer folder and the .rpm files built here: tr-a
+	/// requires tr-b; tr-c is what the patch tr-fix updates. The stand-in serves them as a YUM
+	/// repository (yum/, with the patches data), an update server (nu/), an RCE package list
+	/// (rce/) and in the bundles of its pkgmgt-repo capability.
+	/// </summary>
+	[Collection ("daemon")]
+	public class RepositoryTests : IDisposable
+	{
+		static readonly string [] Names = { "tr-a", "tr-b", "tr-c" };
+		Daemon daemon;
+		ManagementServer server = new ManagementServer ("PackageServer");
+		string signatures;
+
+		public RepositoryTests (Daemon daemon)
+		{
+			this.daemon = daemon;
+			string root = server.Directory, yum = Path.Combine (root, "yum");
+			try {
+				Build ("tr-a", "Requires: tr-b");
+				Build ("tr-b");
+				Build ("tr-c");
+				Assert.Equal (0, Run.Program ("createrepo_c", "--no-database " + yum).ExitCode);
+				Run.Program ("cp", string.Format ("{0}/patches/patches.xml {0}/patches/patch-tr-fix-1.xml {1}/repodata/", root, yum));
+				string repomd = Path.Combine (yum, "repodata/repomd.xml");
+				File.WriteAllText (repomd, File.ReadAllText (repomd).Replace ("</repomd>",
+					"<data type=\"patches\"><location href=\"repodata/patches.xml\"/></data></repomd>"));
+				Run.Program ("cp", string.Format ("-r {0} {1}/nu/repo/deb12", yum, root));
+				foreach (string to in new [] { "rce", "repo/getBundleFile/bundle-tr/1/debian-12-x86_64", "repo/getBundleFile/bundle-tr-patch/1/debian-12-x86_64" })
+					Run.Program ("sh", string.Format ("-c 'mkdir -p {0}/{1} && cp {2}/*.rpm {0}/{1}/'", root, to, yum));
+				string bundles = "repo/getBundleInfo/debian-12-x86_64";
+				server.Write (bundles, File.ReadAllText (Path.Combine (root, bundles)).Replace ("https://SERVER/", server.Uri));
+			} catch {
+				// xunit does not dispose a test whose constructor throws.
+				server.Dispose ();
+				throw;
+			}
+			daemon.Start ();
+			signatures = Daemon.Activate<IPreferenceManager> ("IPreferenceManager").GetValue ("require-signatures").ToString ().ToLower ();
+			Rug ("set-prefs", "require-signatures", "false");
+			// The stand-in's certificate is self-signed.
+			Rug ("set-prefs", "require-verified-certs", "false");
+		}
+
+		public void Dispose ()
+		{
+			bool erased = false;
+			foreach (string name in Names)
+				erased |= Run.Program ("rpm", "--dbpath /var/lib/rpm -e --nodeps " + name).ExitCode == 0;
+			daemon.Start ();
+			BundleInfo [] installed = Bundles.GetPublicBundles (Bundles.SystemCatalog).Where (b => b.Id.StartsWith ("bundle-tr")).ToArray ();
+			if (installed.Length > 0) {
+				IProgress p = Bundles.Transact (new BundleInfo [0], installed, BundleTransactionFlags.None);
+				Daemon.WaitUntil (() => p.IsStopped, "the removals");
+			}
+			foreach (IService s in Services.Services.Where (s => s.Uri.StartsWith (server.Uri) || s.Uri.Contains (server.Directory)))
+				Services.Unmount (s.Uri);
+			Rug ("set-prefs", "require-signatures", signatures);
+			Rug ("set-prefs", "require-verified-certs", "true");
+			server.Dispose ();
+			if (Directory.Exists ("/var/lib/YaST2"))
+				Directory.Delete ("/var/lib/YaST2", true);
+			if (erased) {
+				File.SetLastWriteTime ("/var/lib/rpm/Packages", DateTime.Now);
+				daemon.Restart ();
+			}
+		}
+
+		static IServiceManager Services {
+			get { return Daemon.Activate<IServiceManager> ("IServiceManager"); }
+		}
+
+		static IBundleManager Bundles {
+			get { return Daemon.Activate<IBundleManager> ("IBundleManager"); }
+		}
+
+		ProcessResult Rug (params string [] args)
+		{
+			return daemon.Rug (args);
+		}
+
+		static bool Installed (string name)
+		{
+			return Run.Program ("rpm", "--dbpath /var/lib/rpm -q " + name).ExitCode == 0;
+		}
+
+		void Build (string name, string deps = "")
+		{
+			string spec = Path.Combine (server.Directory, name + ".spec");
+			File.WriteAllText (spec, string.Format ("Name: {0}\nVersion: 1.0\nRelease: 1\nSummary: {0}\nLicense: (none)\n" +
+				"BuildArch: noarch\n{1}\n%description\n{0}\n%files\n", name, deps));
+			ProcessResult r = Run.Program ("rpmbuild", string.Format ("-bb --quiet --define '_topdir {0}/build' --define '_rpmdir {0}/yum'" +
+				" --define '_build_name_fmt %{{NAME}}.rpm' {1}", server.Directory, spec));
+			Assert.True (r.ExitCode == 0, r.Error);
+		}
+
+		IProgress Mount (string type, string uri, params string [] properties)
+		{
+			Hashtable props = new Hashtable ();
+			for (int i = 0; i < properties.Length; i += 2)
+				props [properties [i]] = properties [i + 1];
+			IProgress p = Services.Mount (Services.LookupServiceType (type), uri, props);
+			Daemon.WaitUntil (() => p.IsStopped, "the mount");
+			return p;
+		}
+
+		/// <summary>
+		/// Subscribes to the catalog and installs tr-a, which brings tr-b along.
+		/// </summary>
+		void InstallFrom (string catalog)
+		{
+			Assert.Equal (0, Rug ("subscribe", catalog).ExitCode);
+			ProcessResult r = Rug ("install", "-y", "tr-a");
+			Assert.Contains ("needed by tr-a-1.0-1.noarch", r.Output);
+			Assert.Contains ("Transaction Finished", r.Output);
+			Assert.True (Installed ("tr-a") && Installed ("tr-b"));
+		}
+
+		[Fact]
+		public void YumRepositoryInstallsItsPackagesShowsItsPatchesAndGoesOnUnmount ()
+		{
+			string uri = server.Uri + "yum";
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("yum", uri, "name", "tr-yum").Status);
+			Assert.Matches (@"\| tr-yum\s+\| tr-yum", Rug ("catalogs").Output);
+			Assert.Matches (@"tr-yum\s+\| tr-fix\s+\| 1-1\s+\| security\s+\| Not Applicable", Rug ("patches").Output);
+
+			InstallFrom ("tr-yum");
+			Assert.Contains (server.Log, l => l == "GET\t/yum/tr-b.rpm");
+			Assert.Equal (0, Rug ("install", "-y", "tr-c").ExitCode);
+			Assert.Matches (@"tr-yum\s+\| tr-fix\s+\| 1-1\s+\| security\s+\| Not needed", Rug ("patch-search", "tr-fix").Output);
+			Assert.Contains ("Status: Satisfied", Rug ("patch-info", "tr-fix").Output);
+
+			Services.Unmount (uri);
+			Assert.DoesNotContain ("tr-yum", Rug ("catalogs").Output);
+			Assert.Equal ("No patches found.\n", Rug ("patches").Output);
+		}
+
+		[Fact]
+		public void UpdateServerActivatesWithTheCodeAndOffersTheReposOfThisTarget ()
+		{
+			IProgress failed = Mount ("nu", server.Uri + "nu", "registration_code", "");
+			Assert.Equal ("Failed to activate: Invalid activation key", failed.Message);
+
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("nu", server.Uri + "nu", "registration_code", "TR-KEY").Status);
+			Assert.Contains (server.Log, l => l.StartsWith ("POST\t/nu/RPC2/redcarpet-client.php\tactivate\t") && l.Contains ("\tTR-KEY\t"));
+			string catalogs = Rug ("catalogs").Output;
+			Assert.Contains ("TR Debian 12", catalogs);
+			Assert.DoesNotContain ("TR Other", catalogs);
+
+			InstallFrom ("tr-deb12");
+			Assert.Contains (server.Log, l => l == "GET\t/nu/repo/deb12/tr-a.rpm");
+		}
+
+		[Fact]
+		public void ZyppSourceInstallsItsPackagesFromItsOwnFiles ()
+		{
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("zypp", "dir://" + server.Directory + "/yum", "name", "tr-zypp").Status);
+
+			InstallFrom ("tr-zypp");
+		}
+
+		[Fact]
+		public void RcePackageListInstallsItsPackagesFromBesideTheList ()
+		{
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("rce", server.Uri + "rce/packages.xml", "name", "tr-rce").Status);
+
+			InstallFrom ("tr-rce");
+			Assert.Contains (server.Log, l => l == "GET\t/rce/tr-b.rpm");
+		}
+
+		[Fact]
+		public void PackageBundleInstallsItsPackagesStaysAfterARestartAndIsVerifiedWhenTheyChange ()
+		{
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("talsario", server.Uri).Status);
+			Rug ("subscribe", "tr-bundles");
+
+			Assert.Contains ("Bundle transaction was successful", Rug ("bundle-install", "-y", "tr").Output);
+			Assert.True (Installed ("tr-a") && Installed ("tr-b"));
+			daemon.Restart ();
+			Assert.Matches (@"(?m)^TR\s+\| 1\s+\| package", Rug ("bundle-list", "-i").Output);
+
+			Assert.Equal (0, Rug ("remove", "-y", "tr-b").ExitCode);
+			Assert.Matches (@"\* \| TR bundles \| TR\s+\| 1\s+\| package", Rug ("bundle-list", "-c").Output);
+		}
+
+		[Fact]
+		public void PatchBundleIsCopiedWhereOnlineUpdateLooksAndApplied ()
+		{
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("talsario", server.Uri).Status);
+			Rug ("subscribe", "tr-bundles");
+
+			Assert.Contains ("Bundle transaction was successful", Rug ("bundle-install", "-y", "tr-patch").Output);
+			string mnt = "/var/lib/YaST2/you/mnt/";
+			Assert.Equal ("tr-fix-1\n", File.ReadAllText (mnt + "patches/directory.3"));
+			Assert.True (File.Exists (mnt + "rpm/noarch/tr-c.rpm") && File.Exists (mnt + "scripts/pre.sh"));
+			Assert.Equal ("pre-patch\n", File.ReadAllText ("/var/lib/YaST2/you/pre.log"));
+			Assert.True (Installed ("tr-c"));
+		}
+	}
+}
