@@ -36,7 +36,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 		public override bool CanMount (string uri)
 		{
-			string probeUri = WebCache.GetMergedUri (uri, repomdFileName);
+			string probeUri = WebCache.GetMergedUri (uri, "repo/repoindex.xml");
 			return WebCache.Exists (probeUri);
 		}
 
@@ -172,13 +172,6 @@ namespace Novell.Talsario.Taldeto.Packaging {
 					}
 
 					refreshProgress.Start ();
-
-					// When no repo matches this target there is nothing to wait for. This returns
-					// early, and refreshProgress is never cleared under the lock.
-					if (catalogs.Length == 0) {
-						refreshProgress.Finish ();
-						return;
-					}
 				} catch (Exception e) {
 					refreshProgress.Fail (e, String.Format ("Failed to parse XML metadata: " + e.Message));
 				}
