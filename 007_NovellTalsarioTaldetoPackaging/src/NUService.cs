@@ -196,7 +196,8 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 			reader.MoveToContent ();
 			reader.ReadStartElement ("repoindex");
-			while (reader.Read ()) {
+			// The reader already stands on the first child, which may be the first repo.
+			for (; !reader.EOF; reader.Read ()) {
 				if (reader.LocalName != "repo")
 					continue;
 

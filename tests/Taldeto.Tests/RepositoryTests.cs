@@ -224,4 +224,94 @@ namespace Taldeto.Tests
 			Assert.True (Installed ("tr-c"));
 		}
 	}
+
+	/// <summary>
+	/// How the package services read their servers' metadata: the YUM repomd and patches
+	/// documents, the update server's repo index and the RCE package list.
+	/// </summary>
+	[Collection ("preferences")]
+	public class RepositoryMetadataTests : IDisposable
+	{
+		string dir = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "tm-" + Guid.NewGuid ().ToString ("N"), "repodata")).FullName;
+
+		static RepositoryMetadataTests ()
+		{
+			// Set by the daemon at start from its list of targets.
+			DaemonProperties.Target = new OSTarget ("debian-12-x86_64", Arch.x86_64, "Debian", "server", new SUSEProduct [0]);
+			// WebCache, which joins the repos' URLs, reads its preferences when first used.
+			PreferenceManager.AutoregisterPreferences (typeof (WebCache).Assembly);
+		}
+
+		public void Dispose ()
+		{
+			Directory.Delete (Path.GetDirectoryName (dir), true);
+		}
+
+		string Write (string name, string xml)
+		{
+			string path = Path.Combine (dir, name);
+			File.WriteAllText (path, xml);
+			return path;
+		}
+
+		static string Repomd (string primaryChecksum, string extra = "")
+		{
+			return "<repomd xmlns='http://linux.duke.edu/metadata/repo'><revision>1</revision>" +
+				"<data type='primary'><checksum type='sha256'>" + primaryChecksum + "</checksum><location href='repodata/p.xml.gz'/><timestamp>5</timestamp><size>1</size></data>" +
+				"<data type='patches'><location href='repodata/patches.xml'/></data>" + extra + "</repomd>";
+		}
+
+		[Fact]
+		public void RepomdGivesItsEntriesByTypeAndEqualsOnlyTheSameEntries ()
+		{
+			string path = Write ("repomd.xml", Repomd ("aa"));
+			YumService.Repomd md = YumService.Repomd.FromXml (path);
+
+			Assert.Equal (Path.GetDirectoryName (dir) + "/", md.Prefix);
+			Assert.Equal ("repodata/patches.xml", md [YumService.RepomdEntryType.Patches].Location.Url);
+			Assert.Equal (5, md [YumService.RepomdEntryType.Primary].timestamp);
+			Assert.True (md [YumService.RepomdEntryType.Other].Equals (YumService.RepomdEntry.Empty));
+			Assert.True (md.Equals (YumService.Repomd.FromXml (path)));
+			Assert.False (md.Equals (YumService.Repomd.FromXml (Write ("repomd.xml", Repomd ("bb")))));
+			Assert.Throws<InvalidOperationException> (() => YumService.Repomd.FromXml (Write ("repomd.xml",
+				Repomd ("aa", "<data type='updateinfo'><location href='repodata/u.xml'/></data>"))));
+
+			YumService.PatchCollection patches = YumService.PatchCollection.FromXml (Write ("patches.xml",
+				"<patches xmlns='http://novell.com/package/metadata/suse/patches'><patch id='p-1'><location href='repodata/p-1.xml'/></patch>" +
+				"<patch id='p-2'><location href='repodata/p-2.xml'/></patch></patches>"));
+			Assert.Equal (new [] { "p-1:repodata/p-1.xml", "p-2:repodata/p-2.xml" }, patches.Patches.Select (p => p.Id + ":" + p.Location.Url));
+		}
+
+		[Fact]
+		public void RepoIndexKeepsTheReposOfThisTargetBelowTheBaseUrl ()
+		{
+			ResolvableCatalog [] repos = NUService.ResolvableCatalogFromXml (new XmlTextReader (new StringReader (
+				"<repoindex><repo alias='a' name='A' distro_target='debian-12-x86_64' priority='3' path='deb12'/>" +
+				"<repo alias='b' name='B' distro_target='sles-10-i586' path='sles'/><repo alias='c' name='C' path='any'/>" +
+				"<repo alias='d' name='D' distro_target='debian-12-x86_64' path='/srv/d'/></repoindex>")), "https://h/repo");
+
+			Assert.Equal (new [] { "a|A|3|https://h/repo/deb12", "d|D|0|/srv/d" },
+				repos.Select (r => string.Join ("|", r.Name, r.DisplayName, r.Priority, r.Id)));
+		}
+
+		[Fact]
+		public void RcePackageTakesItsNewestUpdateAndLeavesOutOtherArches ()
+		{
+			RCECatalog catalog = new RCECatalog ();
+			ResolvableCatalog packages = RCEPackage.FromXml (new XmlTextReader (new StringReader (
+				"<packages><package><name>a</name><arch>noarch</arch><history>" +
+				"<update><epoch>1</epoch><version>2.0</version><release>3</release><filename>a-2.0-3.rpm</filename><importance>urgent</importance></update>" +
+				"<update><version>1.0</version><release>1</release><filename>a-1.0-1.rpm</filename></update></history>" +
+				"<requires><dep name='b' op='&gt;=' version='1.5'/></requires></package>" +
+				"<package><name>p</name><arch>ppc</arch><history><update><version>1</version></update></history></package></packages>")), catalog);
+
+			RCEPackage a = (RCEPackage) Assert.Single (packages.Cast<RCEPackage> ());
+			Assert.Equal ("1:2.0-3 a-2.0-3.rpm Urgent", string.Format ("{0}:{1}-{2} {3} {4}", a.Epoch, a.Version, a.Release, a.RemoteFileName, a.Importance));
+			Assert.Same (catalog, a.Catalog);
+			ResolvableDep dep = (ResolvableDep) Assert.Single (a.Requires.Cast<object> ());
+			Assert.Equal ("b", dep.Name);
+			Assert.Equal ("1.5", dep.Version);
+			Assert.Equal (ResolvableOperation.GreaterThanEquals, dep.Operation);
+		}
+	}
 }

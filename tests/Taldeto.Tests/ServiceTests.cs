@@ -181,6 +181,7 @@ namespace Taldeto.Tests
 		}
 	}
 
+	[Collection ("preferences")]
 	public class MergedUriTests
 	{
 		public MergedUriTests ()
