@@ -153,6 +153,7 @@ namespace Taldeto.Tests
 			Assert.Matches (@"\| tq-pattern\s+\| 1-2", daemon.Rug ("patterns").Output);
 			Assert.Matches (@"\| tq-product\s+\| 1-2", daemon.Rug ("products").Output);
 			foreach (string kind in new [] { "patch", "pattern", "product" }) {
+				Assert.Matches ("Name: tq-" + kind + "\nVersion: 1-2\nArch: noarch\n", daemon.Rug (kind + "-info", "tq-" + kind).Output);
 				ProcessResult r = daemon.Rug (kind + "-info", "tq-nosuch");
 				Assert.Equal (1, r.ExitCode);
 				Assert.Equal ("ERROR: No " + kind + " with name 'tq-nosuch' was found\n", r.Error);
