@@ -129,6 +129,12 @@ namespace Taldeto.Tests
 			Assert.True (Installed ("tr-a") && Installed ("tr-b"));
 		}
 
+		void UnmountRemovesTheCatalog (string uri, string catalog)
+		{
+			Services.Unmount (uri);
+			Assert.DoesNotContain (catalog, Rug ("catalogs").Output);
+		}
+
 		[Fact]
 		public void YumRepositoryInstallsItsPackagesShowsItsPatchesAndGoesOnUnmount ()
 		{
@@ -143,8 +149,7 @@ namespace Taldeto.Tests
 			Assert.Matches (@"tr-yum\s+\| tr-fix\s+\| 1-1\s+\| security\s+\| Not needed", Rug ("patch-search", "tr-fix").Output);
 			Assert.Contains ("Status: Satisfied", Rug ("patch-info", "tr-fix").Output);
 
-			Services.Unmount (uri);
-			Assert.DoesNotContain ("tr-yum", Rug ("catalogs").Output);
+			UnmountRemovesTheCatalog (uri, "tr-yum");
 			Assert.Equal ("No patches found.\n", Rug ("patches").Output);
 		}
 
@@ -176,23 +181,28 @@ namespace Taldeto.Tests
 
 			InstallFrom ("tr-deb12");
 			Assert.Contains (server.Log, l => l == "GET\t/" + nu + "/repo/deb12/tr-a.rpm");
+			UnmountRemovesTheCatalog (uri, "TR Debian 12");
 		}
 
 		[Fact]
-		public void ZyppSourceInstallsItsPackagesFromItsOwnFiles ()
+		public void ZyppSourceInstallsItsPackagesFromItsOwnFilesAndGoesOnUnmount ()
 		{
-			Assert.Equal (ProgressStatus.Succeeded, Mount ("zypp", "dir://" + server.Directory + "/yum", "name", "tr-zypp").Status);
+			string uri = "dir://" + server.Directory + "/yum";
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("zypp", uri, "name", "tr-zypp").Status);
 
 			InstallFrom ("tr-zypp");
+			UnmountRemovesTheCatalog (uri, "tr-zypp");
 		}
 
 		[Fact]
-		public void RcePackageListInstallsItsPackagesFromBesideTheList ()
+		public void RcePackageListInstallsItsPackagesFromBesideTheListAndGoesOnUnmount ()
 		{
-			Assert.Equal (ProgressStatus.Succeeded, Mount ("rce", server.Uri + "rce/packages.xml", "name", "tr-rce").Status);
+			string uri = server.Uri + "rce/packages.xml";
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("rce", uri, "name", "tr-rce").Status);
 
 			InstallFrom ("tr-rce");
 			Assert.Contains (server.Log, l => l == "GET\t/rce/tr-b.rpm");
+			UnmountRemovesTheCatalog (uri, "tr-rce");
 		}
 
 		[Fact]
