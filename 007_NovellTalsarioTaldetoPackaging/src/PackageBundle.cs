@@ -35,7 +35,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		/// <summary>
 		/// Target we are transacting on
 		/// </summary>
-		protected OSTarget target = null;
+		protected OSTarget target = OSTarget.Empty;
 
 		/// <summary>
 		/// Base URI we are getting bundles from
