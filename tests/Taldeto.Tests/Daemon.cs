@@ -65,6 +65,16 @@ namespace Taldeto.Tests
 			Start (args);
 		}
 
+		/// <summary>
+		/// rpm 4.18 keeps its database in rpmdb.sqlite, so /var/lib/rpm/Packages, whose time the
+		/// daemon compares with its stamp, is touched by hand; the daemon reads the set at start.
+		/// </summary>
+		public void RpmDatabaseChanged ()
+		{
+			File.SetLastWriteTime ("/var/lib/rpm/Packages", DateTime.Now);
+			Restart ();
+		}
+
 		public ProcessResult Rug (params string [] args)
 		{
 			return Run.Program ("/usr/bin/rug", string.Join (" ", args));

@@ -46,7 +46,7 @@ namespace Taldeto.Tests
 					Services.Unmount (s.Uri);
 			}
 			if (erased)
-				RpmDatabaseChanged ();
+				daemon.RpmDatabaseChanged ();
 		}
 
 		static IServiceManager Services {
@@ -65,16 +65,6 @@ namespace Taldeto.Tests
 			ProcessResult r = Run.Program ("rpmbuild", string.Format ("-bb --quiet --define '_topdir {0}/build' --define '_rpmdir {1}'" +
 				" --define '_build_name_fmt %{{NAME}}.rpm' {2}", dir, rpms, spec));
 			Assert.True (r.ExitCode == 0, r.Error);
-		}
-
-		/// <summary>
-		/// rpm 4.18 keeps its database in rpmdb.sqlite, so /var/lib/rpm/Packages, whose time the
-		/// daemon compares with its stamp, is touched by hand; the daemon reads the set at start.
-		/// </summary>
-		void RpmDatabaseChanged ()
-		{
-			File.SetLastWriteTime ("/var/lib/rpm/Packages", DateTime.Now);
-			daemon.Restart ();
 		}
 
 		void Mount (string type, string uri, params string [] properties)
@@ -111,7 +101,7 @@ namespace Taldeto.Tests
 			Assert.Empty (new [] { "mount", "yum", "nu", "zypp", "rce" }.Except (types));
 
 			Assert.Equal (0, Run.Program ("rpm", "--dbpath /var/lib/rpm -i --nodeps " + rpms + "/tq-beta.rpm").ExitCode);
-			RpmDatabaseChanged ();
+			daemon.RpmDatabaseChanged ();
 
 			// The query rug's PackageCommand.FindPackageOnSystem sends.
 			PackageInfo found = Assert.Single (Packages.Query ("Name", "is", "tq-beta", "and", "IsInstalled", "is", true));

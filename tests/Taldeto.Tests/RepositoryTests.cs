@@ -73,10 +73,8 @@ namespace Taldeto.Tests
 			server.Dispose ();
 			if (Directory.Exists ("/var/lib/YaST2"))
 				Directory.Delete ("/var/lib/YaST2", true);
-			if (erased) {
-				File.SetLastWriteTime ("/var/lib/rpm/Packages", DateTime.Now);
-				daemon.Restart ();
-			}
+			if (erased)
+				daemon.RpmDatabaseChanged ();
 		}
 
 		static IServiceManager Services {

@@ -58,12 +58,8 @@ namespace Taldeto.Tests
 			Rug ("set-prefs rollback " + rollback);
 			Services.Unmount ("file://" + rpms + "/");
 			Directory.Delete (dir, true);
-			if (erased) {
-				// rpm 4.18 does not write /var/lib/rpm/Packages, whose time tells the daemon to
-				// read the installed set again.
-				File.SetLastWriteTime ("/var/lib/rpm/Packages", DateTime.Now);
-				daemon.Restart ();
-			}
+			if (erased)
+				daemon.RpmDatabaseChanged ();
 		}
 
 		static IServiceManager Services {
