@@ -32,13 +32,19 @@ if [ -d 009_NovellTalsarioTaldetoRemote/SOAP ]; then
 fi
 
 # Package-system helper stand-ins (stubs/taldeto-helpers; need rpm and python3-rpm), and the rpm database
-# they work on: transact touches /var/lib/rpm/Packages, whose mtime the daemon compares with its stamp.
+# they work on, made before the stamp: rpm takes a lone empty Packages file (as an earlier install left
+# it) for an old database and refuses it. transact touches /var/lib/rpm/Packages, whose mtime the daemon
+# compares with its stamp.
 install -m 644 stubs/taldeto-helpers/rpmhelpers.py /usr/lib/taldeto/
 for helper in query-system query-files find-file package-files parse-metadata update-status service-delete \
 		resolve-dependencies transact; do
 	install -m 755 stubs/taldeto-helpers/$helper /usr/lib/taldeto/
 done
 install -d /var/lib/rpm
+if [ ! -e /var/lib/rpm/rpmdb.sqlite ] && [ ! -s /var/lib/rpm/Packages ]; then
+	rm -f /var/lib/rpm/Packages
+	rpm --initdb --dbpath /var/lib/rpm
+fi
 [ -e /var/lib/rpm/Packages ] || touch /var/lib/rpm/Packages
 
 # Stand-in for YaST's online_update, which patch bundles run, and the product database folder that

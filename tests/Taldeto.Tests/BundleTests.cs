@@ -27,7 +27,7 @@ namespace Taldeto.Tests
 		public BundleTests (Daemon daemon)
 		{
 			this.daemon = daemon;
-			foreach (string doc in new [] { "repo/getBundleInfo/debian-12-x86_64", "bundles-v2.xml" })
+			foreach (string doc in new [] { "repo/getBundleInfo/" + Daemon.Target, "bundles-v2.xml" })
 				server.Write (doc, File.ReadAllText (Path.Combine (server.Directory, doc)).Replace ("/tmp/taldeto-bundle-tests", Dir));
 			daemon.Start ();
 			// The stand-in's certificate is self-signed.
@@ -80,7 +80,7 @@ namespace Taldeto.Tests
 		/// </summary>
 		void OfferVersion2 ()
 		{
-			server.Write ("repo/getBundleInfo/debian-12-x86_64", File.ReadAllText (Path.Combine (server.Directory, "bundles-v2.xml")));
+			server.Write ("repo/getBundleInfo/" + Daemon.Target, File.ReadAllText (Path.Combine (server.Directory, "bundles-v2.xml")));
 			IProgress p = Services.Refresh ();
 			Daemon.WaitUntil (() => p.IsStopped, "the refresh");
 		}

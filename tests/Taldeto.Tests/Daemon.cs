@@ -18,7 +18,13 @@ namespace Taldeto.Tests
 		public Daemon ()
 		{
 			Start ();
+			Target = Activate<Novell.Talsario.Taldeto.Public.IDaemonHealth> ("IDaemonHealth").Ping ().Target.Name;
 		}
+
+		/// <summary>
+		/// The name of the target the daemon found for this machine.
+		/// </summary>
+		public static string Target { get; private set; }
 
 		public int Pid {
 			get { return File.Exists (PidFile) ? Int32.Parse (File.ReadAllText (PidFile).Trim ()) : 0; }

@@ -51,7 +51,7 @@ namespace Taldeto.Tests
 		{
 			DaemonInfo info = Health.Ping ();
 			Assert.StartsWith ("TALDETO 7.1.1", info.Version);
-			Assert.Equal ("debian-12-x86_64", info.Target.Name);
+			Assert.Equal ("debian-12-" + Run.Program ("uname", "-m").Output.Trim (), info.Target.Name);
 			Assert.True (info.RssSize > 0);
 			Assert.True (DateTime.Now - info.Started < TimeSpan.FromHours (1));
 			Assert.NotNull (info.Modules);

@@ -7,10 +7,12 @@ namespace Taldeto.Tests
 	/// <summary>
 	/// The management server stand-in (stubs/management-server/server.py) serving a copy of the
 	/// given test data folder (by default ManagementServer) from a temporary directory, on a free
-	/// loopback port.
+	/// loopback port. The data names the daemon's target @target@; the copy names the running
+	/// daemon's, in paths and contents.
 	/// </summary>
 	public class ManagementServer : IDisposable
 	{
+		const string TargetName = "@target@";
 		Process process;
 
 		public ManagementServer (string folder = "ManagementServer")
@@ -20,7 +22,12 @@ namespace Taldeto.Tests
 				root = Path.GetDirectoryName (root.TrimEnd ('/'));
 
 			Directory = Path.Combine (Path.GetTempPath (), "management-server-" + Guid.NewGuid ().ToString ("N"));
-			Run.Program ("cp", "-r " + Path.Combine (root, "tests/Taldeto.Tests/" + folder) + " " + Directory);
+			string data = Path.Combine (root, "tests/Taldeto.Tests/" + folder);
+			foreach (string file in System.IO.Directory.GetFiles (data, "*", SearchOption.AllDirectories)) {
+				string to = Directory + file.Substring (data.Length).Replace (TargetName, Daemon.Target);
+				System.IO.Directory.CreateDirectory (Path.GetDirectoryName (to));
+				File.WriteAllText (to, File.ReadAllText (file).Replace (TargetName, Daemon.Target));
+			}
 
 			ProcessStartInfo info = new ProcessStartInfo ("python3", Path.Combine (root, "stubs/management-server/server.py") + " " + Directory);
 			info.UseShellExecute = false;

@@ -39,9 +39,9 @@ namespace Taldeto.Tests
 				File.WriteAllText (repomd, File.ReadAllText (repomd).Replace ("</repomd>",
 					"<data type=\"patches\"><location href=\"repodata/patches.xml\"/></data></repomd>"));
 				Run.Program ("cp", string.Format ("-r {0} {1}/nu/repo/deb12", yum, root));
-				foreach (string to in new [] { "rce", "repo/getBundleFile/bundle-tr/1/debian-12-x86_64", "repo/getBundleFile/bundle-tr-patch/1/debian-12-x86_64" })
+				foreach (string to in new [] { "rce", "repo/getBundleFile/bundle-tr/1/" + Daemon.Target, "repo/getBundleFile/bundle-tr-patch/1/" + Daemon.Target })
 					Run.Program ("sh", string.Format ("-c 'mkdir -p {0}/{1} && cp {2}/*.rpm {0}/{1}/'", root, to, yum));
-				string bundles = "repo/getBundleInfo/debian-12-x86_64";
+				string bundles = "repo/getBundleInfo/" + Daemon.Target;
 				server.Write (bundles, File.ReadAllText (Path.Combine (root, bundles)).Replace ("https://SERVER/", server.Uri));
 			} catch {
 				// xunit does not dispose a test whose constructor throws.

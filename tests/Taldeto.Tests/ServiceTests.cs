@@ -12,7 +12,7 @@ namespace Taldeto.Tests
 	/// <summary>
 	/// The "talsario" service against the management server stand-in, whose documents are the
 	/// ManagementServer folder: service.xml with pkgmgt-repo, Log, Test and an unknown capability,
-	/// no ostargets.xml, and the repo documents for the target debian-12-x86_64.
+	/// no ostargets.xml, and the repo documents for the daemon's own target.
 	/// </summary>
 	[Collection ("daemon")]
 	public class ServiceTests : IDisposable
@@ -70,8 +70,8 @@ namespace Taldeto.Tests
 			Assert.Equal (ProgressStatus.Succeeded, Mount (server.Uri, "registration_code", "CODE-1").Status);
 
 			string deviceId = File.ReadAllText ("/etc/taldeto/deviceid").Trim ();
-			Assert.Contains ("POST\t/talsario-registration/registration\tregisterDevice\t" + deviceId + "\tCODE-1\tdebian-12-x86_64\tserver", server.Log);
-			Assert.Contains ("GET\t/repo/getBundleInfo/debian-12-x86_64", server.Log);
+			Assert.Contains ("POST\t/talsario-registration/registration\tregisterDevice\t" + deviceId + "\tCODE-1\t" + Daemon.Target + "\tserver", server.Log);
+			Assert.Contains ("GET\t/repo/getBundleInfo/" + Daemon.Target, server.Log);
 
 			IService service = Services.LookupService (server.Uri);
 			Assert.Equal ("Test server", service.Name);
@@ -108,7 +108,7 @@ namespace Taldeto.Tests
 
 			string [] log = LogSince (seen);
 			Assert.Contains (log, l => l.Contains ("\tregisterDevice\t"));
-			Assert.Contains ("GET\t/repo/getBundleInfo/debian-12-x86_64", log);
+			Assert.Contains ("GET\t/repo/getBundleInfo/" + Daemon.Target, log);
 			Assert.Contains ("GET\t/repo/getCatalogInfo", log);
 			Assert.Contains ("GET\t/test/hello.txt", log);
 		}
