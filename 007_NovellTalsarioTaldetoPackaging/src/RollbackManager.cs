@@ -86,30 +86,36 @@ namespace Novell.Talsario.Taldeto.Packaging
 		}
 		
 		/// <summary>
-		/// Walks the history newest first, so the oldest state of each package wins: once a name
-		/// appears in either set, older entries for it are skipped.
+		/// Walks the history oldest first, so the oldest state of each package wins: the first
+		/// entry of a name after the date tells its state then, and later entries for it are
+		/// skipped.
 		/// </summary>
 		public static RollbackInfo GetRollbackInfo (DateTime date)
 		{
 			ResolvableCatalog installs = new ResolvableCatalog ();
 			ResolvableCatalog removals = new ResolvableCatalog ();
 			ArrayList files = new ArrayList ();
+			Hashtable seen = new Hashtable ();
 
 			PackageHistoryEntry[] entries = PackageHistory.GetEntries (date);
-			Array.Reverse (entries);
 
 			foreach (PackageHistoryEntry entry in entries) {
+				if (seen.Contains (entry.Name))
+					continue;
+				seen [entry.Name] = entry;
+
 				switch (entry.Operation) {
 				case PackageOperation.Install:
 					Package location = FindInstalledPackage (entry.New);
-					if (location != null && !ContainsName(installs, location.Name) && !ContainsName (removals, location.Name))
+					if (location != null)
 						removals.AddPackage (location);
 					break;
 				
 				case PackageOperation.Removal:
 				case PackageOperation.Upgrade:
-					Package fetch = FindAvailablePackage (entry.Old);
-					if (fetch != null && !ContainsName(installs, fetch.Name) && !ContainsName (removals, fetch.Name)) {
+					// A package that is installed again as it was needs nothing.
+					Package fetch = FindInstalledPackage (entry.Old) == null ? FindAvailablePackage (entry.Old) : null;
+					if (fetch != null) {
 						// Removed or upgraded packages get their old build reinstalled from
 						// available catalogs. The backed-up files of that entry are restored along
 						// with it.

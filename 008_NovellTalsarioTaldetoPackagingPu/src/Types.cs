@@ -13,10 +13,10 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
         DryRun = 1 << 0,
         DownloadOnly = 1 << 1,
 	AllowReinstalls = 1 << 2,
-	NoHistory = 1 << 3,
-	// The names the packaging module uses for the same meanings.
+	// The names the packaging module uses for the same meanings: a dry run keeps no history.
 	Test = DryRun,
 	DryDown = DryRun,
+	NoHistory = DryRun,
 	DOWNLOAD_ONLY = DownloadOnly,
 	Verify = DownloadOnly,
 	Force = AllowReinstalls

@@ -119,7 +119,9 @@ namespace Taldeto.Tests
 			ProcessResult r = Rug ("install tt-a", "n\n");
 			Assert.Contains (string.Format ("The following packages will be installed:\n  tt-a 1.0-1 ({0}/)\n  tt-b 1.0-1 ({0}/)\n", rpms) +
 				"    needed by tt-a-1.0-1.noarch\n\nProceed with transaction? (y/N) Transaction Cancelled.\n", r.Output);
+			int logged = Packages.QueryLog ("Name", "is", "tt-b").Length;
 			Assert.EndsWith ("Transaction Finished\n", Rug ("install -N tt-a", "y\n").Output);
+			Assert.Equal (logged, Packages.QueryLog ("Name", "is", "tt-b").Length);
 			r = Rug ("install -y --download-only tt-a");
 			Assert.Contains ("The following packages will be downloaded:", r.Output);
 			Assert.EndsWith ("Transaction Finished\n", r.Output);
@@ -200,20 +202,26 @@ namespace Taldeto.Tests
 		}
 
 		[Fact]
-		public void RollbackToACheckPointUndoesTheInstallsAfterIt ()
+		public void RollbackToACheckPointBringsBackTheStateAtIt ()
 		{
 			Rug ("set-prefs rollback true");
-			Assert.Equal ("Added check point 'tt-before'\n", Rug ("checkpoint-add tt-before").Output);
-			Assert.Contains ("tt-before", Rug ("checkpoints").Output);
+			Rug ("install -y tt-b");
 			// The history keeps whole seconds, and counts what happened in a check point's second
 			// as after it.
 			Thread.Sleep (1100);
-			Rug ("install -y tt-a");
+			Assert.Equal ("Added check point 'tt-before'\n", Rug ("checkpoint-add tt-before").Output);
+			Assert.Contains ("tt-before", Rug ("checkpoints").Output);
+			Thread.Sleep (1100);
+			// tt-a is installed and removed again (tt-c conflicts with it), tt-b removed and
+			// installed again.
+			foreach (string step in new [] { "install -y tt-a", "install -y tt-c", "remove -y tt-b", "install -y tt-b" })
+				Assert.EndsWith ("Transaction Finished\n", Rug (step).Output);
 
 			ProcessResult r = Rug ("rollback tt-before", "y\n");
-			Assert.Contains ("The following packages will be removed:\n\ttt-b-1.0-1\n\ttt-a-1.0-1\n", r.Output);
+			Assert.Contains ("The following packages will be removed:\n\ttt-c-1.0-1\n\nProceed", r.Output);
+			Assert.DoesNotContain ("installed:", r.Output);
 			Assert.EndsWith ("Transaction Finished\n", r.Output);
-			Assert.False (Installed ("tt-a") || Installed ("tt-b"));
+			Assert.True (Installed ("tt-b") && !Installed ("tt-a") && !Installed ("tt-c"));
 
 			Thread.Sleep (1100);
 			Rug ("checkpoint-add tt-after");
