@@ -66,12 +66,6 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			this.id = this.path;
 			this.type = service_type;
 
-			catalog = new ResolvableCatalog ();
-			catalog.Id = id;
-			catalog.Name = alias;
-			catalog.DisplayName = this.name;
-			catalog.Service = this;
-			
 			return Refresh (true);
 		}
 
@@ -128,8 +122,17 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			BundleManager.Remove (catalog);
 		}
 		
+		/// <summary>
+		/// Scans into a new catalog: BundleManager.Remove disposes the one it held.
+		/// </summary>
 		void Add ()
 		{
+			catalog = new ResolvableCatalog ();
+			catalog.Id = id;
+			catalog.Name = alias;
+			catalog.DisplayName = this.name;
+			catalog.Service = this;
+			
 			Package[] packages = PackageManager.MountDirectory (catalog, path, recursive);
 			if (packages != null)
 				catalog.AddPackages (packages);

@@ -38,7 +38,9 @@ namespace Taldeto.Tests
 
 		public void Dispose ()
 		{
-			bool erased = Run.Program ("rpm", "--dbpath /var/lib/rpm -e --nodeps tq-beta").ExitCode == 0;
+			bool erased = false;
+			foreach (string name in new [] { "tq-beta", "tq-gamma" })
+				erased |= Run.Program ("rpm", "--dbpath /var/lib/rpm -e --nodeps " + name).ExitCode == 0;
 			Directory.Delete (dir, true);
 			daemon.Start ();
 			foreach (IService s in Services.Services) {
@@ -110,7 +112,7 @@ namespace Taldeto.Tests
 		}
 
 		[Fact]
-		public void MountedDirectoryOfRpmsIsACatalog ()
+		public void MountedDirectoryOfRpmsIsACatalogThatARefreshReadsAgain ()
 		{
 			Mount ("mount", "file://" + rpms);
 
@@ -119,6 +121,17 @@ namespace Taldeto.Tests
 			PackageInfo found = Assert.Single (Packages.Query ("Name", "is", "tq-alpha", "and", "IsInstalled", "is", false,
 				"and", "IsSubscribed", "is", true));
 			Assert.Equal (rpms + "/tq-alpha.rpm", found.Filename);
+
+			Build ("tq-gamma", "1.0-1");
+			IProgress p = Services.Refresh (Services.Services.First (s => s.Uri.Contains (rpms)));
+			Daemon.WaitUntil (() => p.IsStopped, "the refresh");
+			Assert.Single (Packages.Query ("Name", "is", "tq-alpha"));
+			Assert.Single (Packages.Query ("Name", "is", "tq-gamma"));
+			string signatures = Daemon.Activate<IPreferenceManager> ("IPreferenceManager").GetValue ("require-signatures").ToString ().ToLower ();
+			daemon.Rug ("set-prefs", "require-signatures", "false");
+			ProcessResult r = daemon.Rug ("install", "-y", "tq-gamma");
+			daemon.Rug ("set-prefs", "require-signatures", signatures);
+			Assert.EndsWith ("Transaction Finished\n", r.Output);
 		}
 
 		[Fact]
