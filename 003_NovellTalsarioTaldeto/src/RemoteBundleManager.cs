@@ -249,8 +249,7 @@ namespace Novell.Talsario.Taldeto {
 
                 public Public.BundleLogInfo [] BundleLogQuery (params object [] parts)
                 {
-                        Console.WriteLine ("Need to implement BundleLogQuery");
-                        return null;
+                        return GetBundleLogInfo (Novell.Talsario.Taldeto.BundleLogQuery.Query (parts));
                 }
 
                 private Public.BundleLogInfo GetBundleLogInfo (BundleLogEntry entry)

@@ -170,6 +170,22 @@ namespace Taldeto.Tests
 		}
 
 		[Fact]
+		public void HistoryAnswersQueriesByNameAndAction ()
+		{
+			Directory.CreateDirectory (Dir + "/hello");
+			int logged = Bundles.BundleLogQuery ("Name", "is", "hello").Length;
+			int removals = Bundles.BundleLogQuery ("Name", "is", "hello", "and", "Action", "is", "remove").Length;
+			Rug ("bundle-install", "-y", "hello");
+			Rug ("bundle-remove", "-y", "hello");
+
+			Assert.Equal (new [] { "install hello 1 root", "remove hello 1 root" }, Bundles.BundleLogQuery ("Name", "is", "hello")
+				.Skip (logged).Select (e => string.Join (" ", e.Action, e.Name, e.Version, e.User)));
+			BundleLogInfo [] removed = Bundles.BundleLogQuery ("Name", "is", "hello", "and", "Action", "is", "remove");
+			Assert.Equal (removals + 1, removed.Length);
+			Assert.All (removed, e => Assert.Equal ("remove", e.Action));
+		}
+
+		[Fact]
 		public void UpgradeInstallsVersion2OnceTheServerOffersIt ()
 		{
 			Rug ("bundle-install", "-y", "motd");
