@@ -241,7 +241,8 @@ namespace Novell.Talsario.Taldeto
 			}
 		}
 
-		static void ExpireFile (DateTime date, string file)
+		// Returns the size of the entry's files when they are deleted, otherwise 0.
+		static long ExpireFile (DateTime date, string file)
 		{
 			try {
 				CacheInfo ci = CacheInfo.Restore (file);
@@ -250,10 +251,13 @@ namespace Novell.Talsario.Taldeto
 				if (ci.DownloadDate < date)	// Download date is older
 					// than cutoff.
 				{
+					long size = new FileInfo (file).Length + Math.Max (ci.ActualLength, 0);
 					ci.Delete ();
+					return size;
 				}
 			} catch (Exception) {
 			}
+			return 0;
 		}
 
 		// Recursively expire cached files in dir if download date is less
@@ -289,7 +293,7 @@ namespace Novell.Talsario.Taldeto
 			} // Root cache dir never gets created if we don't use it.
 		}
 
-		// Delete the oldest content files until cache is under a max size.
+		// Delete the oldest entries until cache is under a max size.
 		private static void ExpireBySize (long maxSize, string dir, DateTime minAge)
 		{
 			ArrayList files = new ArrayList ();
@@ -315,10 +319,10 @@ namespace Novell.Talsario.Taldeto
 				if (curSize < maxSize)
 					break;
             
-				// ExpireFile expects an info file; content files that do not parse are left on
-				// disk, yet their size is still subtracted.
-				ExpireFile (DateTime.Now,  info.FullName);
-				curSize -= info.Length;
+				// An entry is deleted through its info file, which takes its content file along.
+				if (info.Extension != CacheExtension)
+					continue;
+				curSize -= ExpireFile (DateTime.Now,  info.FullName);
 			}
 
 			files = null;		// be nice.

@@ -115,22 +115,54 @@ namespace Taldeto.Tests
 			}
 		}
 
+		const string Cache = "/var/cache/taldeto";
+
+		/// <summary>
+		/// A cache entry as WebCache keeps it: the content file and its info file, both with the
+		/// given file time.
+		/// </summary>
+		static string WriteCacheEntry (string name, int size, DateTime downloaded, DateTime time)
+		{
+			Directory.CreateDirectory (Cache + "/files/test");
+			Directory.CreateDirectory (Cache + "/info/test");
+			string content = Cache + "/files/test/" + name, info = Cache + "/info/test/" + name + ".info";
+			File.WriteAllBytes (content, new byte [size]);
+			Type t = typeof (Novell.Talsario.Taldeto.Daemon).Assembly.GetType ("Novell.Talsario.Taldeto.CacheInfo");
+			object ci = Activator.CreateInstance (t, content, info);
+			t.GetField ("downloadDate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue (ci, downloaded);
+			using (FileStream s = File.Create (info))
+				new BinaryFormatter ().Serialize (s, ci);
+			File.SetLastWriteTime (content, time);
+			File.SetLastWriteTime (info, time);
+			return content;
+		}
+
 		[Fact]
 		public void CleanCacheExpiresEntriesOlderThanTheMaximumAge ()
 		{
-			string dir = "/var/cache/taldeto";
-			Directory.CreateDirectory (dir + "/files/test");
-			Directory.CreateDirectory (dir + "/info/test");
-			string content = dir + "/files/test/old";
-			File.WriteAllText (content, "old");
-			Type t = typeof (Novell.Talsario.Taldeto.Daemon).Assembly.GetType ("Novell.Talsario.Taldeto.CacheInfo");
-			object ci = Activator.CreateInstance (t, content, dir + "/info/test/old.info");
-			t.GetField ("downloadDate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue (ci, DateTime.Now.AddDays (-60));
-			using (FileStream s = File.Create (dir + "/info/test/old.info"))
-				new BinaryFormatter ().Serialize (s, ci);
+			string content = WriteCacheEntry ("old", 3, DateTime.Now.AddDays (-60), DateTime.Now);
 
 			Health.CleanCache ();
 			Assert.False (File.Exists (content));
+		}
+
+		[Fact]
+		public void CleanCacheDeletesTheOldestEntriesUntilTheCacheIsUnderItsLimit ()
+		{
+			string [] contents = Enumerable.Range (1, 3).Select (i =>
+				WriteCacheEntry ("sized-" + i, 400 * 1024, DateTime.Now, DateTime.Now.AddMinutes (i - 4))).ToArray ();
+			object limit = Daemon.Activate<IPreferenceManager> ("IPreferenceManager").GetValue ("cache-max-size-in-mb");
+			daemon.Rug ("set-prefs", "cache-max-size-in-mb", "1");
+			try {
+				Health.CleanCache ();
+			} finally {
+				daemon.Rug ("set-prefs", "cache-max-size-in-mb", limit.ToString ());
+			}
+			Assert.Equal (new [] { false, true, true }, contents.Select (File.Exists));
+			Assert.False (File.Exists (Cache + "/info/test/sized-1.info"));
+			Assert.True (Directory.GetFiles (Cache, "*", SearchOption.AllDirectories).Sum (f => new FileInfo (f).Length) < 1024 * 1024);
+			foreach (string content in contents.Skip (1))
+				File.Delete (content);
 		}
 
 		static DateTime Started ()
