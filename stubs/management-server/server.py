@@ -4,9 +4,9 @@
 A loopback HTTPS server with a self-signed certificate made at start. It serves the files under
 DIRECTORY for HEAD and GET, like a static file server, and answers the two SOAP posts the daemon
 sends: registerDevice (a RegistrationResponse naming the device by the host name it sent) and
-logEvent (a logEventResponse), and the update server's XML-RPC rcserver.activate (a fault when the
-key is empty). Every request is appended to DIRECTORY/server.log, one line each, fields separated
-by tabs:
+logEvent (a logEventResponse), and the update server's XML-RPC rcserver.activate, a licence check
+that it always refuses with a fault, whatever the key. Every request is appended to
+DIRECTORY/server.log, one line each, fields separated by tabs:
 
     GET     /path
     POST    /path   registerDevice  <GUID>  <RegistrationCode>  <OS>  <DeviceType>
@@ -103,12 +103,9 @@ class Handler(http.server.SimpleHTTPRequestHandler):
             self.reply(500, fault("Unknown request %s" % request.tag))
 
     def activate(self, data):
-        (device, _password, info), method = xmlrpc.client.loads(data)
+        (device, _password, info), _method = xmlrpc.client.loads(data)
         self.record("activate", device, info.get("key", ""), info.get("hostname", ""))
-        if method != "rcserver.activate" or not info.get("key"):
-            answer = xmlrpc.client.Fault(1, "Invalid activation key")
-        else:
-            answer = (True,)
+        answer = xmlrpc.client.Fault(1, "Invalid activation key")
         self.reply(200, xmlrpc.client.dumps(answer, methodresponse=True).encode("utf-8"))
 
     def reply(self, status, data):

@@ -155,19 +155,20 @@ namespace Taldeto.Tests
 		/// An index without a repo for this target gives no catalogs until a refresh finds one.
 		/// </summary>
 		[Fact]
-		public void UpdateServerActivatesWithTheCodeAndOffersTheReposOfThisTarget ()
+		public void UpdateServerRefusesActivationAndOffersTheReposOfThisTarget ()
 		{
 			// A path of its own: the daemon's cache keeps files by host and path.
 			string nu = "nu-" + Guid.NewGuid ().ToString ("N"), uri = server.Uri + nu, index = nu + "/repo/repoindex.xml";
 			Directory.Move (Path.Combine (server.Directory, "nu"), Path.Combine (server.Directory, nu));
 			string repos = File.ReadAllText (Path.Combine (server.Directory, index));
-			Assert.Equal ("Failed to activate: Invalid activation key", Mount ("nu", uri, "registration_code", "").Message);
+			Assert.Equal ("Failed to activate: Invalid activation key", Mount ("nu", uri, "registration_code", "TR-KEY").Message);
+			Assert.Contains (server.Log, l => l.StartsWith ("POST\t/" + nu + "/RPC2/redcarpet-client.php\tactivate\t") && l.Contains ("\tTR-KEY\t"));
+			Assert.DoesNotContain ("TR Debian 12", Rug ("catalogs").Output);
 
-			server.Write (index, repos.Replace ("debian-12-x86_64", "sles-10-x86_64"));
+			server.Write (index, repos.Replace (Daemon.Target, "sles-10-x86_64"));
 			// Older than the index written next, so the cache does not answer for that one.
 			File.SetLastWriteTime (Path.Combine (server.Directory, index), DateTime.Now.AddHours (-1));
-			Assert.Equal (ProgressStatus.Succeeded, Mount ("nu", uri, "registration_code", "TR-KEY").Status);
-			Assert.Contains (server.Log, l => l.StartsWith ("POST\t/" + nu + "/RPC2/redcarpet-client.php\tactivate\t") && l.Contains ("\tTR-KEY\t"));
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("nu", uri).Status);
 			Assert.DoesNotContain ("TR Debian 12", Rug ("catalogs").Output);
 
 			server.Write (index, repos);
