@@ -271,8 +271,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 		}
 
 		/// <summary>
-		/// After verification, status becomes Unknown when online_update lists this patch by name;
-		/// Install treats that as success.
+		/// After verification, status becomes Unknown when online_update lists this patch by name,
+		/// as one still to be applied; Install treats that as failure.
 		/// </summary>
 		protected void HandlePatchVerifyOutput(object sender, EventArgs args)
 		{
@@ -332,7 +332,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 			pp.Start();
 			pp.WaitForStop();
 
-			// Verify the full list of patches
+			// Verify the full list of patches: the patch is installed unless it is still listed
+			status = BundleStatus.Installed;
 			psi = new ProcessStartInfo("/usr/bin/online_update", "-I");
 			pp = new ProcessProgress("online_update process", psi);
 			pp.GotOutput += HandlePatchVerifyOutput;
@@ -341,10 +342,11 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 			// Only the verify run's exit code is checked; the install run's code is not looked at.
 			if (pp.ExitCode != 0) {
+				status = BundleStatus.Unknown;
 				progress.Fail(String.Format(
 						GettextCatalog.GetString("Could not install patch \"{0}\": online_update exited with code {1}"),
 						patchName, pp.ExitCode));
-			} else if (status != BundleStatus.Unknown) {
+			} else if (status != BundleStatus.Installed) {
 				progress.Fail(String.Format(
 						GettextCatalog.GetString("Could not install patch \"{0}\""),
 						patchName));

@@ -21,6 +21,7 @@ namespace Taldeto.Tests
 	public class RepositoryTests : IDisposable
 	{
 		static readonly string [] Names = { "tr-a", "tr-b", "tr-c" };
+		const string PatchBundleId = "bundle-tr-patch";
 		Daemon daemon;
 		ManagementServer server = new ManagementServer ("PackageServer");
 		string signatures;
@@ -62,14 +63,22 @@ namespace Taldeto.Tests
 				erased |= Run.Program ("rpm", "--dbpath /var/lib/rpm -e --nodeps " + name).ExitCode == 0;
 			daemon.Start ();
 			BundleInfo [] installed = Bundles.GetPublicBundles (Bundles.SystemCatalog).Where (b => b.Id.StartsWith ("bundle-tr")).ToArray ();
-			if (installed.Length > 0) {
-				IProgress p = Bundles.Transact (new BundleInfo [0], installed, BundleTransactionFlags.None);
+			if (installed.Any (b => b.Id != PatchBundleId)) {
+				IProgress p = Bundles.Transact (new BundleInfo [0], installed.Where (b => b.Id != PatchBundleId).ToArray (), BundleTransactionFlags.None);
 				Daemon.WaitUntil (() => p.IsStopped, "the removals");
 			}
 			foreach (IService s in Services.Services.Where (s => s.Uri.StartsWith (server.Uri) || s.Uri.Contains (server.Directory)))
 				Services.Unmount (s.Uri);
 			Rug ("set-prefs", "require-signatures", signatures);
 			Rug ("set-prefs", "require-verified-certs", "true");
+			// A patch bundle cannot be removed: the installed one leaves the system catalog of the
+			// stopped daemon by hand.
+			if (installed.Any (b => b.Id == PatchBundleId)) {
+				daemon.Stop ();
+				SystemCatalog system = SystemCatalog.Restore ();
+				system.Remove (system.LookupBundleById (PatchBundleId));
+				system.Save ();
+			}
 			server.Dispose ();
 			if (Directory.Exists ("/var/lib/YaST2"))
 				Directory.Delete ("/var/lib/YaST2", true);
@@ -231,6 +240,7 @@ namespace Taldeto.Tests
 			Assert.True (File.Exists (mnt + "rpm/noarch/tr-c.rpm") && File.Exists (mnt + "scripts/pre.sh"));
 			Assert.Equal ("pre-patch\n", File.ReadAllText ("/var/lib/YaST2/you/pre.log"));
 			Assert.True (Installed ("tr-c"));
+			Assert.Matches (@"(?m)^TR fix\s+\| 1\s+\| you-patch", Rug ("bundle-list", "-i").Output);
 		}
 	}
 
