@@ -75,6 +75,8 @@ namespace Taldeto.Tests
 			// stopped daemon by hand.
 			if (installed.Any (b => b.Id == PatchBundleId)) {
 				daemon.Stop ();
+				// Restoring a package bundle reads the cache preferences.
+				PreferenceManager.AutoregisterPreferences (typeof (WebCache).Assembly);
 				SystemCatalog system = SystemCatalog.Restore ();
 				system.Remove (system.LookupBundleById (PatchBundleId));
 				system.Save ();
