@@ -252,11 +252,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			this.uri = uri;
 			this.name = name;
 			this.properties = properties;
-			this.catalog = new ResolvableCatalog ();
-			this.catalog.Id = uri;
-			this.catalog.Name = uri;
-			this.catalog.DisplayName = name;
-			this.catalog.Service = this;
+			NewCatalog ();
 
 			// listen for the shutting down signal
 			ShutdownManager.ShuttingDown += new ShutdownHandler (OnShutdown);
@@ -397,9 +393,20 @@ namespace Novell.Talsario.Taldeto.Packaging
 			}
 		}
 
-		// parse the metadata to extract packages & patches out of it 
+		private void NewCatalog ()
+		{
+			this.catalog = new ResolvableCatalog ();
+			this.catalog.Id = uri;
+			this.catalog.Name = uri;
+			this.catalog.DisplayName = name;
+			this.catalog.Service = this;
+		}
+
+		// parse the metadata to extract packages & patches out of it, into a new catalog:
+		// BundleManager.Remove disposes the one it held
 		private void ParseMetadata (Repomd md)
 		{
+			NewCatalog ();
 			Backend.Current.ParseMetadata ("yum", typeof (YumPackage), uri, md.Prefix, catalog);
 			// add the packages & patches to the catalog manager
 			BundleManager.Add (catalog);

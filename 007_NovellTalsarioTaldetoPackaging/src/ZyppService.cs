@@ -53,17 +53,11 @@ namespace Novell.Talsario.Taldeto.Packaging
 				break;
 			}
 
-			// create a new catalog to hold these packages
 			id = uri;
 			type = service_type;
 			this.uri = uri;
 			this.name = name;
 			this.properties = properties;
-			catalog = new ResolvableCatalog ();
-			catalog.Id = uri;
-			catalog.Name = uri;
-			catalog.DisplayName = name;
-			catalog.Service = this;
 
 			return Refresh (true);
 		}
@@ -137,6 +131,14 @@ namespace Novell.Talsario.Taldeto.Packaging
 		// Thread spawned by Refresh
 		private void DoRefresh ()
 		{
+			// create a new catalog to hold these packages: BundleManager.Remove disposes the one
+			// it held
+			catalog = new ResolvableCatalog ();
+			catalog.Id = uri;
+			catalog.Name = uri;
+			catalog.DisplayName = name;
+			catalog.Service = this;
+
 			Backend.Current.ParseMetadata ("zypp", typeof (ZyppPackage), uri, uri, catalog);
 			// add the packages & patches to the catalog manager
 			BundleManager.Add (catalog);

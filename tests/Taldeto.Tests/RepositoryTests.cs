@@ -7,6 +7,7 @@ using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Packaging;
 using Novell.Talsario.Taldeto.Public;
 using Xunit;
+using IPackageManager = Novell.Talsario.Taldeto.Packaging.Public.IPackageManager;
 
 namespace Taldeto.Tests
 {
@@ -34,11 +35,7 @@ namespace Taldeto.Tests
 				Build ("tr-a", "Requires: tr-b");
 				Build ("tr-b");
 				Build ("tr-c");
-				Assert.Equal (0, Run.Program ("createrepo_c", "--no-database " + yum).ExitCode);
-				Run.Program ("cp", string.Format ("{0}/patches/patches.xml {0}/patches/patch-tr-fix-1.xml {1}/repodata/", root, yum));
-				string repomd = Path.Combine (yum, "repodata/repomd.xml");
-				File.WriteAllText (repomd, File.ReadAllText (repomd).Replace ("</repomd>",
-					"<data type=\"patches\"><location href=\"repodata/patches.xml\"/></data></repomd>"));
+				CreateYumRepository ();
 				Run.Program ("cp", string.Format ("-r {0} {1}/nu/repo/deb12", yum, root));
 				foreach (string to in new [] { "rce", "repo/getBundleFile/bundle-tr/1/" + Daemon.Target, "repo/getBundleFile/bundle-tr-patch/1/" + Daemon.Target })
 					Run.Program ("sh", string.Format ("-c 'mkdir -p {0}/{1} && cp {2}/*.rpm {0}/{1}/'", root, to, yum));
@@ -92,6 +89,10 @@ namespace Taldeto.Tests
 			get { return Daemon.Activate<IServiceManager> ("IServiceManager"); }
 		}
 
+		static IPackageManager Packages {
+			get { return Daemon.Activate<IPackageManager> ("IPackageManager"); }
+		}
+
 		static IBundleManager Bundles {
 			get { return Daemon.Activate<IBundleManager> ("IBundleManager"); }
 		}
@@ -138,6 +139,26 @@ namespace Taldeto.Tests
 			Assert.True (Installed ("tr-a") && Installed ("tr-b"));
 		}
 
+		/// <summary>
+		/// The YUM repository of the built packages, with the patch beside them.
+		/// </summary>
+		void CreateYumRepository ()
+		{
+			string yum = Path.Combine (server.Directory, "yum");
+			Assert.Equal (0, Run.Program ("createrepo_c", "--no-database --update " + yum).ExitCode);
+			Run.Program ("cp", string.Format ("{0}/patches/patches.xml {0}/patches/patch-tr-fix-1.xml {1}/repodata/", server.Directory, yum));
+			string repomd = Path.Combine (yum, "repodata/repomd.xml");
+			File.WriteAllText (repomd, File.ReadAllText (repomd).Replace ("</repomd>",
+				"<data type=\"patches\"><location href=\"repodata/patches.xml\"/></data></repomd>"));
+		}
+
+		void RefreshOffersEachPackageOnce (string uri)
+		{
+			IProgress p = Services.Refresh (Services.LookupService (uri));
+			Daemon.WaitUntil (() => p.IsStopped, "the refresh");
+			Assert.Single (Packages.Query ("Name", "is", "tr-c").Where (r => r.CatalogName != "system"));
+		}
+
 		void UnmountRemovesTheCatalog (string uri, string catalog)
 		{
 			Services.Unmount (uri);
@@ -154,6 +175,9 @@ namespace Taldeto.Tests
 
 			InstallFrom ("tr-yum");
 			Assert.Contains (server.Log, l => l == "GET\t/yum/tr-b.rpm");
+			// Changed metadata is read again.
+			CreateYumRepository ();
+			RefreshOffersEachPackageOnce (uri);
 			Assert.Equal (0, Rug ("install", "-y", "tr-c").ExitCode);
 			Assert.Matches (@"tr-yum\s+\| tr-fix\s+\| 1-1\s+\| security\s+\| Not needed", Rug ("patch-search", "tr-fix").Output);
 			Assert.Contains ("Status: Satisfied", Rug ("patch-info", "tr-fix").Output);
@@ -200,6 +224,7 @@ namespace Taldeto.Tests
 			string uri = "dir://" + server.Directory + "/yum";
 			Assert.Equal (ProgressStatus.Succeeded, Mount ("zypp", uri, "name", "tr-zypp").Status);
 
+			RefreshOffersEachPackageOnce (uri);
 			InstallFrom ("tr-zypp");
 			UnmountRemovesTheCatalog (uri, "tr-zypp");
 		}
