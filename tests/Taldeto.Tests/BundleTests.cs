@@ -5,6 +5,7 @@ using System.Linq;
 using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Public;
 using Xunit;
+using static Taldeto.Tests.Daemon;
 
 namespace Taldeto.Tests
 {
@@ -60,14 +61,6 @@ namespace Taldeto.Tests
 			server.Dispose ();
 			if (Directory.Exists (Dir))
 				Directory.Delete (Dir, true);
-		}
-
-		static IServiceManager Services {
-			get { return Daemon.Activate<IServiceManager> ("IServiceManager"); }
-		}
-
-		static IBundleManager Bundles {
-			get { return Daemon.Activate<IBundleManager> ("IBundleManager"); }
 		}
 
 		ProcessResult Rug (params string [] args)

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Novell.Talsario.Taldeto.Public;
 using Xunit;
 
 namespace Taldeto.Tests
@@ -18,7 +19,7 @@ namespace Taldeto.Tests
 		public Daemon ()
 		{
 			Start ();
-			Target = Activate<Novell.Talsario.Taldeto.Public.IDaemonHealth> ("IDaemonHealth").Ping ().Target.Name;
+			Target = Activate<IDaemonHealth> ("IDaemonHealth").Ping ().Target.Name;
 		}
 
 		/// <summary>
@@ -79,6 +80,19 @@ namespace Taldeto.Tests
 		{
 			File.SetLastWriteTime ("/var/lib/rpm/Packages", DateTime.Now);
 			Restart ();
+		}
+
+		// The daemon's remote managers, as rug reaches them.
+		public static IServiceManager Services {
+			get { return Activate<IServiceManager> ("IServiceManager"); }
+		}
+
+		public static Novell.Talsario.Taldeto.Packaging.Public.IPackageManager Packages {
+			get { return Activate<Novell.Talsario.Taldeto.Packaging.Public.IPackageManager> ("IPackageManager"); }
+		}
+
+		public static IBundleManager Bundles {
+			get { return Activate<IBundleManager> ("IBundleManager"); }
 		}
 
 		public ProcessResult Rug (params string [] args)

@@ -9,7 +9,7 @@ using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Packaging;
 using Novell.Talsario.Taldeto.Public;
 using Xunit;
-using IPackageManager = Novell.Talsario.Taldeto.Packaging.Public.IPackageManager;
+using static Taldeto.Tests.Daemon;
 using PackageInfo = Novell.Talsario.Taldeto.Packaging.Public.PackageInfo;
 
 namespace Taldeto.Tests
@@ -49,14 +49,6 @@ namespace Taldeto.Tests
 			}
 			if (erased)
 				daemon.RpmDatabaseChanged ();
-		}
-
-		static IServiceManager Services {
-			get { return Daemon.Activate<IServiceManager> ("IServiceManager"); }
-		}
-
-		static IPackageManager Packages {
-			get { return Daemon.Activate<IPackageManager> ("IPackageManager"); }
 		}
 
 		void Build (string name, string evr, params string [] deps)

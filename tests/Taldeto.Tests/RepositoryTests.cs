@@ -7,7 +7,7 @@ using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Packaging;
 using Novell.Talsario.Taldeto.Public;
 using Xunit;
-using IPackageManager = Novell.Talsario.Taldeto.Packaging.Public.IPackageManager;
+using static Taldeto.Tests.Daemon;
 
 namespace Taldeto.Tests
 {
@@ -60,8 +60,9 @@ namespace Taldeto.Tests
 				erased |= Run.Program ("rpm", "--dbpath /var/lib/rpm -e --nodeps " + name).ExitCode == 0;
 			daemon.Start ();
 			BundleInfo [] installed = Bundles.GetPublicBundles (Bundles.SystemCatalog).Where (b => b.Id.StartsWith ("bundle-tr")).ToArray ();
-			if (installed.Any (b => b.Id != PatchBundleId)) {
-				IProgress p = Bundles.Transact (new BundleInfo [0], installed.Where (b => b.Id != PatchBundleId).ToArray (), BundleTransactionFlags.None);
+			BundleInfo [] removals = installed.Where (b => b.Id != PatchBundleId).ToArray ();
+			if (removals.Length > 0) {
+				IProgress p = Bundles.Transact (new BundleInfo [0], removals, BundleTransactionFlags.None);
 				Daemon.WaitUntil (() => p.IsStopped, "the removals");
 			}
 			foreach (IService s in Services.Services.Where (s => s.Uri.StartsWith (server.Uri) || s.Uri.Contains (server.Directory)))
@@ -83,18 +84,6 @@ namespace Taldeto.Tests
 				Directory.Delete ("/var/lib/YaST2", true);
 			if (erased)
 				daemon.RpmDatabaseChanged ();
-		}
-
-		static IServiceManager Services {
-			get { return Daemon.Activate<IServiceManager> ("IServiceManager"); }
-		}
-
-		static IPackageManager Packages {
-			get { return Daemon.Activate<IPackageManager> ("IPackageManager"); }
-		}
-
-		static IBundleManager Bundles {
-			get { return Daemon.Activate<IBundleManager> ("IBundleManager"); }
 		}
 
 		ProcessResult Rug (params string [] args)

@@ -6,6 +6,7 @@ using System.Threading;
 using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Public;
 using Xunit;
+using static Taldeto.Tests.Daemon;
 
 namespace Taldeto.Tests
 {
@@ -37,10 +38,6 @@ namespace Taldeto.Tests
 			}
 			daemon.Rug ("set-prefs", "require-verified-certs", "true");
 			server.Dispose ();
-		}
-
-		static IServiceManager Services {
-			get { return Daemon.Activate<IServiceManager> ("IServiceManager"); }
 		}
 
 		/// <summary>

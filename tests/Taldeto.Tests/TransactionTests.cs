@@ -7,7 +7,7 @@ using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Packaging;
 using Novell.Talsario.Taldeto.Public;
 using Xunit;
-using IPackageManager = Novell.Talsario.Taldeto.Packaging.Public.IPackageManager;
+using static Taldeto.Tests.Daemon;
 using PackageInfo = Novell.Talsario.Taldeto.Packaging.Public.PackageInfo;
 using ResolvableInfo = Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo;
 using ResolverInfo = Novell.Talsario.Taldeto.Packaging.Public.ResolverInfo;
@@ -60,14 +60,6 @@ namespace Taldeto.Tests
 			Directory.Delete (dir, true);
 			if (erased)
 				daemon.RpmDatabaseChanged ();
-		}
-
-		static IServiceManager Services {
-			get { return Daemon.Activate<IServiceManager> ("IServiceManager"); }
-		}
-
-		static IPackageManager Packages {
-			get { return Daemon.Activate<IPackageManager> ("IPackageManager"); }
 		}
 
 		static string Pref (string name)
