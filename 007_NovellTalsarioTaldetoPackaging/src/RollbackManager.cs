@@ -80,11 +80,6 @@ namespace Novell.Talsario.Taldeto.Packaging
 			return null;
 		}
 	
-		static bool ContainsName (ResolvableCatalog pkgs, string name)
-		{
-			return pkgs.LookupPackagesByName (name).Length > 0;
-		}
-		
 		/// <summary>
 		/// Walks the history oldest first, so the oldest state of each package wins: the first
 		/// entry of a name after the date tells its state then, and later entries for it are
