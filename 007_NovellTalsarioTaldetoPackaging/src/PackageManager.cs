@@ -391,7 +391,8 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
                             if (existingPkgArch != 0) {
                                     installableHash [pkg.Name] = 
-                                            ((packageArch > existingPkgArch) ? pkg : existingPkg2);
+                                            ((packageArch > existingPkgArch ||
+                                              packageArch == existingPkgArch && pkg.CompareTo (existingPkg2) > 0) ? pkg : existingPkg2);
                             }
                     }
             } // foreach (IResolvable res in list)

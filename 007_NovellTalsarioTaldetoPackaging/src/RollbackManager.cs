@@ -101,8 +101,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 				switch (entry.Operation) {
 				case PackageOperation.Install:
-					Package location = FindInstalledPackage (entry.New);
-					if (location != null)
+					// Whichever build of the name is installed now, it was not there at the date.
+					foreach (Package location in PackageManager.InstalledPackages.LookupPackagesByName (entry.Name))
 						removals.AddPackage (location);
 					break;
 				

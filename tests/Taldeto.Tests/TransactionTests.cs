@@ -84,15 +84,25 @@ namespace Taldeto.Tests
 		/// The license is "(none)", which the helpers read as no license: rug asks the user to
 		/// accept any license a package carries, after the confirmation and even with -y.
 		/// </summary>
-		void Build (string name, string deps = "")
+		void Build (string name, string deps = "", string version = "1.0")
 		{
 			string spec = Path.Combine (dir, name + ".spec");
-			File.WriteAllText (spec, string.Format ("Name: {0}\nVersion: 1.0\nRelease: 1\nSummary: {0}\nLicense: (none)\n" +
+			File.WriteAllText (spec, string.Format ("Name: {0}\nVersion: {2}\nRelease: 1\nSummary: {0}\nLicense: (none)\n" +
 				"BuildArch: noarch\n{1}\n%description\n{0}\n%install\nmkdir -p %{{buildroot}}/usr/share/{0}\n" +
-				"echo {0} > %{{buildroot}}/usr/share/{0}/{0}.txt\n%files\n/usr/share/{0}\n", name, deps));
+				"echo {0} > %{{buildroot}}/usr/share/{0}/{0}.txt\n%files\n/usr/share/{0}\n", name, deps, version));
 			ProcessResult r = Run.Program ("rpmbuild", string.Format ("-bb --quiet --define '_topdir {0}/build' --define '_rpmdir {1}'" +
-				" --define '_build_name_fmt %{{NAME}}.rpm' {2}", dir, rpms, spec));
+				" --define '_build_name_fmt %{{NAME}}-%{{VERSION}}.rpm' {2}", dir, rpms, spec));
 			Assert.True (r.ExitCode == 0, r.Error);
+		}
+
+		/// <summary>
+		/// Puts tt-c 2.0-1 beside tt-c 1.0-1 and refreshes the mount.
+		/// </summary>
+		void BuildNewerTtC ()
+		{
+			Build ("tt-c", "Conflicts: tt-a", "2.0");
+			IProgress p = Services.Refresh (Services.Services.First (s => s.Uri.Contains (rpms)));
+			Daemon.WaitUntil (() => p.IsStopped, "the refresh");
 		}
 
 		static ResolvableInfo Available (string name)
@@ -133,6 +143,13 @@ namespace Taldeto.Tests
 				var t = Packages.Transact (new [] { Available ("tt-a") }, new ResolvableInfo [0], new ResolvableInfo [0], TransactionFlags.None);
 				Assert.Equal ("Package tt-a-1.0-1 is already installed.", Assert.ThrowsAny<Exception> (() => t.Start ()).Message);
 			}
+		}
+
+		[Fact]
+		public void InstallPlansTheNewestOfTwoBuilds ()
+		{
+			BuildNewerTtC ();
+			Assert.Contains ("The following packages will be installed:\n  tt-c 2.0-1 (", Rug ("install tt-c", "n\n").Output);
 		}
 
 		[Fact]
@@ -205,12 +222,14 @@ namespace Taldeto.Tests
 			Assert.Contains ("tt-before", Rug ("checkpoints").Output);
 			Thread.Sleep (1100);
 			// tt-a is installed and removed again (tt-c conflicts with it), tt-b removed and
-			// installed again.
+			// installed again, tt-c installed and upgraded.
 			foreach (string step in new [] { "install -y tt-a", "install -y tt-c", "remove -y tt-b", "install -y tt-b" })
 				Assert.EndsWith ("Transaction Finished\n", Rug (step).Output);
+			BuildNewerTtC ();
+			Assert.EndsWith ("Transaction Finished\n", Rug ("install -y tt-c").Output);
 
 			ProcessResult r = Rug ("rollback tt-before", "y\n");
-			Assert.Contains ("The following packages will be removed:\n\ttt-c-1.0-1\n\nProceed", r.Output);
+			Assert.Contains ("The following packages will be removed:\n\ttt-c-2.0-1\n\nProceed", r.Output);
 			Assert.DoesNotContain ("installed:", r.Output);
 			Assert.EndsWith ("Transaction Finished\n", r.Output);
 			Assert.True (Installed ("tt-b") && !Installed ("tt-a") && !Installed ("tt-c"));
