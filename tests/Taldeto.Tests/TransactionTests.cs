@@ -149,7 +149,7 @@ namespace Taldeto.Tests
 		public void InstallPlansTheNewestOfTwoBuilds ()
 		{
 			BuildNewerTtC ();
-			Assert.Contains ("The following packages will be installed:\n  tt-c 2.0-1 (", Rug ("install tt-c", "n\n").Output);
+			Assert.Contains ("The following packages will be installed:\n  tt-c 2.0-1 (", Rug ("install -N -y tt-c").Output);
 		}
 
 		[Fact]
