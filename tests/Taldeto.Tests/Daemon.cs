@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -93,6 +94,20 @@ namespace Taldeto.Tests
 
 		public static IBundleManager Bundles {
 			get { return Activate<IBundleManager> ("IBundleManager"); }
+		}
+
+		/// <summary>
+		/// Mounts a service of the type with NAME, VALUE pairs of properties and waits until the
+		/// mount ends.
+		/// </summary>
+		public static IProgress Mount (string type, string uri, params string [] properties)
+		{
+			Hashtable props = new Hashtable ();
+			for (int i = 0; i < properties.Length; i += 2)
+				props [properties [i]] = properties [i + 1];
+			IProgress p = Services.Mount (Services.LookupServiceType (type), uri, props);
+			WaitUntil (() => p.IsStopped, "the mount");
+			return p;
 		}
 
 		public ProcessResult Rug (params string [] args)

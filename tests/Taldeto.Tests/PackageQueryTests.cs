@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -53,22 +52,8 @@ namespace Taldeto.Tests
 
 		void Build (string name, string evr, params string [] deps)
 		{
-			string spec = Path.Combine (dir, name + ".spec");
-			File.WriteAllText (spec, string.Format ("Name: {0}\nVersion: {1}\nRelease: {2}\nSummary: {0}\nLicense: GPL\n" +
+			Run.RpmBuild (dir, rpms, name, string.Format ("Name: {0}\nVersion: {1}\nRelease: {2}\nSummary: {0}\nLicense: GPL\n" +
 				"BuildArch: noarch\n{3}\n%description\n{0}\n%files\n", name, evr.Split ('-') [0], evr.Split ('-') [1], string.Join ("\n", deps)));
-			ProcessResult r = Run.Program ("rpmbuild", string.Format ("-bb --quiet --define '_topdir {0}/build' --define '_rpmdir {1}'" +
-				" --define '_build_name_fmt %{{NAME}}.rpm' {2}", dir, rpms, spec));
-			Assert.True (r.ExitCode == 0, r.Error);
-		}
-
-		void Mount (string type, string uri, params string [] properties)
-		{
-			Hashtable props = new Hashtable ();
-			for (int i = 0; i < properties.Length; i += 2)
-				props [properties [i]] = properties [i + 1];
-			IProgress p = Services.Mount (Services.LookupServiceType (type), uri, props);
-			Daemon.WaitUntil (() => p.IsStopped, "the mount");
-			Assert.Equal (ProgressStatus.Succeeded, p.Status);
 		}
 
 		/// <summary>
@@ -85,7 +70,7 @@ namespace Taldeto.Tests
 			foreach (string kind in new [] { "patch", "pattern", "product" })
 				File.WriteAllText (Path.Combine (repodata, kind + ".xml"), string.Format ("<{0}><name>tq-{0}</name><version ver='1' rel='2'/>" +
 					"<arch>noarch</arch><category>recommended</category><summary>{0}</summary></{0}>", kind));
-			Mount ("zypp", "dir://" + dir + "/zypp", "name", "tq-zypp");
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("zypp", "dir://" + dir + "/zypp", "name", "tq-zypp").Status);
 		}
 
 		[Fact]
@@ -106,7 +91,7 @@ namespace Taldeto.Tests
 		[Fact]
 		public void MountedDirectoryOfRpmsIsACatalogThatARefreshReadsAgain ()
 		{
-			Mount ("mount", "file://" + rpms);
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("mount", "file://" + rpms).Status);
 
 			Assert.Matches (@"Yes\s+\| rpms\s+\| rpms", daemon.Rug ("catalogs").Output);
 			// The query rug's PackageCommand.FindLatestPackage sends.
@@ -129,7 +114,7 @@ namespace Taldeto.Tests
 		[Fact]
 		public void DependencySearchesPrintTablesForANameOrANameWithAVersion ()
 		{
-			Mount ("mount", rpms);
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("mount", rpms).Status);
 
 			Assert.Matches (@"\| tq-beta\s+\| 1\.5-1\s+\| = 1\.5", daemon.Rug ("what-provides", "tq-base").Output);
 			Assert.Matches (@"\| tq-alpha\s+\| 1\.2-3\s+\| >= 1\.0", daemon.Rug ("what-requires", "'tq-base >= 1.0'").Output);

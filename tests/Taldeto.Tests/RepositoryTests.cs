@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -98,22 +97,8 @@ namespace Taldeto.Tests
 
 		void Build (string name, string deps = "")
 		{
-			string spec = Path.Combine (server.Directory, name + ".spec");
-			File.WriteAllText (spec, string.Format ("Name: {0}\nVersion: 1.0\nRelease: 1\nSummary: {0}\nLicense: (none)\n" +
+			Run.RpmBuild (server.Directory, server.Directory + "/yum", name, string.Format ("Name: {0}\nVersion: 1.0\nRelease: 1\nSummary: {0}\nLicense: (none)\n" +
 				"BuildArch: noarch\n{1}\n%description\n{0}\n%files\n", name, deps));
-			ProcessResult r = Run.Program ("rpmbuild", string.Format ("-bb --quiet --define '_topdir {0}/build' --define '_rpmdir {0}/yum'" +
-				" --define '_build_name_fmt %{{NAME}}.rpm' {1}", server.Directory, spec));
-			Assert.True (r.ExitCode == 0, r.Error);
-		}
-
-		IProgress Mount (string type, string uri, params string [] properties)
-		{
-			Hashtable props = new Hashtable ();
-			for (int i = 0; i < properties.Length; i += 2)
-				props [properties [i]] = properties [i + 1];
-			IProgress p = Services.Mount (Services.LookupServiceType (type), uri, props);
-			Daemon.WaitUntil (() => p.IsStopped, "the mount");
-			return p;
 		}
 
 		/// <summary>

@@ -22,6 +22,19 @@ namespace Taldeto.Tests
 			return Program ("mono", path + " " + string.Join (" ", args));
 		}
 
+		/// <summary>
+		/// Writes NAME.spec into dir and builds it into rpmdir, the .rpm named by nameFormat (rpm's
+		/// _build_name_fmt).
+		/// </summary>
+		public static void RpmBuild (string dir, string rpmdir, string name, string spec, string nameFormat = "%{NAME}.rpm")
+		{
+			string file = Path.Combine (dir, name + ".spec");
+			File.WriteAllText (file, spec);
+			ProcessResult r = Program ("rpmbuild", string.Format ("-bb --quiet --define '_topdir {0}/build' --define '_rpmdir {1}'" +
+				" --define '_build_name_fmt {2}' {3}", dir, rpmdir, nameFormat, file));
+			Xunit.Assert.True (r.ExitCode == 0, r.Error);
+		}
+
 		public static ProcessResult Program (string file, string args, string input = null, params string [] env)
 		{
 			ProcessStartInfo info = new ProcessStartInfo (file, args);

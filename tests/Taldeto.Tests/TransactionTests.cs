@@ -40,8 +40,7 @@ namespace Taldeto.Tests
 			Build ("tt-b");
 			Build ("tt-c", "Conflicts: tt-a");
 			Rug ("set-prefs require-signatures false");
-			IProgress p = Services.Mount (Services.LookupServiceType ("mount"), "file://" + rpms, new System.Collections.Hashtable ());
-			Daemon.WaitUntil (() => p.IsStopped, "the mount");
+			Mount ("mount", "file://" + rpms);
 		}
 
 		public void Dispose ()
@@ -86,13 +85,9 @@ namespace Taldeto.Tests
 		/// </summary>
 		void Build (string name, string deps = "", string version = "1.0")
 		{
-			string spec = Path.Combine (dir, name + ".spec");
-			File.WriteAllText (spec, string.Format ("Name: {0}\nVersion: {2}\nRelease: 1\nSummary: {0}\nLicense: (none)\n" +
+			Run.RpmBuild (dir, rpms, name, string.Format ("Name: {0}\nVersion: {2}\nRelease: 1\nSummary: {0}\nLicense: (none)\n" +
 				"BuildArch: noarch\n{1}\n%description\n{0}\n%install\nmkdir -p %{{buildroot}}/usr/share/{0}\n" +
-				"echo {0} > %{{buildroot}}/usr/share/{0}/{0}.txt\n%files\n/usr/share/{0}\n", name, deps, version));
-			ProcessResult r = Run.Program ("rpmbuild", string.Format ("-bb --quiet --define '_topdir {0}/build' --define '_rpmdir {1}'" +
-				" --define '_build_name_fmt %{{NAME}}-%{{VERSION}}.rpm' {2}", dir, rpms, spec));
-			Assert.True (r.ExitCode == 0, r.Error);
+				"echo {0} > %{{buildroot}}/usr/share/{0}/{0}.txt\n%files\n/usr/share/{0}\n", name, deps, version), "%{NAME}-%{VERSION}.rpm");
 		}
 
 		/// <summary>
