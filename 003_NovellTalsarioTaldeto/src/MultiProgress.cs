@@ -117,6 +117,8 @@ namespace Novell.Talsario.Taldeto
 				foreach (string k in children.Keys) {
 					if (children [k] == progress) {
 						children.Remove (k);
+						progress.Updated -= new ProgressUpdate (ChildUpdated);
+						progress.Stopped -= new ProgressUpdate (ChildStopped);
 						numChildren--;
 						break;
 					}

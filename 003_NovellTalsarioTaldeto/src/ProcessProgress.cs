@@ -81,8 +81,8 @@ namespace Novell.Talsario.Taldeto
 			status = ProgressStatus.Running;
 			proc.Start();
 
-			// GotOutput must be subscribed before Start. Without subscribers no reader is started
-			// and both flags are set, so the exit handler does not wait.
+			// GotOutput must be subscribed before Start. Without subscribers the output is drained
+			// unread and both flags are set, so the exit handler does not wait.
 			if (GotOutput != null)
 			{
 				ZenThreadPool.SharedPool.RunThread(StdoutReader);
@@ -90,6 +90,8 @@ namespace Novell.Talsario.Taldeto
 			}
 			else
 			{
+				proc.BeginOutputReadLine();
+				proc.BeginErrorReadLine();
 				lock (procLock)
 				{
 					stdoutDone = true;
@@ -101,12 +103,18 @@ namespace Novell.Talsario.Taldeto
 
 		public void Kill()
 		{
-			// Unhooked first, so the exit handler does not dispose proc a second time or use it
-			// after it is cleared.
-			proc.Exited -= OnExitInternal;
-			proc.Kill();
-			proc.Dispose();
-			proc = null;
+			lock (procLock)
+			{
+				// Once the process has exited, the exit handler owns proc and reports the end.
+				if (proc == null || proc.HasExited)
+					return;
+				// Unhooked first, so the exit handler does not dispose proc a second time or use it
+				// after it is cleared.
+				proc.Exited -= OnExitInternal;
+				proc.Kill();
+				proc.Dispose();
+				proc = null;
+			}
 			Abort("Aborted by user");
 		}
 

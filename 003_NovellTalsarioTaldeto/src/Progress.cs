@@ -162,11 +162,11 @@ namespace Novell.Talsario.Taldeto
 				}
 			}
 			
-			// Wakes a thread blocked in WaitForStop. Stop calls this while still holding the same
+			// Wakes every thread blocked in WaitForStop. Stop calls this while still holding the same
 			// lock.
 			lock (this)
 			{
-				Monitor.Pulse(this);
+				Monitor.PulseAll(this);
 			}
 		}
 
@@ -193,10 +193,10 @@ namespace Novell.Talsario.Taldeto
 				this.percent = 0;
 			}
 			/* Compute the expected time stuff */
-			if (this.percent > 0)
+			if (this.percent > 0 && !IsStopped)
 			{
 				// The first value above zero sets the start time and the Running status and raises
-				// Started. A percent of zero never starts the progress.
+				// Started. A percent of zero never starts the progress, nor does one after the stop.
 				if (startTime == DateTime.MinValue)
 				{
 					startTime = DateTime.Now;
