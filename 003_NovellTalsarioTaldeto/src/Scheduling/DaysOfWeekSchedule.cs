@@ -6,7 +6,7 @@ namespace Novell.Talsario.Taldeto.Scheduling
 {
 	/// <summary>
 	/// Fires on the chosen weekdays at StartTimeBound. With a RepeatFrequency it also repeats
-	/// within the same day between the start and end bounds.
+	/// within the window between the start and end bounds, which may run past midnight.
 	/// </summary>
 	public class DaysOfWeekSchedule : RecurringSchedule
 	{
@@ -86,8 +86,11 @@ namespace Novell.Talsario.Taldeto.Scheduling
 
 		protected override DateTime ComputeNext (DateTime curr)
 		{
+			// Up to the end bound of a window that crosses midnight, curr is in the window of the
+			// day before.
+			DateTime day = (startBound > endBound && curr.TimeOfDay <= endBound) ? curr.AddDays (-1) : curr;
 			if ((frequency != TimeSpan.Zero) && 
-				IsScheduleDayOn (curr)) {
+				IsScheduleDayOn (day)) {
 
 				DateTime next = curr.Add (frequency);
 				
@@ -101,15 +104,17 @@ namespace Novell.Talsario.Taldeto.Scheduling
 					return next;
 						
 				// A start bound after the end bound marks a window that crosses midnight. A repeat
-				// is then kept while it stays on the same date.
+				// is then kept while it stays in that window: after the start bound on its day or up
+				// to the end bound on the day after.
 				if (startBound > endBound)
-					if (next.Date == curr.Date)
+					if ((next.Date == day.Date && next.TimeOfDay > startBound) ||
+						(next.Date == day.Date.AddDays (1) && next.TimeOfDay <= endBound))
 						return next;
 				
 				// Otherwise, fall through to GetNextScheduleTime				
 			}
 			
-			return GetNextScheduleTime (curr);
+			return GetNextScheduleTime (day);
 		}
 		
 		public override bool Equals (object o)

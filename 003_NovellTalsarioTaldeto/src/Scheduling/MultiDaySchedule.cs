@@ -30,6 +30,7 @@ namespace Novell.Talsario.Taldeto.Scheduling
 				// Next always tracks the earliest date, so adding an earlier date moves the next
 				// run earlier.
 				next = (DateTime) days [0];
+				OnNextChanged ();
 			}
 		}
 

@@ -156,7 +156,7 @@ namespace Novell.Talsario.Taldeto.Scheduling
 
 				// DateTime.MinValue is taken as not blacked out, which ends the loop once the
 				// schedule runs out.
-				if (!IsBlackedOut (newNext))
+				if (newNext == DateTime.MinValue || !IsBlackedOut (newNext))
 					break;
 			}
 

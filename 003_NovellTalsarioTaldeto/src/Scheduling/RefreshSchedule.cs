@@ -3,8 +3,8 @@ using System;
 namespace Novell.Talsario.Taldeto.Scheduling
 {
 	/// <summary>
-	/// Each setter recomputes Next at once, so a change to the refresh interval takes effect
-	/// without waiting for the next firing.
+	/// Once the schedule has fired, each setter recomputes Next from the last firing at once, so a
+	/// change to the refresh interval takes effect without waiting for the next firing.
 	/// </summary>
 	public class RefreshSchedule : RecurringSchedule
 	{
@@ -19,7 +19,10 @@ namespace Novell.Talsario.Taldeto.Scheduling
 			set {
 				lock (this) {
 					base.EndTime = value;
-					ComputeNext ();
+					if (prev != DateTime.MinValue) {
+						next = prev;
+						ComputeNext ();
+					}
 				}
 			}
 		}
@@ -31,7 +34,10 @@ namespace Novell.Talsario.Taldeto.Scheduling
 			set {
 				lock (this) {
 					base.RecurrenceType = value;
-					ComputeNext ();
+					if (prev != DateTime.MinValue) {
+						next = prev;
+						ComputeNext ();
+					}
 				}
 			}
 		}
@@ -43,7 +49,10 @@ namespace Novell.Talsario.Taldeto.Scheduling
 			set {
 				lock (this) {
 					base.CustomFrequency = value;
-					ComputeNext ();
+					if (prev != DateTime.MinValue) {
+						next = prev;
+						ComputeNext ();
+					}
 				}
 			}
 		}

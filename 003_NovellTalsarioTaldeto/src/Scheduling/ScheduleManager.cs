@@ -148,10 +148,14 @@ namespace Novell.Talsario.Taldeto.Scheduling
 		public void AddBlackout (IBlackout bo)
 		{
 			gbo.Add (bo);
-			// The wake makes the loop re-sort the list, since blackouts may have moved the next
-			// times.
-			lock (schedules)
+			// Next times the blackout covers are moved on, and the wake makes the loop re-sort the
+			// list.
+			lock (schedules) {
+				foreach (Schedule s in schedules)
+					if (s is RecurringSchedule)
+						((RecurringSchedule) s).AdjustForBlackouts ();
 				resetEvent.Set ();
+			}
 		}
 
 		public void RemoveBlackout (IBlackout bo)
@@ -254,8 +258,14 @@ namespace Novell.Talsario.Taldeto.Scheduling
 
 			DateTime time = next.Next;
 			// Fires if the time is up to TriggerThreshold seconds away, or already past.
-			if ((DateTime.Now - time).TotalSeconds < TriggerThreshold || time < DateTime.Now) {
-				next.Trigger ();
+			if ((time - DateTime.Now).TotalSeconds < TriggerThreshold || time < DateTime.Now) {
+				// A failing handler is logged here, so the schedule is still moved on or removed
+				// below.
+				try {
+					next.Trigger ();
+				} catch (Exception e) {
+					log.Info ("Exception from scheduler: " + e.ToString ());
+				}
 
 				// Either this wasn't a recurring schedule, or it's expired
 				if (next.Next == DateTime.MinValue || next.Next <= time) {
