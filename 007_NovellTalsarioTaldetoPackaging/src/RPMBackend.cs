@@ -92,6 +92,9 @@ namespace Novell.Talsario.Taldeto.Packaging
 					a_index++;
 				while (b_index < b_end && !Char.IsLetterOrDigit (b, b_index))
 					b_index++;
+
+				if (a_index == a_end || b_index == b_end)
+					break;
 				
 				int a_end_seg = a_index, b_end_seg = b_index;
 			
@@ -154,7 +157,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 	
 			/* See which one is bigger, if any. */
 
-			if (a_index + 1 == a_end && b_index + 1 == b_end)
+			if (a_index == a_end && b_index == b_end)
 				return 0;
 
 			// Whichever string still has segments left is newer. For example, "1.0.1" is newer
@@ -219,7 +222,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 				string epoch_str = input.Substring (0, colon);
 				try {
 					epoch = Convert.ToInt32 (epoch_str);
-					input = input.Substring (colon);
+					input = input.Substring (colon + 1);
 				} catch (Exception) { 
 				}
 			}
