@@ -231,9 +231,9 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			return res.IsInstalled == value;
 		    } else if (queryType == QueryType.NotEqualTo) {
 			if (! value) {
-			    return res.IsInstalled == value && res.Catalog == BundleManager.SystemCatalog;
+			    return res.IsInstalled != value && res.Catalog == BundleManager.SystemCatalog;
 			}
-			return res.IsInstalled == value;
+			return res.IsInstalled != value;
 		    } 
 
 		    throw new ArgumentException("Invalid QueryType for comparing two bools");
@@ -266,6 +266,8 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 		public override bool IsMatch (object o)
 		{
+		    if (queryType == QueryType.NotEqualTo)
+			return value != (Arch) GetValue (o);
 		    return value == (Arch) GetValue (o);
 		}
 
@@ -350,7 +352,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				int lastPeriodIndex = uString.LastIndexOf('.');
 				if (lastPeriodIndex == -1) continue;
 				Arch arch = ArchUtility.FromString(uString.Substring(lastPeriodIndex + 1));
-				return arch != (Arch)(-1);
+				if (arch != (Arch)(-1)) return true;
                         }
                 }
                 return false;
