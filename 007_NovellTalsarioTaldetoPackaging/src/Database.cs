@@ -379,9 +379,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			command.Prepare ();
 			
 			subscribedParam.Value = Convert.ToInt32 (catalog.IsSubscribed);
-			// The value is quote-doubled even though it is bound as a parameter, so an id holding
-			// a quote will not match its stored row unless it was stored the same way.
-			idParam.Value = SqlString(catalog.Id);
+			idParam.Value = catalog.Id;
 			
 			GetLock (false);
 			try {
@@ -513,18 +511,19 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			public void Write (Catalog[] catalogs)
 			{
 				Database.Begin ();
-
-				foreach (Catalog c in catalogs)
-					Write (c);
-
-				Database.Commit();
+				try {
+					foreach (Catalog c in catalogs)
+						Write (c);
+				} finally {
+					Database.Commit();
+				}
 			}
 
 			public void Write (Catalog catalog)
 			{
-				id.Value = Database.SqlString (catalog.Id);
-				name.Value = Database.SqlString (catalog.Name);
-				alias.Value = Database.SqlString (catalog.DisplayName);
+				id.Value = catalog.Id;
+				name.Value = catalog.Name;
+				alias.Value = catalog.DisplayName;
 				// The description column is always written as an empty string.
 				description.Value = "";
 				priority.Value = catalog.Priority;

@@ -428,13 +428,13 @@ namespace Novell.Talsario.Taldeto.Packaging
 			/// </summary>
 			private void Write (Package package, DependencyWriter depWriter)
 			{
-				name.Value = Database.SqlString (package.Name);
-				version.Value = Database.SqlString (package.Version);
-				release.Value = Database.SqlString (package.Release);
+				name.Value = package.Name;
+				version.Value = package.Version;
+				release.Value = package.Release;
 				epoch.Value = package.Epoch;
 				arch.Value = (int) package.Arch;
 				installedSize.Value = package.InstalledSize;
-				catalog.Value = Database.SqlString (package.Catalog.Id);
+				catalog.Value = package.Catalog.Id;
 				installed.Value = Convert.ToInt32 (package.IsInstalled);
 				local.Value = Convert.ToInt32 (package.IsLocal);
 
@@ -442,16 +442,16 @@ namespace Novell.Talsario.Taldeto.Packaging
 				package.id = resCommand.LastInsertRowID ();
 
 				resolvableId.Value = (long) package.Id;
-				summary.Value = Database.SqlString (package.Summary);
-				description.Value = Database.SqlString (package.Description);
+				summary.Value = package.Summary;
+				description.Value = package.Description;
 				if (package is SqlPackage) {
 					// Only SqlPackage carries a remote file name; other packages store NULL in
 					// package_url.
-					packageUrl.Value = Database.SqlString ((package as SqlPackage).RemoteFileName);
+					packageUrl.Value = (package as SqlPackage).RemoteFileName;
 				} else {
 					packageUrl.Value = null;
 				}
-				packageFilename.Value = Database.SqlString (package.FileName);
+				packageFilename.Value = package.FileName;
 				fileSize.Value = package.FileSize;
 				installOnly.Value = Convert.ToInt32 (package.IsInstallOnly);
 
@@ -552,9 +552,9 @@ namespace Novell.Talsario.Taldeto.Packaging
 				// One dep_type per call; every row written in the loop below shares it.
 				this.depType.Value = (int) depType;
 				foreach (ResolvableDep dep in deps) {
-					name.Value = Database.SqlString (dep.Name);
-					version.Value = Database.SqlString (dep.Version);
-					release.Value = Database.SqlString (dep.Release);
+					name.Value = dep.Name;
+					version.Value = dep.Version;
+					release.Value = dep.Release;
 					epoch.Value = dep.Epoch;
 					arch.Value = (int) dep.Arch;
 					relation.Value = (int) dep.Operation;
