@@ -109,11 +109,12 @@ namespace Novell.Talsario.Taldeto.Packaging
                 Patch i = installed[p.Name] as Patch;
                 Patch u = updates[p.Name] as Patch;
 
-                // An installed candidate claims the name and is never replaced, since later newer
-                // candidates only win when their entry is null or older, and this branch skips
-                // that check.
+                // An installed candidate takes the name unless a newer candidate already has it;
+                // a newer one read later replaces it, so row order does not matter.
                 if (p.Status == ResolvableStatus.Installed) {
-                    updates[p.Name] = p;
+                    if (u == null || p.CompareTo(u) > 0) {
+                        updates[p.Name] = p;
+                    }
                     continue;
                 } else if (i != null && p.CompareTo(i) > 0) {
                     if (u == null || p.CompareTo(u) > 0) {
