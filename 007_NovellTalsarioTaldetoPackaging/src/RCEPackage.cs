@@ -58,8 +58,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 			if (name != null) {
 				len = name.Length;
 				for (i = 0; i < len; i++) {
-					// Arch is not part of the key. Two different deps can also collide, in which
-					// case the first one cached is reused.
+					// Arch is not part of the key. Two different deps can also collide, so
+					// ParseDeps keys its cache by the fields themselves.
 					value = (value << 5) - value + name [i];
 				}
 			}
@@ -118,7 +118,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 				string release = reader ["release"];
 				string op = reader ["op"];
 
-				int key = GetDepKey (name, epoch, version, release, op);
+				string key = String.Join ("\0", new string [] {name, epoch, version, release, op});
 
 				ResolvableDep dep;
 				// Deps are shared across packages through dephash, so identical deps become one
