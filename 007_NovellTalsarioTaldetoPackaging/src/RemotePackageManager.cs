@@ -12,7 +12,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 	// This is our interface for remote clients.
 	public class RemotePackageManager : MarshalByRefObject, IPackageManager {
 
-		private static Hashtable refs = new Hashtable ();
+		private static Hashtable refs = Hashtable.Synchronized (new Hashtable ());
 
 		[Privilege("view")]
 		public PackageInfo[] GetUpdates ()

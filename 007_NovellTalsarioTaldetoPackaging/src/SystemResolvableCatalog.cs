@@ -52,7 +52,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 		void LoadInstalledPackages ()
 		{
-			lock (list) {
+			lock (this) {
 				if (NeedReload ()) {
 					// The stamp is written only after the backend has read the packages, so a
 					// failure there leaves a reload pending.
