@@ -147,7 +147,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 				// Segments of equal class and, for digits, equal length compare by characters,
 				// which gives numeric order for digits.
-				int cmp = String.Compare (a, a_index, b, b_index, Math.Max (a_end_seg, b_end_seg));
+				int cmp = String.CompareOrdinal (a, a_index, b, b_index, Math.Max (a_end_seg, b_end_seg));
 				if (cmp != 0)
 					return cmp;
 

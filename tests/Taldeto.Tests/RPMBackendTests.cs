@@ -22,6 +22,7 @@ namespace Taldeto.Tests
 		{
 			Assert.True (Managed ("1.", "1.0") < 0);
 			Assert.Equal (0, Managed ("1_0", "1.0"));
+			Assert.True (Managed ("1.0a", "1.0B") > 0);
 		}
 
 		[Fact]
