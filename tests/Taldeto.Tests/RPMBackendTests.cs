@@ -18,7 +18,7 @@ namespace Taldeto.Tests
 		}
 
 		[Fact]
-		public void ManagedOrderStopsAtATrailingSeparatorAndIgnoresWhichSeparator ()
+		public void ManagedOrderTreatsSeparatorsAndLettersAsLibrpmDoes ()
 		{
 			Assert.True (Managed ("1.", "1.0") < 0);
 			Assert.Equal (0, Managed ("1_0", "1.0"));
