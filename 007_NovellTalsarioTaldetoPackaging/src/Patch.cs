@@ -161,10 +161,11 @@ namespace Novell.Talsario.Taldeto.Packaging
 			// parse.
 			Database.GetLock(true);
 			try {
-				IDataReader reader = cmd.ExecuteReader();
-				while (reader.Read()) {
-					Patch p = FromSqlQuery(reader);
-					patches.Add(p);
+				using (IDataReader reader = cmd.ExecuteReader()) {
+					while (reader.Read()) {
+						Patch p = FromSqlQuery(reader);
+						patches.Add(p);
+					}
 				}
 			} finally {
 				Database.ReleaseLock(true);

@@ -48,21 +48,22 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			
 			Database.GetLock (true);
 			try {
-				IDataReader reader = cmd.ExecuteReader ();
-				while (reader.Read ()) {
-					ResolvableDep d = new ResolvableDep ();
+				using (IDataReader reader = cmd.ExecuteReader ()) {
+					while (reader.Read ()) {
+						ResolvableDep d = new ResolvableDep ();
 
-					d.Name = reader.GetString (0);
-					d.Epoch = reader.GetInt32 (3);
-					d.Version = reader.GetString (1);
-					d.Release = reader.GetString (2);
-					// The stored integers are cast directly to the enums, so the stored values
-					// have to match the enum numbering.
-					d.Arch = (Arch) reader.GetInt32 (4);
-					d.Operation = (ResolvableOperation)reader.GetInt32 (5);
-					d.Target = (ResolvableType)reader.GetInt32 (6);
+						d.Name = reader.GetString (0);
+						d.Epoch = reader.GetInt32 (3);
+						d.Version = reader.GetString (1);
+						d.Release = reader.GetString (2);
+						// The stored integers are cast directly to the enums, so the stored values
+						// have to match the enum numbering.
+						d.Arch = (Arch) reader.GetInt32 (4);
+						d.Operation = (ResolvableOperation)reader.GetInt32 (5);
+						d.Target = (ResolvableType)reader.GetInt32 (6);
 
-					c.Add (d);
+						c.Add (d);
+					}
 				}
 			} finally {
 				Database.ReleaseLock (true);

@@ -108,19 +108,20 @@ namespace Novell.Talsario.Taldeto.Packaging
 			// column type cannot leave the lock taken.
 			Database.GetLock (true);
 			try {
-				IDataReader reader = cmd.ExecuteReader ();
-				while (reader.Read ()) {
-					ResolvableDep d = new ResolvableDep ();
-					d.Name = reader.GetString (0);
-					// Epoch is column 3 in the SELECT even though it is set first here; the index,
-					// not the statement order, decides which column is read.
-					d.Epoch = reader.GetInt32 (3);
-					d.Version = reader.GetString (1);
-					d.Release = reader.GetString (2);
-					d.Arch = (Taldeto.Public.Arch) reader.GetInt32 (4);
-					d.Operation = (ResolvableOperation) reader.GetInt32 (5);
-					d.Target = (Public.ResolvableType) reader.GetInt32 (6);
-					deps.Add (d);
+				using (IDataReader reader = cmd.ExecuteReader ()) {
+					while (reader.Read ()) {
+						ResolvableDep d = new ResolvableDep ();
+						d.Name = reader.GetString (0);
+						// Epoch is column 3 in the SELECT even though it is set first here; the index,
+						// not the statement order, decides which column is read.
+						d.Epoch = reader.GetInt32 (3);
+						d.Version = reader.GetString (1);
+						d.Release = reader.GetString (2);
+						d.Arch = (Taldeto.Public.Arch) reader.GetInt32 (4);
+						d.Operation = (ResolvableOperation) reader.GetInt32 (5);
+						d.Target = (Public.ResolvableType) reader.GetInt32 (6);
+						deps.Add (d);
+					}
 				}
 			} finally {
 				Database.ReleaseLock (true);
@@ -188,10 +189,11 @@ namespace Novell.Talsario.Taldeto.Packaging
 			cmd.CommandText = query;
 			Database.GetLock (true);
 			try {
-				IDataReader reader = cmd.ExecuteReader ();
-				while (reader.Read ()) {
-					SqlPackage pkg = RowToPackage (type, reader);
-					pkgs.Add (pkg);
+				using (IDataReader reader = cmd.ExecuteReader ()) {
+					while (reader.Read ()) {
+						SqlPackage pkg = RowToPackage (type, reader);
+						pkgs.Add (pkg);
+					}
 				}
 			} finally {
 				Database.ReleaseLock (true);
