@@ -573,15 +573,17 @@ namespace Novell.Talsario.Taldeto {
 		///////////////////////////////////////////////////////////////
 		
 		// Resolve a single removal of a bundle.  Calls itself recursively to
-		// resolve removals far into the future.
-		private static Bundle[] ResolveRemoval (Bundle bundle)
+		// resolve removals far into the future; chain holds the bundles being
+		// resolved, so a dependency cycle is not followed around again.
+		private static Bundle[] ResolveRemoval (Bundle bundle, ArrayList chain)
 		{
 			ArrayList removals = new ArrayList ();
 			removals.Add (bundle);
+			chain.Add (bundle);
 			
 			foreach (Bundle b in system.Bundles) {
 				foreach (BundleDependency depend in b.Dependencies) {
-					if (depend.Id == bundle.Id) {
+					if (depend.Id == bundle.Id && !HaveBundle (chain, b.Id)) {
 						if (BundleLockManager.BundleIsLocked (b)) {
 							throw new ZenException (
 									GettextCatalog.GetString ("Bundle '{0}' (requires '{1}') is locked and can not be removed"),
@@ -591,11 +593,12 @@ namespace Novell.Talsario.Taldeto {
 						// Bundles that require this one are put in front of it, so dependents are
 						// removed before what they depend on. A dependent reached twice is listed
 						// twice; ResolveRemovals keeps only its first place.
-						removals.InsertRange (0, ResolveRemoval (b));
+						removals.InsertRange (0, ResolveRemoval (b, chain));
 					}
 				}
 			}
 			
+			chain.Remove (bundle);
 			return (Bundle[]) removals.ToArray (typeof (Bundle));
 		}
 		
@@ -615,26 +618,28 @@ namespace Novell.Talsario.Taldeto {
 				
 				// Chains are appended in request order, unlike ResolveInstalls, which prepends
 				// them.
-				list.AddRange (ResolveRemoval (bundle));
+				list.AddRange (ResolveRemoval (bundle, new ArrayList ()));
 			}
 			
 			return FirstPlaces (list);
 		}
 		
 		// Resolve an install of a bundle (calls itself recursively to deal
-		// with dependencies far into the future).
-		private static Bundle[] ResolveInstall (Bundle bundle)
+		// with dependencies far into the future; chain holds the bundles
+		// being resolved, so a dependency cycle is not followed around again).
+		private static Bundle[] ResolveInstall (Bundle bundle, ArrayList chain)
 		{
 			// The bundle we are resolving is required itself
 			ArrayList install = new ArrayList ();
 			install.Add (bundle);
+			chain.Add (bundle);
 			
 			// Resolve all the bundle's requirements; this is the part that is
 			// called recursively until a bundle with no requirements is
 			// found.
 			foreach (BundleDependency depend in bundle.Dependencies) {
-				// Check for a self-dependency
-				if (depend.Id == bundle.Id) {
+				// Check for a self-dependency, direct or through a cycle
+				if (HaveBundle (chain, depend.Id)) {
 					log.Info (string.Format ("Bundle '{0}' depends on itself.", bundle));
 				} else if (system.LookupBundleById (depend.Id) != null && 
 						!HaveBundle (install, depend.Id)) {
@@ -659,10 +664,11 @@ namespace Novell.Talsario.Taldeto {
 					
 					// Ok, this is recursive so we get dependencies far into
 					// the future.  :)
-					install.InsertRange (0, ResolveInstall (dependant));
+					install.InsertRange (0, ResolveInstall (dependant, chain));
 				}
 			}
 			
+			chain.Remove (bundle);
 			return (Bundle[]) install.ToArray (typeof (Bundle));
 		}
 		
@@ -680,7 +686,7 @@ namespace Novell.Talsario.Taldeto {
 				
 				// Each request's resolved chain is put in front of the chains already collected.
 				// With requests A then B, the result is B's dependencies, B, A's dependencies, A.
-				list.InsertRange (0, ResolveInstall (bundle));
+				list.InsertRange (0, ResolveInstall (bundle, new ArrayList ()));
 			}
 			
 			return FirstPlaces (list);
