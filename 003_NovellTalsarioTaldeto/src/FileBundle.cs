@@ -84,7 +84,9 @@ namespace Novell.Talsario.Taldeto
 			this.target = target;
 
 			ArrayList list = new ArrayList();
-			while (reader.Read())
+			// An empty payload element has no end tag to stop at, and no files.
+			bool empty = reader.IsEmptyElement;
+			while (!empty && reader.Read())
 			{
 				string name = reader.LocalName;
 				

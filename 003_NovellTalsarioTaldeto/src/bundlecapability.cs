@@ -224,6 +224,10 @@ namespace Novell.Talsario.Taldeto
 		
 		private static void ParseDependencies(XmlTextReader reader, Bundle bundle)
 		{
+			// An empty dependencies element has no end tag to stop at.
+			if (reader.IsEmptyElement)
+				return;
+			
 			while (reader.Read())
 			{
 				string element = reader.LocalName;
@@ -259,6 +263,10 @@ namespace Novell.Talsario.Taldeto
 			string executorPath = null;
 			string executorArguments = null;
 			string script = null;
+			
+			// An empty script element has no end tag, so it adds no script.
+			if (reader.IsEmptyElement)
+				return;
 			
 			while (reader.Read())
 			{

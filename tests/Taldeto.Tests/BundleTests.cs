@@ -234,18 +234,22 @@ namespace Taldeto.Tests
 		public void BundlesDocumentGivesEachBundleThatStartsWithItsTypeAndHasValidFields ()
 		{
 			BundleManager.Register (typeof (NoopBundle), "noop");
+			BundleManager.Register (typeof (FileBundle), "file");
 			string file = Path.GetTempFileName ();
 			File.WriteAllText (file, "<bundles>" +
-				"<bundle guid='a'><type>noop</type><name>a</name><version>3</version><hidden>1</hidden>" +
+				"<bundle guid='a'><type>noop</type><name>a</name><version>3</version><hidden>1</hidden><preinst/>" +
 				"<postinst><Exec><Script>echo ran &gt; " + file + ".out</Script></Exec></postinst>" +
-				"<dependencies><dependency type='prereq'>b</dependency></dependencies></bundle>" +
+				"<dependencies><dependency type='prereq'>b</dependency></dependencies><dependencies/></bundle>" +
 				"<bundle guid='b'><name>b</name><type>noop</type></bundle>" +
 				"<bundle guid='c'><type>noop</type><name>c</name><version>x</version></bundle>" +
 				"<bundle guid='d'><type>noop</type><name>d</name><latest>maybe</latest></bundle>" +
+				"<bundle guid='e'><type>file</type><name>e</name><payload/></bundle>" +
+				"<bundle guid='f'><type>noop</type><name>f</name></bundle>" +
 				"</bundles>");
 			try {
-				Bundle [] bundles = new BundleCapability ().BundlesFromXml (file);
-				Bundle a = Assert.Single (bundles);
+				Bundle [] bundles = new BundleCapability ().BundlesFromXml (OSTarget.Empty, null, file);
+				Assert.Equal (new [] { "a", "e", "f" }, bundles.Select (b => b.Id));
+				Bundle a = bundles [0];
 				Assert.Equal (new object [] { "a", "a", 3, true, "noop" }, new object [] { a.Id, a.Name, a.Version, a.IsHidden, a.Type });
 				Assert.Equal ("b", Assert.Single (a.Dependencies).Id);
 
