@@ -44,6 +44,9 @@ namespace Novell.Talsario.Taldeto
 			if (version == 1)
 			{
 				entries = (FileEntry[]) info.GetValue("entries", typeof(FileEntry[]));
+				cache = new WebCache();
+				cache.User = PreferenceManager.GetDeviceID();
+				cache.Password = PreferenceManager.GetSecret();
 			}
 			else
 			{
