@@ -545,22 +545,24 @@ namespace Novell.Talsario.Taldeto
 		{
 			// Loop through all bundles in the catalog
 			// Look for ones with the same name and version
-			foreach(ArrayList ids in bundles.Values)
+			lock(bundles)
 			{
-				// This scan takes no lock, unlike the id lookups.
-				foreach(Bundle bundle in ids)
+				foreach(ArrayList ids in bundles.Values)
 				{
-					// use the name if no displayName
-					string bundleName = bundle.Name;
-					// An empty or null DisplayName falls back to Name, so callers must search by
-					// whichever of the two is shown.
-					if(bundle.DisplayName != null && bundle.DisplayName != "")
+					foreach(Bundle bundle in ids)
 					{
-						bundleName = bundle.DisplayName;
-					}
-					if(bundleName == name && bundle.Version == version)
-					{
-						return bundle;
+						// use the name if no displayName
+						string bundleName = bundle.Name;
+						// An empty or null DisplayName falls back to Name, so callers must search by
+						// whichever of the two is shown.
+						if(bundle.DisplayName != null && bundle.DisplayName != "")
+						{
+							bundleName = bundle.DisplayName;
+						}
+						if(bundleName == name && bundle.Version == version)
+						{
+							return bundle;
+						}
 					}
 				}
 			}
@@ -586,25 +588,28 @@ namespace Novell.Talsario.Taldeto
 			
 			// Loop through all bundles in the catalog
 			// Look for ones with the same name and a higher version
-			foreach(ArrayList ids in bundles.Values)
+			lock(bundles)
 			{
-				foreach(Bundle bundle in ids)
+				foreach(ArrayList ids in bundles.Values)
 				{
-					// use the name if no displayName
-					string bundleName = bundle.Name;
-					if(bundle.DisplayName != null && bundle.DisplayName != "")
+					foreach(Bundle bundle in ids)
 					{
-						bundleName = bundle.DisplayName;
-					}
-					// Picks the highest version seen so far, stopping early at one marked
-					// IsLatest; for example v2, v5 (latest) and v9 in that order returns v5.
-					if(bundleName == name && bundle.Version > version)
-					{
-						version = bundle.Version;
-						result = bundle;
-						if(bundle.IsLatest)
+						// use the name if no displayName
+						string bundleName = bundle.Name;
+						if(bundle.DisplayName != null && bundle.DisplayName != "")
 						{
-							return result;
+							bundleName = bundle.DisplayName;
+						}
+						// Picks the highest version seen so far, stopping early at one marked
+						// IsLatest; for example v2, v5 (latest) and v9 in that order returns v5.
+						if(bundleName == name && bundle.Version > version)
+						{
+							version = bundle.Version;
+							result = bundle;
+							if(bundle.IsLatest)
+							{
+								return result;
+							}
 						}
 					}
 				}
