@@ -127,10 +127,9 @@ namespace Novell.Talsario.Taldeto
 				string rx = Regex.Escape (str);
 				if (str.IndexOf ('*') >= 0)
 					rx = rx.Replace ("\\*", ".*");
-				// ? is expanded the same way as *, so it matches any run of characters, not just
-				// one.
+				// ? matches exactly one character.
 				if (str.IndexOf ('?') >= 0)
-					rx = rx.Replace ("\\?", ".*");
+					rx = rx.Replace ("\\?", ".");
 				rx = "^" + rx + "$";
 				regex = new Regex (rx, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 			}

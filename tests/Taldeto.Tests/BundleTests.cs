@@ -270,6 +270,8 @@ namespace Taldeto.Tests
 			Assert.True (new BundleLock ("HELLO-*", -1, null).IsLocked (bundle));
 			Assert.True (new BundleLock ("hello-tools", 2, "Tools").IsLocked (bundle));
 			Assert.False (new BundleLock ("hello", -1, null).IsLocked (bundle));
+			Assert.True (new BundleLock ("hello?tools", -1, "t?ols").IsLocked (bundle));
+			Assert.False (new BundleLock ("hell?tools", -1, null).IsLocked (bundle));
 			Assert.False (new BundleLock ("hello-*", 1, null).IsLocked (bundle));
 			Assert.False (new BundleLock (null, -1, "extras").IsLocked (bundle));
 		}
