@@ -47,6 +47,7 @@ public class MultiEnumerable : IEnumerable {
 		}
 
 		private void MultiNext () {
+			Dispose ();
 			if (multiEnumerator.MoveNext ()) {
 				currentEnumerator = ((IEnumerable) multiEnumerator.Current).GetEnumerator ();
 			} else {
@@ -75,13 +76,9 @@ public class MultiEnumerable : IEnumerable {
 		}
 
 		public void Dispose () {
-			multiEnumerator.Reset ();
-			while (multiEnumerator.MoveNext ()) {
-				object o = multiEnumerator.Current;
-				IDisposable d = o as IDisposable;
-				if (d != null) {
-					d.Dispose ();
-				}
+			IDisposable d = currentEnumerator as IDisposable;
+			if (d != null) {
+				d.Dispose ();
 			}
 		}
 	}
