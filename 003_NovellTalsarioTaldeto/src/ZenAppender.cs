@@ -61,13 +61,13 @@ namespace Novell.Talsario.Taldeto
 		[MethodImpl (MethodImplOptions.Synchronized)]
 		private static void SendEvent (LogMessage msg)
 		{
-			logEventRequest request = new logEventRequest ();
-			request.arg0 = msg.XmlSerialize().Substring (40);
-			request.arg1 = msg.ComponentName;
-			request.arg2 = msg.Log4JSeverity;
-			
 			try
 			{
+				logEventRequest request = new logEventRequest ();
+				request.arg0 = msg.XmlSerialize().Substring (40);
+				request.arg1 = msg.ComponentName;
+				request.arg2 = msg.Log4JSeverity;
+				
 				serviceProxy.logEvent (request);
 				queue.Remove ();
 			}
@@ -91,6 +91,9 @@ namespace Novell.Talsario.Taldeto
 			}
 			catch (Exception ex)
 			{
+				// Only network failures are retried; any other failure drops the message, so it
+				// does not hold up the ones after it.
+				queue.Remove ();
 				log.Info ( "Unable to send message to logging server", ex);
 			}
 		}
