@@ -882,9 +882,8 @@ namespace Novell.Talsario.Taldeto {
 		public static Progress Transact (Bundle[] installs, Bundle[] removals, BundleTransactionFlags flags)
 		{
 			// Test and set happen under one lock, so two callers cannot both start. The flag is
-			// cleared in the finally below when Transact returns or throws. It is cleared again in
-			// TransactionFinished when the transaction's progress stops, so a new transaction may
-			// start before the previous one has stopped.
+			// cleared in the catch below when Transact throws, else in TransactionFinished when
+			// the transaction's progress stops.
 			lock (transactLock) {
 				if (transacting) {
 					throw new ZenException (
@@ -915,10 +914,11 @@ namespace Novell.Talsario.Taldeto {
 				}
 
 				progress = TransactInternal (installs, removals, flags);
-			} finally {
+			} catch {
 				lock (transactLock)  {
 					transacting = false;
 				}
+				throw;
 			}
 			
 			return progress;

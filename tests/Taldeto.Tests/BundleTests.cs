@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Novell.Talsario.Taldeto;
@@ -219,6 +220,27 @@ namespace Taldeto.Tests
 			r = Rug ("bundle-remove", "-y", "hello");
 			Assert.Contains ("will be removed:\n\tAddon\n\tHello\n", r.Output);
 			Assert.DoesNotContain ("Addon", Rug ("bundle-list", "-i").Output);
+		}
+
+		[Fact]
+		public void NoSecondTransactionStartsUntilTheFirstHasStopped ()
+		{
+			// hello's preinstall script then waits to write into the pipe until something reads it.
+			Directory.CreateDirectory (Dir);
+			Run.Program ("mkfifo", Dir + "/scripts.log");
+			BundleInfo [] hello = { Bundles.LookupBundle ("Hello") };
+			IProgress prepare = Bundles.Prepare (hello, BundleTransactionFlags.None);
+			Daemon.WaitUntil (() => prepare.IsStopped, "the prepare");
+			IProgress p = Bundles.Transact (hello, new BundleInfo [0], BundleTransactionFlags.None);
+			try {
+				Assert.Contains ("Another transaction is already in progress", Rug ("bundle-install", "-y", "motd").Error);
+			} finally {
+				// Opened for reading and writing, the pipe lets every script write at once.
+				Process reader = Process.Start ("sh", "-c \"exec cat <> " + Dir + "/scripts.log > /dev/null\"");
+				Daemon.WaitUntil (() => p.IsStopped, "the transaction");
+				reader.Kill ();
+			}
+			Assert.Equal (ProgressStatus.Succeeded, p.Status);
 		}
 	}
 
