@@ -142,11 +142,10 @@ namespace Novell.Talsario.Taldeto
 					data.PreScriptProgress.Finish ();
 					log.Info ("Removing " + toRemove);
 					toRemove.Remove (data.TransactionProgress, flags);
-					// A failed step returns without saving the catalog, writing history or
-					// finishing the final progress; the failure is taken to be reported already on
-					// that step's progress.
+					// A failed step is thrown, so the catch below saves the catalog and logs the
+					// failure as for an exception; the step's progress already reports it.
 					if (data.TransactionProgress.Status != ProgressStatus.Succeeded)
-						return;
+						throw new ZenException (data.TransactionProgress.Message);
 					log.Info ("Executing postremove scripts for " + toRemove);
 					toRemove.ExecuteScripts (BundleScriptType.PostRemove);
 					data.PostScriptProgress.Finish ();
@@ -174,7 +173,7 @@ namespace Novell.Talsario.Taldeto
 					log.Info ("Installing " + data.Bundle);
 					data.Bundle.Install (data.TransactionProgress, flags);
 					if (data.TransactionProgress.Status != ProgressStatus.Succeeded)
-						return;
+						throw new ZenException (data.TransactionProgress.Message);
 					if (data.Bundle.Status != BundleStatus.Corrupt) {
 						log.Info ("Executing postinstall scripts for " + data.Bundle);
 						data.Bundle.ExecuteScripts (BundleScriptType.PostInstall);

@@ -242,6 +242,17 @@ namespace Taldeto.Tests
 			}
 			Assert.Equal (ProgressStatus.Succeeded, p.Status);
 		}
+
+		[Fact]
+		public void AnInstallStepThatFailsIsLoggedAsAnInstallError ()
+		{
+			Directory.CreateDirectory (Dir);
+			File.WriteAllText (Dir + "/hello", "a file where hello's directory goes\n");
+			long logged = new FileInfo ("/var/log/taldeto-messages.log").Length;
+			Assert.Equal (1, Rug ("bundle-install", "-y", "hello").ExitCode);
+			Daemon.WaitUntil (() => File.ReadAllText ("/var/log/taldeto-messages.log").Substring ((int) logged)
+				.Contains ("BUNDLE_INSTALL_ERROR: bundle-hello"), "the install error in the log", 10);
+		}
 	}
 
 	public class BundleRuleTests
