@@ -55,14 +55,23 @@ namespace Novell.Talsario.Rug {
 			// Do the query
 			// Assemble the output
 			ArrayList products = new ArrayList ();
+			ArrayList catalogs = new ArrayList ();
 			
-			// Arguments are taken but not used: products from all catalogs are always listed.
+			// Unknown catalog arguments are skipped. If none resolve, products from all catalogs
+			// are listed.
+			foreach (string s in RemainingArguments) {
+				CatalogInfo catalog = Catalogs.FindCatalog (s, false);
+				if (!catalog.Equals (CatalogInfo.Empty))
+					catalogs.Add (catalog.Id);
+			}
 			products.AddRange (PackageManager.GetProducts ());
 
 			// Filtering works on a clone so items can be removed safely. If both flags are set,
 			// installedOnly is the one applied.
 			foreach (Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo res in ((ArrayList) products.Clone ())) {
-				if (installedOnly && !res.IsInstalled)
+				if (catalogs.Count > 0 && !catalogs.Contains (res.CatalogId))
+					products.Remove (res);
+				else if (installedOnly && !res.IsInstalled)
 					products.Remove (res);
 				else if (uninstalledOnly && res.IsInstalled)
 					products.Remove (res);
