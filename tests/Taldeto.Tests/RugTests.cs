@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Novell.Talsario.Taldeto;
+using Novell.Talsario.Taldeto.Public;
 using Xunit;
 
 namespace Taldeto.Tests
@@ -87,6 +89,45 @@ namespace Taldeto.Tests
 			ProcessResult debug = Run.Program ("/usr/bin/rug", "set-prefs no-such-pref 1", null, "RUG_ARGS=--debug");
 			Assert.Contains (" at ", debug.Error);
 			Assert.DoesNotContain (" at ", Run.Program ("/usr/bin/rug", "--ignore-env set-prefs no-such-pref 1", null, "RUG_ARGS=--debug").Error);
+		}
+
+		/// <summary>
+		/// Mounts the zypp source NAME below dir, with the product rp-product if asked and the
+		/// patches given as name, version pairs.
+		/// </summary>
+		static void MountZypp (string dir, string name, bool product, params string [] patches)
+		{
+			string repodata = Directory.CreateDirectory (Path.Combine (dir, name, "repodata")).FullName, list = "";
+			for (int i = 0; i < patches.Length; i += 2) {
+				list += string.Format ("<patch id='{0}'><location href='repodata/{0}.xml'/></patch>", patches [i]);
+				File.WriteAllText (Path.Combine (repodata, patches [i] + ".xml"), string.Format ("<patch><name>{0}</name><version ver='{1}' rel='1'/>" +
+					"<arch>noarch</arch><category>recommended</category><summary>{0}</summary></patch>", patches [i], patches [i + 1]));
+			}
+			File.WriteAllText (Path.Combine (repodata, "patches.xml"), "<patches>" + list + "</patches>");
+			File.WriteAllText (Path.Combine (repodata, "product.xml"), "<product><name>rp-product</name><version ver='1' rel='1'/><arch>noarch</arch><summary>p</summary></product>");
+			File.WriteAllText (Path.Combine (repodata, "repomd.xml"), "<repomd xmlns='http://linux.duke.edu/metadata/repo'>" +
+				"<data type='patches'><location href='repodata/patches.xml'/></data>" +
+				(product ? "<data type='product'><location href='repodata/product.xml'/></data>" : "") + "</repomd>");
+			Assert.Equal (ProgressStatus.Succeeded, Daemon.Mount ("zypp", "dir://" + Path.Combine (dir, name), "name", name).Status);
+		}
+
+		[Fact]
+		public void ProductsKeepToTheNamedCatalogsAndPatchesSortByTheColumnAsked ()
+		{
+			string dir = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "rp-" + Guid.NewGuid ().ToString ("N"))).FullName;
+			try {
+				MountZypp (dir, "rp-one", true, "rp-y", "2", "rp-z", "1");
+				MountZypp (dir, "rp-two", false, "rp-x", "3");
+				Assert.Contains ("rp-product", daemon.Rug ("products", "rp-one").Output);
+				Assert.DoesNotContain ("rp-product", daemon.Rug ("products", "rp-two").Output);
+				// By name, not by the version beside it; by catalog, not by name.
+				Assert.Matches (@"rp-y[^\n]*\n[^\n]*rp-z", daemon.Rug ("patch-search", "-c", "rp-one", "rp-").Output);
+				Assert.Matches (@"rp-one[\s\S]*rp-two", daemon.Rug ("patch-search", "--sort-by-catalog", "rp-").Output);
+			} finally {
+				foreach (IService s in Daemon.Services.Services.Where (s => s.Uri.Contains (dir)))
+					Daemon.Services.Unmount (s.Uri);
+				Directory.Delete (dir, true);
+			}
 		}
 
 		[Fact]

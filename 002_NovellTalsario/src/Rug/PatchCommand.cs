@@ -260,17 +260,18 @@ namespace Novell.Talsario.Rug {
 
 			Formatter f = new Formatter (headers);
 
-			// Both branches set column 1 whatever showCatalog and sort are.
+			// Name is column 1 after the catalog column and column 0 without it; without the catalog
+			// column a sort by catalog sorts by name.
 			if (sort == SortOutput.ByName) {
 				if (showCatalog)
 					f.SortColumn = 1;
 				else
-					f.SortColumn = 1;
+					f.SortColumn = 0;
 			} else if (sort == SortOutput.ByCatalog) {
 				if (showCatalog)
-					f.SortColumn = 1;
+					f.SortColumn = 0;
 				else
-					f.SortColumn = 1;
+					f.SortColumn = 0;
 			}
 
 			// Duplicates are filtered after the empty check, so a list made only of duplicates
