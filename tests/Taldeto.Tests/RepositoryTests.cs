@@ -215,6 +215,17 @@ namespace Taldeto.Tests
 		}
 
 		[Fact]
+		public void DownloadOnlyFetchesTheDependenciesToo ()
+		{
+			string rce = "rce-" + Guid.NewGuid ().ToString ("N");
+			Directory.Move (Path.Combine (server.Directory, "rce"), Path.Combine (server.Directory, rce));
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("rce", server.Uri + rce + "/packages.xml", "name", "tr-rce").Status);
+			Rug ("subscribe", "tr-rce");
+			Assert.Contains ("Transaction Finished", Rug ("install", "-y", "--download-only", "tr-a").Output);
+			Assert.Contains (server.Log, l => l == "GET\t/" + rce + "/tr-b.rpm");
+		}
+
+		[Fact]
 		public void PackageBundleInstallsItsPackagesStaysAfterARestartAndIsVerifiedWhenTheyChange ()
 		{
 			Assert.Equal (ProgressStatus.Succeeded, Mount ("talsario", server.Uri).Status);

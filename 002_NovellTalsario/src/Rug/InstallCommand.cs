@@ -74,12 +74,10 @@ namespace Novell.Talsario.Rug {
 			IPackageManager pm = PackageManager;
 			ResolverInfo resolver = ResolveDeps(pm, installs, removals);
 
-			// Download-only hands over the caller's install list with no upgrades. The resolver's
-			// own upgrades and extra dependencies are not passed to the transaction, although they
-			// still appear in the listing.
+			// Download-only, too, hands over what the resolver listed: its installs with their
+			// dependencies, its upgrades and its removals.
 			if (downloadOnly) {
-				Transact(pm, resolver, installs, new ResolvableInfo[0], removals,
-						downloadOnly);
+				Transact(pm, resolver, downloadOnly);
 
 			} else {
 				Transact(pm, resolver, downloadOnly);
