@@ -191,7 +191,7 @@ namespace Novell.Talsario.Rug {
 				return;
 			}
 
-			status = ProgressRenderer.Render (trans.TransactionProgress);
+			status = ProgressRenderer.RenderTransaction (trans);
 			if (status == ProgressStatus.Finished) {
 				Console.WriteLine (GetString ("Transaction Finished"));
 			} else {
