@@ -83,13 +83,12 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
         }
 
         /// <summary>
-        /// Hashes on Id while Equals compares Name, Version and Arch, so two equal packages with
-        /// different Ids land in different hash buckets; keep both in step before using this type
-        /// as a dictionary key.
+        /// Hashes on Name, Version and Arch, as Equals compares them, so two equal packages with
+        /// different Ids land in the same hash bucket.
         /// </summary>
         public override int GetHashCode ()
         {
-            return (this.Id.GetHashCode ());
+            return (String.Format ("{0}-{1}-{2}", Name, Version, Arch).GetHashCode ());
         }
 
         /// <summary>
