@@ -288,21 +288,23 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		private void DownloadPatches (string path, ResolvableCatalog catalog)
 		{
 			// While patch files are downloaded, the global cache is forced on, and the previous
-			// value is restored afterwards. An exception here leaves it forced on.
+			// value is restored afterwards, also after an exception.
 			bool oldForceCache = WebCache.ForceCache;
 			WebCache.ForceCache = true;
 
-			using (Stream stream = Util.OpenMaybeCompressedFile (path, FileMode.Open)) {
-				XmlTextReader reader = new XmlTextReader (stream);
-				while (reader.Read ()) {
-					if (reader.NodeType == XmlNodeType.Element
-					    && reader.LocalName == "patch") {
-						ReadPatch (reader, catalog);
+			try {
+				using (Stream stream = Util.OpenMaybeCompressedFile (path, FileMode.Open)) {
+					XmlTextReader reader = new XmlTextReader (stream);
+					while (reader.Read ()) {
+						if (reader.NodeType == XmlNodeType.Element
+						    && reader.LocalName == "patch") {
+							ReadPatch (reader, catalog);
+						}
 					}
 				}
+			} finally {
+				WebCache.ForceCache = oldForceCache;
 			}
-
-			WebCache.ForceCache = oldForceCache;
 		}
 
 

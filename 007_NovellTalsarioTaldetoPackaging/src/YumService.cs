@@ -456,14 +456,16 @@ namespace Novell.Talsario.Taldeto.Packaging
 			// be in cache
 			bool saveCachePref = WebCache.ForceCache;
 			// Patch files named in patches.xml are expected in the cache already; this global flag
-			// is changed and restored without a finally, so an exception leaves it set.
+			// is restored in finally, so an exception does not leave it set.
 			WebCache.ForceCache = true;
 
-			foreach (DownloadProgress dp in patchesProgress.Children)
-				cache.Download (dp);
-
-			// restore the value of the cache pref to its original state
-			WebCache.ForceCache = saveCachePref;
+			try {
+				foreach (DownloadProgress dp in patchesProgress.Children)
+					cache.Download (dp);
+			} finally {
+				// restore the value of the cache pref to its original state
+				WebCache.ForceCache = saveCachePref;
+			}
 		}
 
 		// download and parse the repomd file

@@ -225,6 +225,26 @@ namespace Taldeto.Tests
 			Assert.Contains (server.Log, l => l == "GET\t/" + rce + "/tr-b.rpm");
 		}
 
+		/// <summary>
+		/// A refresh that fails on a patch file missing from the server leaves the next one
+		/// reading the server again: the update server's, then the YUM repository's.
+		/// </summary>
+		[Fact]
+		public void AMountAfterAMissingPatchFileReadsTheServerAgain ()
+		{
+			foreach (string [] c in new [] { new [] { "nu", "/repo/deb12" }, new [] { "yum", "" } }) {
+				string path = c [0] + "-" + Guid.NewGuid ().ToString ("N");
+				Directory.Move (Path.Combine (server.Directory, c [0]), Path.Combine (server.Directory, path));
+				string patches = Path.Combine (server.Directory, path + c [1] + "/repodata/patches.xml"), good = File.ReadAllText (patches);
+				File.WriteAllText (patches, good.Replace ("tr-fix-1.xml", "tr-none.xml"));
+				// Older than the file written back, so the cache does not answer for that one.
+				File.SetLastWriteTime (patches, DateTime.Now.AddHours (-1));
+				Assert.Equal (ProgressStatus.Failed, Mount (c [0], server.Uri + path, "name", path).Status);
+				File.WriteAllText (patches, good);
+				Assert.Equal (ProgressStatus.Succeeded, Mount (c [0], server.Uri + path, "name", path).Status);
+			}
+		}
+
 		[Fact]
 		public void PackageBundleInstallsItsPackagesStaysAfterARestartAndIsVerifiedWhenTheyChange ()
 		{
