@@ -62,9 +62,14 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		public override Progress Refresh ()
 		{
 			// The catalogs from the previous refresh are dropped before refreshing, so stale
-			// catalogs do not stay in BundleManager next to the new ones.
-			Remove ();
-			return Refresh (false);
+			// catalogs do not stay in BundleManager next to the new ones; a refresh still running
+			// keeps its catalogs and is returned.
+			lock (this) {
+				if (refreshProgress != null)
+					return refreshProgress;
+				Remove ();
+				return Refresh (false);
+			}
 		}
 
 		~NUService ()

@@ -64,11 +64,15 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 		public override Progress Refresh ()
 		{
-			// Unlike yum, every refresh drops the catalog first, even if a refresh is already in
-			// progress.
-			Remove ();
+			// Unlike yum, every refresh drops the catalog first; a refresh still running keeps its
+			// catalog and is returned.
+			lock (this) {
+				if (refreshProgress != null)
+					return refreshProgress;
+				Remove ();
 
-			return Refresh (false);
+				return Refresh (false);
+			}
 		}
 
 		//
