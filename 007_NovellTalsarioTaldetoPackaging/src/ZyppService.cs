@@ -143,10 +143,15 @@ namespace Novell.Talsario.Taldeto.Packaging
 			catalog.DisplayName = name;
 			catalog.Service = this;
 
-			Backend.Current.ParseMetadata ("zypp", typeof (ZyppPackage), uri, uri, catalog);
-			// add the packages & patches to the catalog manager
-			BundleManager.Add (catalog);
-			RedCarpetBackend.UpdatePatchStatus();		// find out new status of patches
+			try {
+				Backend.Current.ParseMetadata ("zypp", typeof (ZyppPackage), uri, uri, catalog);
+				// add the packages & patches to the catalog manager
+				BundleManager.Add (catalog);
+				RedCarpetBackend.UpdatePatchStatus();		// find out new status of patches
+			} catch (Exception e) {
+				// A failed progress stays failed, so the Finish below leaves it so.
+				refreshProgress.Fail (e.Message);
+			}
 			lock (this) {
 				refreshProgress.Finish ();
 				refreshProgress = null;
