@@ -424,20 +424,26 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		public override void Transact (TransactionProgress progress,
 			IResolvable[] installs, IResolvable[] upgrades, IResolvable[] removals, TransactionFlags flags)
 		{
-			// The transaction lock is not released here: the Stopped handler releases it when the
-			// helper finishes, so it stays held for the whole asynchronous transaction, including
-			// waits for a media change.
+			// The transaction lock is released here only if the transaction does not start: else
+			// the Stopped handler releases it when the helper finishes, so it stays held for the
+			// whole asynchronous transaction, including waits for a media change.
 			SqlTransaction.Lock ();
-			SqlTransaction.Populate (installs, upgrades, removals);
-			RedCarpetTransactionProgress p = (progress as RedCarpetTransactionProgress);
-			// While IgnoreChanges is true the transaction is in progress; it is cleared in the
-			// Stopped handler.
-			IgnoreChanges = true;
-			p.Stopped += delegate (Progress t) {
+			try {
+				SqlTransaction.Populate (installs, upgrades, removals);
+				RedCarpetTransactionProgress p = (progress as RedCarpetTransactionProgress);
+				// While IgnoreChanges is true the transaction is in progress; it is cleared in the
+				// Stopped handler.
+				IgnoreChanges = true;
+				p.Stopped += delegate (Progress t) {
+					IgnoreChanges = false;
+					SqlTransaction.Unlock ();
+				};
+				p.Start (flags);
+			} catch {
 				IgnoreChanges = false;
 				SqlTransaction.Unlock ();
-			};
-			p.Start (flags);
+				throw;
+			}
 		}
 
 		public static void UpdatePatchStatus ()
@@ -660,7 +666,13 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				psi.Arguments = argsBuilder.ToString ();
 				StartInfo = psi;
 
-				Start ();
+				// A helper that does not start never exits, so the lock is released here.
+				try {
+					Start ();
+				} catch {
+					Database.ReleaseLock (false);
+					throw;
+				}
 			}
 
 			void Output (object sender, EventArgs a)
