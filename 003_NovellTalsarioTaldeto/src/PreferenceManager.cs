@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Security.Principal;
 
+using Mono.Unix;
 using Mono.Unix.Native;
 
 using log4net;
@@ -170,15 +171,16 @@ namespace Novell.Talsario.Taldeto {
 			if (!Directory.Exists (System.IO.Path.GetDirectoryName (filename)))
 				Directory.CreateDirectory (System.IO.Path.GetDirectoryName (filename));
 			
-			using (StreamWriter sw = new StreamWriter (filename))
-				sw.Write (guid);
-
-			// The file is written before chmod, so it briefly has the default permissions from the
-			// process umask.
+			// The file gets its permissions before the ID is written, also when it exists already,
+			// so no other user can read the ID in between.
 			FilePermissions perm = FilePermissions.S_IRUSR | FilePermissions.S_IWUSR;
 			if (worldReadable)
 				perm |= FilePermissions.S_IRGRP | FilePermissions.S_IROTH;
-			Syscall.chmod (filename, perm);
+			using (UnixStream us = new UnixFileInfo (filename).Create (perm)) {
+				us.Protection = perm;
+				using (StreamWriter sw = new StreamWriter (us))
+					sw.Write (guid);
+			}
 
 			return guid;
 		}
