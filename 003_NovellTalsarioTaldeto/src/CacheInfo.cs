@@ -39,7 +39,7 @@ namespace Novell.Talsario.Taldeto {
                         }
 
                         this.compressed = info.GetBoolean ("compressed");
-                        this.expectedLength = info.GetInt32 ("expectedLength");
+                        this.expectedLength = info.GetInt64 ("expectedLength");
                         this.headers = (WebHeaderCollection)
                                 info.GetValue ("headers", typeof (WebHeaderCollection));
                         this.contentFilePath = info.GetString ("contentFile");
