@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Collections;
+using System.Text.RegularExpressions;
 
 using Novell.Talsario.Utility;
 using log4net;
@@ -236,6 +237,7 @@ namespace Novell.Talsario.Taldeto {
 			if (content [section] == null)
 				return;
 
+			dirty = true;
 			((Hashtable) content [section]).Remove (key);
 		}
 
@@ -285,9 +287,8 @@ namespace Novell.Talsario.Taldeto {
 			key = line.Substring (0, idx);
 			value = line.Substring (idx + 1);
 
-			value = value.Replace ("\\n", "\n");
-			value = value.Replace ("\\r", "\r");
-			value = value.Replace ("\\", "\\");
+			// One pass, so an escaped backslash is not read as the start of another escape.
+			value = Regex.Replace (value, @"\\([nr\\])", m => m.Groups [1].Value == "n" ? "\n" : m.Groups [1].Value == "r" ? "\r" : "\\");
 		}
 
 		void Parse ()
@@ -307,7 +308,7 @@ namespace Novell.Talsario.Taldeto {
 					if (section == null) {
 						Console.WriteLine (GettextCatalog.GetString ("Key '{0}' and value '{1}' are not in a section"),
 								   key, value);
-					} else {
+					} else if (key != null) {
 						if (content [section] == null) {
 							content [section] = CreateHashtable ();
 						}
@@ -322,7 +323,9 @@ namespace Novell.Talsario.Taldeto {
 		void MaybeParse ()
 		{
 			if (!File.Exists (filename)) {
-				Reset ();
+				// Values set before the file is first saved are kept.
+				if (content == null)
+					Reset ();
 				return;
 			}
 			
@@ -346,10 +349,10 @@ namespace Novell.Talsario.Taldeto {
 					string key = (string) obj2;
 					string value = (string) hashtable [key];
 
-					// apply the escaping
+					// apply the escaping; backslashes first, so the escapes added next are not doubled
+					value = value.Replace ("\\", "\\\\");
 					value = value.Replace ("\n", "\\n");
 					value = value.Replace ("\r", "\\r");
-					value = value.Replace ("\\", "\\");
 
 					writer.WriteLine ("{0}={1}", key, value);
 				}
