@@ -186,8 +186,12 @@ namespace Novell.Talsario.Taldeto
 			string header = String.Format ("-----BEGIN {0}-----", type);
 			string footer = String.Format ("-----END {0}-----", type);
 
-			loc = pem.IndexOf (header) + header.Length;
-			int end = pem.IndexOf (footer, loc);
+			int start = pem.IndexOf (header);
+			loc = start + header.Length;
+			int end = start < 0 ? -1 : pem.IndexOf (footer, loc);
+			// Without the header and footer it is no PEM; the caller then imports nothing.
+			if (end < 0)
+				return null;
 			string s = pem.Substring (loc, (end - loc));
 			return Convert.FromBase64String (s);
 		}
@@ -312,7 +316,12 @@ namespace Novell.Talsario.Taldeto
 				log.Info (GettextCatalog.GetString ("Loading trusted certificates..."));
 				foreach (string file in Directory.GetFiles ("/etc/taldeto/trusted-certs")) {
 					if (file != "." && file != "..") {
-						LoadCertificatesFromFile (file);
+						// A file that is not a certificate is skipped rather than stopping the start.
+						try {
+							LoadCertificatesFromFile (file);
+						} catch (Exception e) {
+							log.Warn (String.Format ("Failed to load certificate {0}: {1}", file, e.Message));
+						}
 					}
 				}
 			}

@@ -105,6 +105,7 @@ namespace Taldeto.Tests
 			string tmp = Path.GetTempFileName ();
 			Run.Program ("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=taldeto-test -keyout " + tmp + ".key -outform DER -out " + dir + "/test.cer");
 			byte [] der = File.ReadAllBytes (dir + "/test.cer");
+			File.WriteAllText (dir + "/bad.crt", "not a certificate");
 			try {
 				daemon.Restart ();
 				string store = "/usr/share/.mono/certs/Trust";
@@ -112,6 +113,7 @@ namespace Taldeto.Tests
 			} finally {
 				File.Delete (dir + "/test.cer");
 				File.Delete (tmp + ".key");
+				File.Delete (dir + "/bad.crt");
 			}
 		}
 
