@@ -142,7 +142,10 @@ namespace Novell.Talsario.Taldeto {
 		
 		public Identity Authorize (string username, string password)
 		{
-			Identity id = Lookup (username) as Identity;
+			// The backends are asked directly: Lookup answers only a caller with a principal, which
+			// one logging in has not yet.
+			IIdentityBackend backend = LookupBackend (username);
+			Identity id = backend == null ? null : backend.Lookup (username);
 
 			if (id != null && id.Password == password) {
 				return id;
