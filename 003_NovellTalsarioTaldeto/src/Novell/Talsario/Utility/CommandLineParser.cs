@@ -229,9 +229,9 @@ namespace Novell.Talsario.Utility
                     // info is still null here, so only general options are matched before the
                     // command.
                     opt = ParseOption (info, arg);
-                    // An option that already has a value (given with = or a bool flag) needs
-                    // nothing more; otherwise the next argument is its value.
-                    if (opt != null && opt.Value != null) {
+                    // An option given with = or a bool flag needs nothing more; otherwise the next
+                    // argument is its value, even when the option holds one already.
+                    if (opt != null && (opt.ValueType == typeof (Boolean) || arg.IndexOf ('=') >= 0)) {
                         continue;
                     } else if (opt != null) {
                         // The current state is saved so that parsing returns to it once the value
@@ -256,7 +256,7 @@ namespace Novell.Talsario.Utility
                         Environment.Exit (0);
                     }
                     opt = ParseOption (info, arg);
-                    if (opt != null && opt.Value != null) {
+                    if (opt != null && (opt.ValueType == typeof (Boolean) || arg.IndexOf ('=') >= 0)) {
                         continue;
                     } else if (opt != null) {
                         stack.Push (state);
