@@ -79,18 +79,18 @@ namespace Novell.Talsario.Taldeto {
 						return ! regex.IsMatch (val);
 				
 				case QueryType.Contains:
-					// A null property value throws here because IndexOf calls a method on it.
-					return IndexOf (val);
+					// A null property value fails these as it fails Equal and NotEqual.
+					return val != null && IndexOf (val);
 
 				case QueryType.NotContains:
-					return ! IndexOf (val);
+					return val != null && ! IndexOf (val);
 
 				case QueryType.ContainsWord:
-					// Word matching ignores IgnoreCase and is always case-sensitive.
-					return IndexOfWord (val, value) != -1;
+					// With IgnoreCase, value is lowercased already, so the property text is too.
+					return val != null && IndexOfWord (ignoreCase ? val.ToLower () : val, value) != -1;
 
 				case QueryType.NotContainsWord:
-					return IndexOfWord (val, value) == -1;
+					return val != null && IndexOfWord (ignoreCase ? val.ToLower () : val, value) == -1;
 			}
 
 			throw new ArgumentException (
