@@ -545,11 +545,11 @@ namespace Novell.Talsario.Taldeto
 			if (uri.Scheme != "file")
 				return null;
 
-			if (File.Exists (uri.AbsolutePath))
-				return uri.AbsolutePath;
+			if (File.Exists (uri.LocalPath))
+				return uri.LocalPath;
 			else
 				throw new ZenException (GettextCatalog.GetString ("File not found: {0}"), 
-							uri.AbsolutePath);
+							uri.LocalPath);
 		}
 
 		/// <summary>
