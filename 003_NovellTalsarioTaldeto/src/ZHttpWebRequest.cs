@@ -153,6 +153,9 @@ namespace Novell.Talsario.Taldeto
 			if (response.ContentEncoding == "gzip") {
 				return new ICSharpCode.SharpZipLib.GZip.GZipInputStream (response.GetResponseStream ());
 			}
+			if (response.ContentEncoding == "deflate") {
+				return new ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream (response.GetResponseStream ());
+			}
 			return response.GetResponseStream ();
 		}
 
