@@ -79,7 +79,11 @@ namespace Novell.Talsario.Taldeto
 
 		public override string MapPath (string path)
 		{
-			return path.Replace (GetAppPath (), GetAppPathTranslated ());
+			// Only the leading application path is mapped; a root "/" keeps the slash after it.
+			string app = GetAppPath ();
+			if (!path.StartsWith (app))
+				return path;
+			return GetAppPathTranslated () + path.Substring (app.TrimEnd ('/').Length);
 		}
 
 		public override string GetHttpVersion ()
