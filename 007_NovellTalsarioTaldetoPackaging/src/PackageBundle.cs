@@ -283,14 +283,14 @@ namespace Novell.Talsario.Taldeto.Packaging
 		/// <param name="pkgs"></param>
 		private void FilterRemovals(ArrayList pkgs)
 		{
-			foreach (ZenPackage p in ((ArrayList)pkgs.Clone()))
+			foreach (Package p in ((ArrayList)pkgs.Clone()))
 			{
 				foreach (Bundle b in ((Catalog)BundleManager.SystemCatalog).Bundles)
 				{
 					PackageBundle pkgBundle = b as PackageBundle;
-					if (pkgBundle != null)
+					if (pkgBundle != null && pkgBundle.Id != Id)
 					{
-						foreach (ZenPackage zp in pkgBundle.Packages)
+						foreach (Package zp in pkgBundle.Packages)
 						{
 							if (zp.Equals(p))
 							{
@@ -396,8 +396,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 			toRemove = new ArrayList(result.Removals);
 
 			// Removals are filtered after the member check above. This keeps packages still listed
-			// by any installed PackageBundle. Note that this bundle, if installed, is itself in
-			// the system catalog.
+			// by any other installed PackageBundle; the installed version of this bundle is not
+			// counted.
 			FilterRemovals(toRemove);
 
 			MultiProgress multi = new MultiProgress("Preparing Bundle");
@@ -482,14 +482,21 @@ namespace Novell.Talsario.Taldeto.Packaging
 					return;
 				}
 				
-				// Removal resolves against only the installed non-freshen members. Whatever the
-				// resolver adds to the removals, such as dependents, is taken as it is and is not
-				// run through FilterRemovals.
+				// Removal resolves against only the installed non-freshen members. The removals,
+				// with whatever the resolver adds such as dependents, are run through
+				// FilterRemovals, so members of another installed bundle stay.
 				ResolverResult result = PackageManager.Resolve(new IResolvable[0], new IResolvable[0], installedPkgs.ToResolvables());
+
+				if (!result.IsSuccessful)
+				{
+					progress.Fail(result.FailureInfo);
+					return;
+				}
 
 				toInstall = new ArrayList();
 				toUpgrade = new ArrayList();
 				toRemove = new ArrayList(result.Removals);
+				FilterRemovals(toRemove);
 			}
 
 			TransactionFlags zpmFlags = 0;
@@ -607,9 +614,10 @@ namespace Novell.Talsario.Taldeto.Packaging
 						throw new ZenException(GettextCatalog.GetString("Package with id '{0}' was not found."), reader["id"]);
 					}
 					
-					// The package objects from allPackages are changed in place, not cloned, so
-					// freshen and install-type flags are shared with every bundle that references
+					// Each bundle gets its own clone of the package from allPackages, so freshen
+					// and install-type flags are not shared with other bundles that reference
 					// the same id.
+					zpkg = (ZenPackage)zpkg.Clone();
 					zpkg.IsFreshen = reader["freshen"] == "1";
 					zpkg.IsInstallOnly = reader["installType"] == "install";
 					zpkg.AddBundle(this);
@@ -640,10 +648,18 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 			ResolvableCatalog installedPkgs = GetInstalledPackages(true);
 
-			// Freshen packages are not counted among installed ones but are counted in packages.
-			// So a bundle with freshen members reports MISSING_PACKAGES even when everything it
-			// can install is present.
-			if (installedPkgs.Count < packages.Count)
+			// Freshen packages are counted neither among installed ones nor in the members
+			// wanted, as a freshen member is installed only when an older copy was.
+			int wanted = 0;
+			foreach (ZenPackage zp in packages)
+			{
+				if (!zp.IsFreshen)
+				{
+					wanted++;
+				}
+			}
+
+			if (installedPkgs.Count < wanted)
 			{
 				Status = BundleStatus.MISSING_PACKAGES;
 			}
@@ -714,9 +730,9 @@ namespace Novell.Talsario.Taldeto.Packaging
         public static void Save() 
         {
         	string path = Path.Combine(PACKAGE_LOCK_PATH, PACKAGE_LOCK_NAME);
-        	// OpenOrCreate does not truncate, so if the existing file is longer than the new empty
-        	// locks document, its old tail bytes remain after the new content.
-        	Stream stream = File.Open(path, FileMode.OpenOrCreate);
+        	// Create truncates an existing file, so none of its old bytes remain after the new
+        	// content.
+        	Stream stream = File.Open(path, FileMode.Create);
         	
         	XmlTextWriter writer = new XmlTextWriter(stream, null);
         	writer.WriteStartDocument();

@@ -260,6 +260,40 @@ namespace Taldeto.Tests
 			Assert.Matches (@"\* \| TR bundles \| TR\s+\| 1\s+\| package", Rug ("bundle-list", "-c").Output);
 		}
 
+		/// <summary>
+		/// tr takes tr-c only to freshen it, though the patch bundle read after it takes it as it
+		/// is; trb has tr-b alone; version 2 of tr leaves tr-a out.
+		/// </summary>
+		[Fact]
+		public void PackageBundleKeepsItsOwnFlagsAndLeavesWhatAnotherBundleHas ()
+		{
+			string doc = "repo/getBundleInfo/" + Daemon.Target, xml = File.ReadAllText (Path.Combine (server.Directory, doc)).Replace ("pkg-tr-b\"/></payload>",
+				"pkg-tr-b\"/><package-ref id=\"pkg-tr-c\" freshen=\"1\"/></payload>").Replace ("</bundles>", "<bundle guid=\"bundle-tr-b\"><type>package</type><name>trb</name>" +
+				"<displayName>TRB</displayName><description>tr-b</description><version>1</version><hidden>false</hidden><explorable>true</explorable><latest>true</latest>" +
+				"<payload ostarget=\"" + Daemon.Target + "\"><package-ref id=\"pkg-tr-b\"/></payload></bundle></bundles>");
+			server.Write (doc, xml);
+			server.Write ("repo/getCatalogInfo", File.ReadAllText (Path.Combine (server.Directory, "repo/getCatalogInfo")).Replace ("</bundles>", "<bundle guid=\"bundle-tr-b\"/></bundles>"));
+			Assert.Equal (ProgressStatus.Succeeded, Mount ("talsario", server.Uri).Status);
+			Rug ("subscribe", "tr-bundles");
+			Rug ("bundle-install", "-y", "tr");
+			Rug ("bundle-install", "-y", "trb");
+			Assert.True (Installed ("tr-a") && Installed ("tr-b") && !Installed ("tr-c"));
+			// Installing tr-c, which tr only freshens, verifies the installed bundles.
+			Assert.Equal (0, Rug ("install", "-y", "tr-c").ExitCode);
+			Assert.Equal (new [] { (int) BundleStatus.Installed, (int) BundleStatus.Installed },
+				Bundles.GetPublicBundles (Bundles.SystemCatalog).Where (b => b.Id.StartsWith ("bundle-tr")).Select (b => (int) b.Status));
+
+			server.Write (doc, xml.Replace ("and tr-b</description><version>1", "and tr-b</description><version>2").Replace ("<package-ref id=\"pkg-tr-a\"/>", ""));
+			IProgress p = Services.Refresh ();
+			Daemon.WaitUntil (() => p.IsStopped, "the refresh");
+			Assert.Contains ("Successfully upgraded bundles", Rug ("bundle-upgrade", "-y").Output);
+			Assert.False (Installed ("tr-a"));
+			Assert.Contains ("Bundle transaction was successful", Rug ("bundle-remove", "-y", "tr").Output);
+			Assert.True (Installed ("tr-b"));
+			// Removed here: Dispose erases the packages first, which can fail the removal.
+			Rug ("bundle-remove", "-y", "trb");
+		}
+
 		[Fact]
 		public void PatchBundleIsCopiedWhereOnlineUpdateLooksAndApplied ()
 		{
