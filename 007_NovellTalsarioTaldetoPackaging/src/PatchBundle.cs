@@ -42,12 +42,23 @@ namespace Novell.Talsario.Taldeto.Packaging
 		}
 
 		/// <summary>
-		/// Only the base state is restored, so fields such as patchName, scripts and cache stay
-		/// unset after deserialization.
+		/// The patch's name, file, product and scripts are restored, and a new cache is made.
+		/// Bundles stored before these were kept have none of them.
 		/// </summary>
 		public PatchBundle(SerializationInfo info, StreamingContext context)
 			: base(info, context)
 		{
+			cache = new WebCache();
+			cache.User = PreferenceManager.GetDeviceID();
+			cache.Password = PreferenceManager.GetSecret();
+			scripts = new ArrayList();
+			try {
+				patchName = info.GetString("patch-name");
+				patchFileName = info.GetString("patch-file-name");
+				productName = info.GetString("product-name");
+				scripts = (ArrayList) info.GetValue("patch-scripts", typeof(ArrayList));
+			} catch (SerializationException) {
+			}
 		}
 
 		// Bundle Methods
@@ -110,8 +121,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 		}
 
 		/// <summary>
-		/// Returns null if the ProdDB folder is missing; otherwise the list always ends with
-		/// PatchBase, so it is never empty.
+		/// The list always ends with PatchBase, so it is never empty; it is only PatchBase when the
+		/// ProdDB folder is missing.
 		/// </summary>
 		private string[] GetYastBases(string productName)
 		{
@@ -119,7 +130,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 			string prodDbDir = "/var/adm/YaST/ProdDB";
 			if (!Directory.Exists(prodDbDir)) {
-				return null;
+				return new string[] { PatchBase };
 			}
 
 			// Iterate over all the base files under ProdDB
@@ -305,57 +316,59 @@ namespace Novell.Talsario.Taldeto.Packaging
 				throw new ZenException(GettextCatalog.GetString("Another transaction is already running."));
 			}
 
-			// Transaction.Allow is only reached on normal return; if anything in between throws,
-			// the block remains.
+			// Transaction.Allow runs in the finally block, so the block is released even if
+			// anything in between throws.
 			Transaction.Block();
 
-			string cmdLineBase;
-			if (product.Name == "SUSE LINUX") {
-				// Contrary to documentation, online_update needs the name and not the filename...
-				cmdLineBase = patchName;
-			} else {
-				cmdLineBase = patchFileName;
+			try {
+				string cmdLineBase;
+				if (product.Name == "SUSE LINUX") {
+					// Contrary to documentation, online_update needs the name and not the filename...
+					cmdLineBase = patchName;
+				} else {
+					cmdLineBase = patchFileName;
+				}
+
+				string cmdLine;
+				// The -n flag is added only when signatures are not required.
+				if (PreferenceManager.GetBoolean("require-signatures")) {
+					cmdLine = String.Format("-i -f -S {0}", QuoteArgument(cmdLineBase));
+				} else {
+					cmdLine = String.Format("-n -i -f -S {0}", QuoteArgument(cmdLineBase));
+				}
+
+				ProcessStartInfo psi =
+					new ProcessStartInfo("/usr/bin/online_update", cmdLine);
+				ProcessProgress pp = new ProcessProgress("online_update process", psi);
+				pp.GotOutput += HandlePatchInstallOutput;
+				pp.Start();
+				pp.WaitForStop();
+
+				// Verify the full list of patches: the patch is installed unless it is still listed
+				status = BundleStatus.Installed;
+				psi = new ProcessStartInfo("/usr/bin/online_update", "-I");
+				pp = new ProcessProgress("online_update process", psi);
+				pp.GotOutput += HandlePatchVerifyOutput;
+				pp.Start();
+				pp.WaitForStop();
+
+				// Only the verify run's exit code is checked; the install run's code is not looked at.
+				if (pp.ExitCode != 0) {
+					status = BundleStatus.Unknown;
+					progress.Fail(String.Format(
+							GettextCatalog.GetString("Could not install patch \"{0}\": online_update exited with code {1}"),
+							patchName, pp.ExitCode));
+				} else if (status != BundleStatus.Installed) {
+					progress.Fail(String.Format(
+							GettextCatalog.GetString("Could not install patch \"{0}\""),
+							patchName));
+				} else {
+					progress.Finish();
+					OnTransacted();
+				}
+			} finally {
+				Transaction.Allow();
 			}
-
-			string cmdLine;
-			// The -n flag is added only when signatures are not required.
-			if (PreferenceManager.GetBoolean("require-signatures")) {
-				cmdLine = String.Format("-i -f -S {0}", QuoteArgument(cmdLineBase));
-			} else {
-				cmdLine = String.Format("-n -i -f -S {0}", QuoteArgument(cmdLineBase));
-			}
-
-			ProcessStartInfo psi =
-				new ProcessStartInfo("/usr/bin/online_update", cmdLine);
-			ProcessProgress pp = new ProcessProgress("online_update process", psi);
-			pp.GotOutput += HandlePatchInstallOutput;
-			pp.Start();
-			pp.WaitForStop();
-
-			// Verify the full list of patches: the patch is installed unless it is still listed
-			status = BundleStatus.Installed;
-			psi = new ProcessStartInfo("/usr/bin/online_update", "-I");
-			pp = new ProcessProgress("online_update process", psi);
-			pp.GotOutput += HandlePatchVerifyOutput;
-			pp.Start();
-			pp.WaitForStop();
-
-			// Only the verify run's exit code is checked; the install run's code is not looked at.
-			if (pp.ExitCode != 0) {
-				status = BundleStatus.Unknown;
-				progress.Fail(String.Format(
-						GettextCatalog.GetString("Could not install patch \"{0}\": online_update exited with code {1}"),
-						patchName, pp.ExitCode));
-			} else if (status != BundleStatus.Installed) {
-				progress.Fail(String.Format(
-						GettextCatalog.GetString("Could not install patch \"{0}\""),
-						patchName));
-			} else {
-				progress.Finish();
-				OnTransacted();
-			}
-
-			Transaction.Allow();
 		}
 
 		public override void Remove(Progress progress, BundleTransactionFlags flags)
@@ -366,6 +379,10 @@ namespace Novell.Talsario.Taldeto.Packaging
 		public override void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			base.GetObjectData(info, context);
+			info.AddValue("patch-name", patchName);
+			info.AddValue("patch-file-name", patchFileName);
+			info.AddValue("product-name", productName);
+			info.AddValue("patch-scripts", scripts);
 		}
 
 		// Aux functions

@@ -22,6 +22,7 @@ namespace Taldeto.Tests
 	{
 		static readonly string [] Names = { "tr-a", "tr-b", "tr-c" };
 		const string PatchBundleId = "bundle-tr-patch";
+		const string ProdDB = "/var/adm/YaST/ProdDB";
 		Daemon daemon;
 		ManagementServer server = new ManagementServer ("PackageServer");
 		string signatures;
@@ -81,6 +82,8 @@ namespace Taldeto.Tests
 			server.Dispose ();
 			if (Directory.Exists ("/var/lib/YaST2"))
 				Directory.Delete ("/var/lib/YaST2", true);
+			if (Directory.Exists (ProdDB + ".tr"))
+				Directory.Move (ProdDB + ".tr", ProdDB);
 			if (erased)
 				daemon.RpmDatabaseChanged ();
 		}
@@ -297,6 +300,8 @@ namespace Taldeto.Tests
 		[Fact]
 		public void PatchBundleIsCopiedWhereOnlineUpdateLooksAndApplied ()
 		{
+			// A device without YaST's product database takes the default folder.
+			Directory.Move (ProdDB, ProdDB + ".tr");
 			Assert.Equal (ProgressStatus.Succeeded, Mount ("talsario", server.Uri).Status);
 			Rug ("subscribe", "tr-bundles");
 
