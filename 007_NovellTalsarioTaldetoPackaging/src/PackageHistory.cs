@@ -195,13 +195,15 @@ namespace Novell.Talsario.Taldeto.Packaging
 		/// after a specified date</summary>
 		public static PackageHistoryEntry [] GetEntries (string name, DateTime since)
 		{
+			if (since.Kind == DateTimeKind.Unspecified)
+				since = DateTime.SpecifyKind (since, DateTimeKind.Local);
 			SqliteParameter param = new SqliteParameter ("name", DbType.String);
 			param.Value = name;
 			// The name is bound as a parameter. The date is formatted into the SQL text as an
 			// integer, so it cannot carry quotes.
 			return QueryEntries (string.Format (
 					"SELECT * FROM taldeto_package_history WHERE" +
-					" date >= {0} AND new_name = ?",
+					" date >= {0} AND name = ?",
 					NativeConvert.FromDateTime (since)), param);
 		}
 

@@ -149,9 +149,9 @@ namespace Novell.Talsario.Taldeto.Packaging
 			
 			foreach (PackageHistoryFile file in files) {
 				if (file.Target != null) {
-					// Entries with a Target are recreated as symlinks instead of being copied
-					// back.
-					Syscall.symlink (file.Name, file.Target);
+					// Entries with a Target are recreated as symlinks at Name, pointing to Target,
+					// instead of being copied back.
+					Syscall.symlink (file.Target, file.Name);
 					continue;
 				}
 					

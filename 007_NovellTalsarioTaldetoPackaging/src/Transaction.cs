@@ -451,7 +451,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 					// we expect directories to not be the same size, but no need to back them up
 					// we don't know about config files, and some rpms have config files that 
 					// might not have anything to do with their name, so need to back them up all
-					if (!fileInfo.IsDirectory && fileInfo.Exists && fileInfo.Length != pkgFile.Size) {
+					if (fileInfo.Exists && !fileInfo.IsDirectory && fileInfo.Length != pkgFile.Size) {
 						PackageHistoryFile pkgHistFile;
 						pkgHistFile.Name = pkgFile.Name;
 						pkgHistFile.BackupName = RollbackManager.BackupFile (pkgFile.Name);

@@ -244,11 +244,13 @@ namespace Taldeto.Tests
 			Rug ("set-prefs rollback true");
 			Rug ("install -y tt-a");
 			File.WriteAllText ("/usr/share/tt-b/tt-b.txt", "changed by hand\n");
+			File.Delete ("/usr/share/tt-a/tt-a.txt");
 			Thread.Sleep (1100);
 			Rug ("checkpoint-add tt-cp");
 			Thread.Sleep (1100);
 			Rug ("remove -y tt-b");
 			Assert.Contains (Packages.QueryLog ("Name", "is", "tt-b"), e => e.Action == "removal" && e.InitialVersion == "1.0-1");
+			Assert.Contains (PackageHistory.GetEntries ("tt-b"), e => e.Operation == PackageOperation.Removal && e.Old.Version == "1.0");
 
 			PackageInfo [] installs, removals;
 			Packages.GetRollbackActions (Packages.LookupCheckPoint ("tt-cp").Date, out installs, out removals);
