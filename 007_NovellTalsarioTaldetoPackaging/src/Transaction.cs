@@ -367,6 +367,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 					log.Error ("Transaction failed: " + transactionProgress.GetError());
 				}
 			} catch (Exception e) {
+				// The transaction fails, as a start that throws does, so its waiters go on.
+				transactionProgress.Fail (e, e.Message);
 				// Rethrowing this way resets the stack trace of the original exception.
 				throw e;
 			} finally {
