@@ -197,7 +197,7 @@ namespace Taldeto.Tests
 		public void LocksAreAddedListedAndDeletedAndALockedBundleIsNotUpgraded ()
 		{
 			Rug ("bundle-install", "-y", "motd");
-			Assert.Contains ("Bundle lock was successfully added.", Rug ("bundle-lock-add", "-c", "extras", "motd").Output);
+			Assert.Contains ("Bundle lock was successfully added.", Rug ("bundle-lock-add", "-c", "other", "-c", "extras", "motd").Output);
 			Assert.Matches (@"(?m)^1\s+\| motd\s+\| \*\s+\| extras$", Rug ("bundle-lock-list").Output);
 
 			OfferVersion2 ();

@@ -331,10 +331,9 @@ namespace Novell.Talsario.Utility {
 					// See if we have a general option
 					option = ParseOption (command, arg);
 					if (option != null) {
-						// A null Value means the option has no value yet, so the next argument is
-						// its value. Options already holding a value, such as a bool flag or a
-						// default, take none.
-						if (option.Value == null) {
+						// An option given with = or a bool flag takes no more; otherwise the next
+						// argument is its value, even when the option holds one already.
+						if (option.ValueType != typeof (bool) && arg.IndexOf ('=') < 0) {
 							// Option requires an argument
 							stack.Push(state);
 							state = ParseState.OptionValue;
@@ -368,7 +367,7 @@ namespace Novell.Talsario.Utility {
 					option = ParseOption (command, arg);
 					if (option != null) {
 						// Check if the option expects some args
-						if (option.Value == null || ( option.Value != null && option.Value.GetType().GetInterface("IList") != null )) {
+						if ((option.ValueType != typeof (bool) && arg.IndexOf ('=') < 0) || ( option.Value != null && option.Value.GetType().GetInterface("IList") != null )) {
 							// Option expects args
 							stack.Push(state);
 							state = ParseState.OptionValue;
