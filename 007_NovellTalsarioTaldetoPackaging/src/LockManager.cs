@@ -83,14 +83,14 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			
 			ResolvableDep spec = resolvableLock.Dependency;
 			
-			name_param.Value        = Database.SqlString (spec.Name);
-			version_param.Value     = Database.SqlString (spec.Version);
-			release_param.Value     = Database.SqlString (spec.Release);
+			name_param.Value        = spec.Name;
+			version_param.Value     = spec.Version;
+			release_param.Value     = spec.Release;
 			epoch_param.Value       = spec.Epoch;
 			arch_param.Value        = (int) spec.Arch;
 			relation_param.Value    = (int) spec.Operation;
-			catalog_param.Value     = Database.SqlString (resolvableLock.Catalog);
-			glob_param.Value        = Database.SqlString (resolvableLock.Glob);
+			catalog_param.Value     = resolvableLock.Catalog;
+			glob_param.Value        = resolvableLock.Glob;
 			importance_param.Value  = (int) resolvableLock.Importance;
 			// Stored as an integer because SQLite has no boolean type, and read back through
 			// Convert.ToBoolean.
