@@ -600,8 +600,9 @@ namespace Novell.Talsario.Taldeto.Packaging
 			ArrayList pkgs = new ArrayList();
 
 			// Reading stops at the end of the payload element, so the reader is left just past it
-			// for the caller.
-			while (reader.Read())
+			// for the caller. An empty payload element has no end tag to stop at, and no packages.
+			bool empty = reader.IsEmptyElement;
+			while (!empty && reader.Read())
 			{
 				string name = reader.LocalName;
 

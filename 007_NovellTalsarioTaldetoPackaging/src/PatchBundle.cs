@@ -417,7 +417,9 @@ namespace Novell.Talsario.Taldeto.Packaging
 				}
 				return;
 			}
-			while (reader.Read()) {
+			// An empty payload element has no end tag to stop at.
+			bool empty = reader.IsEmptyElement;
+			while (!empty && reader.Read()) {
 				string localName = reader.LocalName;
 				if (reader.NodeType == XmlNodeType.Element) {
 					string text = localName;
