@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Xml;
 using Novell.Talsario.Taldeto;
@@ -221,6 +222,35 @@ namespace Taldeto.Tests
 			Assert.Equal (new [] { "old" }, Matching (packages, "Provides", "cap = 1.5"));
 			Assert.Equal (new [] { "new" }, Matching (packages, "Requires", "old"));
 			Assert.Empty (Matching (packages, "Conflicts", "cap"));
+		}
+
+		/// <summary>
+		/// The managed order is the one used when librpm cannot be loaded.
+		/// </summary>
+		[Fact]
+		public void ManagedVersionOrderTreatsSeparatorsAndLettersAsLibrpmDoesAndParsingLeavesTheEpochColon ()
+		{
+			MethodInfo managed = typeof (RPMBackend).GetMethod ("VercmpManaged", BindingFlags.NonPublic | BindingFlags.Instance);
+			Func<string, string, int> vercmp = (a, b) => (int) managed.Invoke (Backend.Current, new object [] { a, b });
+			Assert.True (vercmp ("1.", "1.0") < 0);
+			Assert.Equal (0, vercmp ("1_0", "1.0"));
+			Assert.True (vercmp ("1.0a", "1.0B") > 0);
+
+			int epoch;
+			string version, release;
+			((RPMBackend) Backend.Current).ParseVersion ("2:1.0-3", out epoch, out version, out release);
+			Assert.Equal ("2 1.0 3", epoch + " " + version + " " + release);
+		}
+
+		[Fact]
+		public void NotEqualToInvertsTheInstalledAndArchTermsAndAnArchAfterAUserStringCounts ()
+		{
+			ResolvableCatalog packages = Parse ("<package><name>a</name><arch>noarch</arch></package><package><name>b</name><arch>x86_64</arch></package>");
+			packages.LookupPackagesByName ("a") [0].IsInstalled = true;
+
+			Assert.Equal (new [] { "b" }, packages.Query ("IsInstalled", "!=", true).Cast<Package> ().Select (p => p.Name));
+			Assert.Equal (new [] { "b" }, packages.Query ("Arch", "!=", Arch.noarch).Cast<Package> ().Select (p => p.Name));
+			Assert.True (ResolvableQuery.QuerySpecifiedArch (new object [] { "UserString", "is", "foo.bar", "and", "Arch", "is", Arch.x86_64 }));
 		}
 	}
 }

@@ -403,5 +403,15 @@ namespace Taldeto.Tests
 			Assert.Equal ("1.5", dep.Version);
 			Assert.Equal (ResolvableOperation.GreaterThanEquals, dep.Operation);
 		}
+
+		[Fact]
+		public void RceDepsWhoseVersionAndReleaseSplitTheSameDigitsStayApart ()
+		{
+			ResolvableCatalog packages = RCEPackage.FromXml (new XmlTextReader (new StringReader ("<packages>" +
+				"<package><name>a</name><arch>noarch</arch><requires><dep name='x' op='&gt;=' version='1' release='23'/></requires></package>" +
+				"<package><name>b</name><arch>noarch</arch><requires><dep name='x' op='&gt;=' version='12' release='3'/></requires></package></packages>")));
+
+			Assert.Equal (new [] { "1-23", "12-3" }, packages.Cast<Package> ().Select (p => ((ResolvableDep) p.Requires.Cast<object> ().Single ()).VersionToString ()));
+		}
 	}
 }
