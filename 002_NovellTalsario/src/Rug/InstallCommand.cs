@@ -76,12 +76,7 @@ namespace Novell.Talsario.Rug {
 
 			// Download-only, too, hands over what the resolver listed: its installs with their
 			// dependencies, its upgrades and its removals.
-			if (downloadOnly) {
-				Transact(pm, resolver, downloadOnly);
-
-			} else {
-				Transact(pm, resolver, downloadOnly);
-			}
+			Transact(pm, resolver, downloadOnly);
 		}
 
 		/// <summary>
