@@ -14,7 +14,7 @@ install -m 644 $daemon/*.exe $daemon/*.exe.config $daemon/*.dll /usr/lib/taldeto
 install -m 644 native/libzmdutil.so /usr/lib/taldeto/
 install -m 755 native/taldeto /usr/sbin/taldeto
 
-install -m 644 002_NovellTalsario/bin/Debug/*.exe 002_NovellTalsario/bin/Debug/*.dll /usr/lib/rug/
+install -m 644 rug/bin/Debug/*.exe rug/bin/Debug/*.dll /usr/lib/rug/
 printf '#!/bin/sh\nexec mono /usr/lib/rug/rug.exe "$@"\n' > /usr/bin/rug
 chmod 755 /usr/bin/rug
 
