@@ -9,7 +9,7 @@ make -C native
 install -d /usr/lib/taldeto/modules /usr/lib/rug /usr/share/taldeto/SOAP \
 	/etc/taldeto /var/lib/taldeto /var/cache/taldeto
 
-daemon=003_NovellTalsarioTaldeto/bin/Debug
+daemon=Novell.Talsario.Taldeto/bin/Debug
 install -m 644 $daemon/*.exe $daemon/*.exe.config $daemon/*.dll /usr/lib/taldeto/
 install -m 644 native/libzmdutil.so /usr/lib/taldeto/
 install -m 755 native/taldeto /usr/sbin/taldeto
