@@ -19,7 +19,7 @@ printf '#!/bin/sh\nexec mono /usr/lib/rug/rug.exe "$@"\n' > /usr/bin/rug
 chmod 755 /usr/bin/rug
 
 # Modules, and the web application that serves their SOAP methods.
-for module in 009_NovellTalsarioTaldetoRemote 006_NovellTalsarioTaldetoPackaging; do
+for module in 009_NovellTalsarioTaldetoRemote Novell.Talsario.Taldeto.Packaging; do
 	if ls $module/bin/Debug/Novell.Talsario.Taldeto.*.dll > /dev/null 2>&1; then
 		install -m 644 $module/bin/Debug/Novell.Talsario.Taldeto.*.dll /usr/lib/taldeto/modules/
 	fi
