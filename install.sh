@@ -19,7 +19,7 @@ printf '#!/bin/sh\nexec mono /usr/lib/rug/rug.exe "$@"\n' > /usr/bin/rug
 chmod 755 /usr/bin/rug
 
 # Modules, and the web application that serves their SOAP methods.
-for module in 009_NovellTalsarioTaldetoRemote Novell.Talsario.Taldeto.Packaging; do
+for module in Novell.Talsario.Taldeto.Remote Novell.Talsario.Taldeto.Packaging; do
 	if ls $module/bin/Debug/Novell.Talsario.Taldeto.*.dll > /dev/null 2>&1; then
 		install -m 644 $module/bin/Debug/Novell.Talsario.Taldeto.*.dll /usr/lib/taldeto/modules/
 	fi
@@ -27,8 +27,8 @@ done
 rm -f /usr/lib/taldeto/modules/Novell.Talsario.Taldeto.Public.dll
 # The stand-in for Mono.Data.SqliteClient that the packaging module uses, beside the daemon.
 install -m 644 stubs/Mono.Data.SqliteClient/bin/Debug/Mono.Data.SqliteClient.dll /usr/lib/taldeto/
-if [ -d 009_NovellTalsarioTaldetoRemote/SOAP ]; then
-	install -m 644 009_NovellTalsarioTaldetoRemote/SOAP/* /usr/share/taldeto/SOAP/
+if [ -d Novell.Talsario.Taldeto.Remote/SOAP ]; then
+	install -m 644 Novell.Talsario.Taldeto.Remote/SOAP/* /usr/share/taldeto/SOAP/
 fi
 
 # Package-system helper stand-ins (stubs/taldeto-helpers; need rpm and python3-rpm), and the rpm database
