@@ -41,7 +41,7 @@ namespace Novell.Talsario.Taldeto
 			// daemon's own calls to other servers (client messages), which are not checked.
 			if (message.Stage == SoapMessageStage.BeforeSerialize)
 			{
-				log.Info(String.Format("SOAP call processed"));
+				log.Info("SOAP call processed");
 			}
 			else if (message.Stage == SoapMessageStage.AfterDeserialize && message is SoapServerMessage)
 			{
@@ -67,11 +67,11 @@ namespace Novell.Talsario.Taldeto
 
 				log.Info("Required Privileges: " + reqRole);
 				
-				IPrincipal p = IdentityManager.Instance.CurrentPrincipal;
+				IPrincipal principal = IdentityManager.Instance.CurrentPrincipal;
 
 				// A missing principal is rejected the same as one lacking the role, so
 				// unauthenticated calls never reach the method.
-				if (p == null || p.IsInRole(reqRole) == false)
+				if (principal == null || principal.IsInRole(reqRole) == false)
 				{
 					throw new SoapException(GettextCatalog.GetString("Authorization failed"),
 								SoapException.ClientFaultCode);
