@@ -31,7 +31,7 @@ namespace Novell.Talsario.Taldeto
 
 				// IdentityManager.Lookup answers only callers with a principal, which this request
 				// has not yet; like Lookup, root is the superuser and others come from the password file.
-				var identity = username == "root" ? Identity.SuperUser : new PasswordBackend ().Lookup (username);
+				Identity identity = username == "root" ? Identity.SuperUser : new PasswordBackend ().Lookup (username);
 				if (identity == null) {
 					identity = new Identity ();
 					identity.Name = username;
@@ -51,12 +51,12 @@ namespace Novell.Talsario.Taldeto
 		{
 			base.OnEndRequest(source, args);
 			
-			System.Web.HttpApplication a = (System.Web.HttpApplication) source;
-			if (a.Response.StatusCode != 401 || !AuthenticationRequired) {
+			System.Web.HttpApplication app = (System.Web.HttpApplication) source;
+			if (app.Response.StatusCode != 401 || !AuthenticationRequired) {
 				return;
 			}
 
-			a.Response.AppendHeader ("Connection", "Close");	
+			app.Response.AppendHeader ("Connection", "Close");	
 		}
 
 		protected override bool AcceptCredentials(System.Web.HttpApplication app,
