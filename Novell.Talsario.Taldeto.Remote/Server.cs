@@ -15,7 +15,7 @@ namespace Novell.Talsario.Taldeto.Remote
 		[Privilege("view")]		// allow users w/ read access to ping
 		public string Ping ()
 		{
-			return String.Format ("pong");
+			return "pong";
 		}
 
 		[WebMethod]
