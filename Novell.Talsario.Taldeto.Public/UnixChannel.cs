@@ -112,7 +112,7 @@ namespace Novell.Talsario.Taldeto.Public
 
 			listener = new UnixListener (path);
 			listener.Start ();
-			Syscall.chmod (path, (FilePermissions) 0x1b6);
+			Syscall.chmod (path, FilePermissions.DEFFILEMODE);
 
 			listenerThread = new Thread (new ThreadStart (Listen));
 			listenerThread.IsBackground = true;
