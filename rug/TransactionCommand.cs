@@ -173,8 +173,8 @@ namespace Novell.Talsario.Rug {
 					if (info.Type == ResolvedItemType.Install) {
 						Console.WriteLine("  " + info.Resolvable);
 						if (info.Details != null) {
-							foreach (string email in info.Details) {
-								Console.WriteLine("    " + email);
+							foreach (string detail in info.Details) {
+								Console.WriteLine("    " + detail);
 							}
 						}
 					}
@@ -197,8 +197,8 @@ namespace Novell.Talsario.Rug {
 							Console.WriteLine("  {0}", info.Resolvable);
 						}
 						if (info.Details != null) {
-							foreach (string email in info.Details) {
-								Console.WriteLine("    " + email);
+							foreach (string detail in info.Details) {
+								Console.WriteLine("    " + detail);
 							}
 						}
 					}
@@ -211,8 +211,8 @@ namespace Novell.Talsario.Rug {
 					if (info.Type == ResolvedItemType.Remove) {
 						Console.WriteLine("  " + info.Resolvable);
 						if (info.Details != null) {
-							foreach (string email in info.Details) {
-								Console.WriteLine("    " + email);
+							foreach (string detail in info.Details) {
+								Console.WriteLine("    " + detail);
 							}
 						}
 					}
