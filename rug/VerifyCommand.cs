@@ -33,21 +33,20 @@ namespace Novell.Talsario.Rug {
 		{
 			// Waits for the daemon's refresh so verification runs against current data.
 			DaemonHelper.WaitForRefresh ();
-			IPackageManager packMan = PackageManager;
-			ResolverInfo transaction = packMan.VerifySystem ();
+			ResolverInfo resolver = PackageManager.VerifySystem ();
 
-			if (! transaction.IsSuccess)
-				Error (GetString (transaction.FailureInfo));
+			if (! resolver.IsSuccess)
+				Error (GetString (resolver.FailureInfo));
 
 			// A successful result with no items means nothing needs changing, so no transaction is
 			// offered.
-			if (transaction.Items.Length < 1) {
+			if (resolver.Items.Length < 1) {
 				Console.WriteLine (GetString ("System successfully verified."));
 				return;
 			}
 
 			// Any repair items go through the shared transaction flow.
-			Transact (PackageManager, transaction, false);
+			Transact (PackageManager, resolver, false);
 		}
 	}
 }
