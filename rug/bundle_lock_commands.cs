@@ -31,11 +31,11 @@ namespace Novell.Talsario.Rug {
 			
 			Formatter formatter = new Formatter("#", GetString("Name"), GetString("Version"), GetString("Catalog"));
 			
-			BundleLockInfo[] list = bundle_manager.GetLocks();
+			BundleLockInfo[] locks = bundle_manager.GetLocks();
 			// Rows are numbered from 1 in GetLocks order; bundle-lock-delete takes these numbers,
 			// so both commands depend on the same ordering.
-			for (int i = 0; i < list.Length; ++i) {
-				BundleLockInfo info = (BundleLockInfo) list[i];
+			for (int i = 0; i < locks.Length; ++i) {
+				BundleLockInfo info = locks[i];
 				
 				// A version of -1 means the lock applies to any version and is shown as "*".
 				string version = info.Version != -1 ? info.Version.ToString() : "*";
