@@ -80,10 +80,10 @@ namespace Novell.Talsario.Rug {
 					catalogs.AddRange(Catalogs.GetCatalogs());
 				else {
 					// otherwise only print out the selected catalog bundles
-					foreach (string cordinal in RemainingArguments) {
+					foreach (string catalog_name in RemainingArguments) {
 						// FindCatalog is called with isFatal set, so an unknown catalog name stops
 						// the command instead of adding an empty entry.
-						CatalogInfo catalog = Catalogs.FindCatalog(cordinal);
+						CatalogInfo catalog = Catalogs.FindCatalog(catalog_name);
 						catalogs.Add(catalog);
 					}
 				}
@@ -514,9 +514,9 @@ namespace Novell.Talsario.Rug {
 			
 			Formatter formatter = new Formatter("S", GetString("Catalog"), GetString("Name"), GetString("Version"), GetString("Type"));
 			
-			BundleInfo[] list = Search(manager, RemainingArguments);
+			BundleInfo[] bundles = Search(manager, RemainingArguments);
 			
-			foreach (BundleInfo bundle in list) {
+			foreach (BundleInfo bundle in bundles) {
 				string display_name = bundle.Name;
 				if (bundle.DisplayName != null && bundle.DisplayName != "")
 					display_name = bundle.DisplayName;
