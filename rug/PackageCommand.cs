@@ -132,14 +132,14 @@ namespace Novell.Talsario.Rug
             }
 		
             // Find the latest version of each package
-            Hashtable pkgh = new Hashtable ();
+            Hashtable seen = new Hashtable ();
             ArrayList pkgs = new ArrayList ();
             foreach (PackageInfo  info in infos) {
-                if (! pkgh.Contains (info.Name)) {
-                    PackageInfo sub = GetLatestVersion (info.Name, allowUnsubbed, quiet);
-                    if (sub != null) {
-                        pkgs.Add (sub);
-                        pkgh [info.Name] = 1;
+                if (! seen.Contains (info.Name)) {
+                    PackageInfo latest = GetLatestVersion (info.Name, allowUnsubbed, quiet);
+                    if (latest != null) {
+                        pkgs.Add (latest);
+                        seen [info.Name] = 1;
                     }
                 }
             }
@@ -357,13 +357,13 @@ namespace Novell.Talsario.Rug
 
             // Bundle is inserted at 1 before Catalog, so the final order is S, Catalog, Bundle,
             // Name, Version, Arch, and each row below builds its columns the same way.
-            ArrayList al = new ArrayList (coreHeaders);
+            ArrayList headerList = new ArrayList (coreHeaders);
             if (showBundle)
-              al.Insert (1, GetString ("Bundle"));
+              headerList.Insert (1, GetString ("Bundle"));
             if (showCatalog)
-              al.Insert (1, GetString ("Catalog"));
+              headerList.Insert (1, GetString ("Catalog"));
 
-            string[] headers = (string[]) al.ToArray (typeof (string));
+            string[] headers = (string[]) headerList.ToArray (typeof (string));
 
             Formatter f = null;
             if (headers.Length == 4)
@@ -402,16 +402,16 @@ namespace Novell.Talsario.Rug
                 display = pkg.CatalogDisplayName;
 
               string[] row = new string[] { s, pkg.Name, FormatVersion (pkg.Version), pkg.Arch };
-              ArrayList rowl = new ArrayList (row);
+              ArrayList rowList = new ArrayList (row);
               if (showBundle) {
                 if (pkg.Bundles == null)
-                  rowl.Insert (1, String.Empty);
+                  rowList.Insert (1, String.Empty);
                 else
-                  rowl.Insert (1, MakeBundleField (pkg.Bundles));
+                  rowList.Insert (1, MakeBundleField (pkg.Bundles));
               }
               if (showCatalog)
-                rowl.Insert (1, display);
-              string[] thisrow = (string[]) rowl.ToArray (typeof (string));
+                rowList.Insert (1, display);
+              string[] thisrow = (string[]) rowList.ToArray (typeof (string));
 
               f.AddRow(thisrow);
             }
