@@ -420,20 +420,20 @@ namespace Novell.Talsario.Rug
 
         public static ICollection FilterDuplicateResolvables (IEnumerable resolvables)
         {
-		ArrayList duplicates = new ArrayList ();
+		ArrayList installed = new ArrayList ();
 		Hashtable nondupes = new Hashtable ();
 
 		string dupeKey;
 		foreach (ResolvableInfo info in resolvables) {
 			if (info.CatalogId == "@system") {
-				duplicates.Add (info);
+				installed.Add (info);
 				continue;
 			}
 			dupeKey = String.Format ("{0}-{1}-{2}", info.Name, info.Version, info.Arch);
 			nondupes [dupeKey] = info;
 		}
 
-		foreach (ResolvableInfo info in duplicates) {
+		foreach (ResolvableInfo info in installed) {
 			string key = String.Format ("{0}-{1}-{2}", info.Name, info.Version, info.Arch);
 			if (nondupes [key] == null)
 				nondupes [key] = info;
