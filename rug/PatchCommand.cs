@@ -90,9 +90,9 @@ namespace Novell.Talsario.Rug {
 			if (! SplitCatalogAndName (str, out catalogName, out name))
 				name = str;
 
-			Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo[] pis = PackageManager.GetPatterns (catalogName);
+			Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo[] patterns = PackageManager.GetPatterns (catalogName);
 
-			foreach (Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo pi in pis) 
+			foreach (Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo pi in patterns) 
 				if (pi.Name == name)
 					return pi;
 
@@ -112,9 +112,9 @@ namespace Novell.Talsario.Rug {
 			if (! SplitCatalogAndName (str, out catalogName, out name))
 				name = str;
 
-			Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo[] pis = PackageManager.GetProducts ();
+			Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo[] products = PackageManager.GetProducts ();
 
-			foreach (Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo pi in pis) 
+			foreach (Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo pi in products) 
 				if (pi.Name == name)
 					if (catalogName == null || pi.CatalogName == catalogName)
 					return pi;
@@ -214,9 +214,9 @@ namespace Novell.Talsario.Rug {
 
 			// Every patch is fetched here and reduced to the installed ones, keyed by name,
 			// version and arch.
-			Novell.Talsario.Taldeto.Packaging.Public.PatchInfo [] installed;
-			installed = PackageManager.GetPatches ();
-			foreach (Novell.Talsario.Taldeto.Packaging.Public.PatchInfo pi in installed) {
+			Novell.Talsario.Taldeto.Packaging.Public.PatchInfo [] allPatches;
+			allPatches = PackageManager.GetPatches ();
+			foreach (Novell.Talsario.Taldeto.Packaging.Public.PatchInfo pi in allPatches) {
 				if (! pi.IsInstalled)
 					continue;
 
@@ -230,8 +230,8 @@ namespace Novell.Talsario.Rug {
 			// The passed-in patch objects are changed in place: IsInstalled and Status are copied
 			// from the matching installed patch. The same collection is returned.
 			foreach (Novell.Talsario.Taldeto.Packaging.Public.PatchInfo pi in patches) {
-				string key2 = String.Format ("{0}-{1}-{2}", pi.Name, pi.Version, pi.Arch);
-				Novell.Talsario.Taldeto.Packaging.Public.PatchInfo installedpi = table[key2] as Novell.Talsario.Taldeto.Packaging.Public.PatchInfo;
+				string key = String.Format ("{0}-{1}-{2}", pi.Name, pi.Version, pi.Arch);
+				Novell.Talsario.Taldeto.Packaging.Public.PatchInfo installedpi = table[key] as Novell.Talsario.Taldeto.Packaging.Public.PatchInfo;
 				if (installedpi != null) {
 					pi.IsInstalled = true;
 					pi.Status = installedpi.Status;
