@@ -22,22 +22,22 @@ namespace Novell.Talsario.Rug {
 			DepInfo dep = new DepInfo ();
 			// Splits on single spaces only, so repeated spaces produce empty fields and shift the
 			// relation and version positions.
-			string [] tmp = str.Split (new char [] {' '});
+			string [] fields = str.Split (new char [] {' '});
 
-			if (tmp.Length > 1) {
+			if (fields.Length > 1) {
 				string [] relations = new string [] {
 					 "=", "<", "<=", ">", ">=", "!=", "eq", "lt", "lte", "gt", "gte", "ne"
 				};
-				if (Array.IndexOf (relations, tmp [1]) < 0)
+				if (Array.IndexOf (relations, fields [1]) < 0)
 					Error (GetString ("Invalid relation"));
 
-				if (SplitCatalogAndName (tmp [0], out string catalog, out string name))
+				if (SplitCatalogAndName (fields [0], out string catalog, out string name))
 					dep.Name = name;
 				else
-					dep.Name = tmp [0];
-				// With exactly two fields there is no tmp[2], and this index throws.
-				dep.Version = tmp [2];
-				dep.Relation = tmp [1];
+					dep.Name = fields [0];
+				// With exactly two fields there is no fields[2], and this index throws.
+				dep.Version = fields [2];
+				dep.Relation = fields [1];
 			} else {
 				if (SplitCatalogAndName (str, out string c, out string n))
 					dep.Name = n;
