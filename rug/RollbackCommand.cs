@@ -172,9 +172,9 @@ namespace Novell.Talsario.Rug {
 			// an empty line, cancels.
 			string queryLetter = GetString ("y");
 			Console.Write (GetString ("Proceed with transaction? ({0}/N) "), queryLetter);
-			string tmp = Console.ReadLine ();
+			string answer = Console.ReadLine ();
 			// ReadLine returns null at end of input, which cancels too.
-			if (tmp == null || tmp.ToLower () != queryLetter) {
+			if (answer == null || answer.ToLower () != queryLetter) {
 				Console.WriteLine (GetString ("Transaction Cancelled."));
 				return;
 			}
