@@ -497,7 +497,7 @@ namespace Novell.Talsario.Utility {
 
 			foreach (IOption opt in opts) {
 				// The first match wins, so a duplicate name never reaches later options.
-				if (shortname && opt.ShortName == (char) optname[0]) {
+				if (shortname && opt.ShortName == optname[0]) {
 					return opt;
 				} else if (!shortname && opt.LongName == optname) {
 					return opt;
