@@ -341,12 +341,10 @@ namespace Novell.Talsario.Taldeto {
 		{
 			StreamWriter writer = new StreamWriter (filename);
 
-			foreach (object obj in (ICollection) content.Keys) {
-				string section = (string) obj;
+			foreach (string section in content.Keys) {
 				writer.WriteLine ("[{0}]", section);
 				Hashtable hashtable = (Hashtable) content [section];
-				foreach (object obj2 in (ICollection) hashtable.Keys) {
-					string key = (string) obj2;
+				foreach (string key in hashtable.Keys) {
 					string value = (string) hashtable [key];
 
 					// apply the escaping; backslashes first, so the escapes added next are not doubled
@@ -370,14 +368,12 @@ namespace Novell.Talsario.Taldeto {
 		{
 			StringBuilder result = new StringBuilder ();
 			
-			foreach (object obj in (ICollection) this.Sections) {
-				string section = (string) obj;
+			foreach (string section in this.Sections) {
 				result.AppendFormat ("Section: {0}\n", section);
 
 				Hashtable hashtable = (Hashtable) content [section];
 
-				foreach (object obj2 in (ICollection) hashtable.Keys) {
-					string key = (string) obj2;
+				foreach (string key in hashtable.Keys) {
 					string value = (string) hashtable [key];
 
 					result.AppendFormat ("   key: {0}   value: {1}\n",
