@@ -124,8 +124,7 @@ namespace Novell.Talsario.Taldeto {
 
 		public string LookupUserName (int uid)
 		{
-			Hashtable uidHash = uids;
-			lock (uidHash) {
+			lock (uids) {
 				if (uids.ContainsKey (uid)) {
 					return (string) uids [uid];
 				} else {
