@@ -38,7 +38,7 @@ namespace Novell.Talsario.Taldeto {
 			DaemonInfo info;
 
 			info.Started = start;
-			info.Version = String.Format ("TALDETO {0}.{1}.{2}, Copyright (C) 2006 Novell, Inc.", 7, 1, 1);
+			info.Version = String.Format ("TALDETO {0}, Copyright (C) 2006 Novell, Inc.", BuildConfig.VERSION);
 			info.Modules = ModuleLoader.Modules;
 			info.Properties = props;
 			info.Target = DaemonProperties.Target;
