@@ -44,8 +44,7 @@ namespace Novell.Talsario.Taldeto {
 						m = t.GetMethod ("GetDisplayName",
 							BindingFlags.NonPublic | BindingFlags.Static);
 						if (m != null) {
-							object result = m.Invoke (null, null);
-							monover = (string) result;
+							monover = (string) m.Invoke (null, null);
 						}
 					}
 				}

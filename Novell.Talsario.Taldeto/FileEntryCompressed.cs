@@ -229,8 +229,7 @@ namespace Novell.Talsario.Taldeto
 				str = new BZip2InputStream(fs);
 			}
 
-			TarArchive arch = TarArchive.CreateInputTarArchive(str);
-			return arch;
+			return TarArchive.CreateInputTarArchive(str);
 		}
 	}
 }
