@@ -223,7 +223,7 @@ namespace Novell.Talsario.Taldeto.Scheduling
 					if (t.TotalSeconds < 0)
 						t = TimeSpan.FromSeconds (0);
 					else if (t.TotalMilliseconds > int.MaxValue)
-						t = TimeSpan.FromMilliseconds ((double) int.MaxValue - 1e3); // wait a little less than 24.8 days
+						t = TimeSpan.FromMilliseconds (int.MaxValue - 1e3); // wait a little less than 24.8 days
 
 					return t;
 				} else
