@@ -621,7 +621,7 @@ namespace Novell.Talsario.Taldeto {
 				list.AddRange (ResolveRemoval (bundle, new ArrayList ()));
 			}
 			
-			return FirstPlaces (list);
+			return RemoveDuplicates (list);
 		}
 		
 		// Resolve an install of a bundle (calls itself recursively to deal
@@ -689,12 +689,12 @@ namespace Novell.Talsario.Taldeto {
 				list.InsertRange (0, ResolveInstall (bundle, new ArrayList ()));
 			}
 			
-			return FirstPlaces (list);
+			return RemoveDuplicates (list);
 		}
 
 		// A bundle reached by more than one request is transacted once, at its first place;
 		// that place is still before the bundles it must precede.
-		private static Bundle[] FirstPlaces (ArrayList list)
+		private static Bundle[] RemoveDuplicates (ArrayList list)
 		{
 			ArrayList result = new ArrayList ();
 			
