@@ -699,17 +699,17 @@ namespace Novell.Talsario.Taldeto
 		/// <returns>an array of bundles (no repeated abstract bundles)</returns>
 		public Bundle[] GetPublicBundles()
 		{
-			ArrayList myArrayList = new ArrayList();
+			ArrayList list = new ArrayList();
 			lock(bundles)
 			{
 				foreach(string currentId in bundles.Keys)
 				{
 					// Keys only exist for ids that have at least one bundle, but an entry can
 					// still be null if every version is 0 or below.
-					myArrayList.Add(LookupBundleById(currentId));
+					list.Add(LookupBundleById(currentId));
 				}
 			}
-			return (Bundle[]) myArrayList.ToArray(typeof(Bundle));
+			return (Bundle[]) list.ToArray(typeof(Bundle));
 		}
 			
 		#region Serialiser to serialise the contents of this class
