@@ -103,12 +103,12 @@ namespace Novell.Talsario.Taldeto
 			// Security checks inside the install and remove calls see the requesting user, not the
 			// thread's default identity.
 			Thread.CurrentPrincipal = principal;
-			string removeBundle = null, installBundle = null;
-			string msgid = "";
+			string removingId = null, installingId = null;
+			string idSuffix = "";
 			bool dryRun = (flags & BundleTransactionFlags.DryRun) == BundleTransactionFlags.DryRun;
 			// Appends a suffix to the log message ids so dry runs log under separate ids.
 			if (dryRun)
-				msgid = "_DRYRUN";
+				idSuffix = "_DRYRUN";
 			try {
 				// Paired with Allow in the finally block so shutdown is held off even when a step
 				// throws or returns early.
@@ -123,7 +123,7 @@ namespace Novell.Talsario.Taldeto
 				foreach (BundleData data in removals) {
 					// Kept set while this bundle is in progress so the catch block can name the
 					// bundle that failed; cleared after it completes.
-					removeBundle = data.Bundle.Id;
+					removingId = data.Bundle.Id;
 					// The bundle is looked up again in the system catalog so the installed
 					// instance is removed, not the one passed in.
 					Bundle toRemove = system.LookupBundleById (data.Bundle.Id, data.Bundle.Version);
@@ -132,8 +132,8 @@ namespace Novell.Talsario.Taldeto
 							data.Bundle.Id, data.Bundle.Version);
 					if (dryRun) {
 						SkipSteps (data);
-						removeIds.Add (removeBundle);
-						removeBundle = null;
+						removeIds.Add (removingId);
+						removingId = null;
 						continue;
 					}
 					
@@ -149,18 +149,18 @@ namespace Novell.Talsario.Taldeto
 					log.Info ("Executing postremove scripts for " + toRemove);
 					toRemove.ExecuteScripts (BundleScriptType.PostRemove);
 					data.PostScriptProgress.Finish ();
-					removeIds.Add (removeBundle);
-					removeBundle = null;
+					removeIds.Add (removingId);
+					removingId = null;
 					log.Info (String.Format ("Removed '{0}'", toRemove));
 				}
 				
                 // Execute install of bundles
 				foreach (BundleData data in installs) {
-					installBundle = data.Bundle.Id;
+					installingId = data.Bundle.Id;
 					if (dryRun) {
 						SkipSteps (data);
-						installIds.Add (installBundle);
-						installBundle = null;
+						installIds.Add (installingId);
+						installingId = null;
 						continue;
 					}
 					// No need to reinstall a bundle because it needs to be repaired.
@@ -179,8 +179,8 @@ namespace Novell.Talsario.Taldeto
 						data.Bundle.ExecuteScripts (BundleScriptType.PostInstall);
 					}
 					data.PostScriptProgress.Finish ();
-					installIds.Add (installBundle);
-					installBundle = null;
+					installIds.Add (installingId);
+					installingId = null;
 					log.Info (String.Format ("Installed '{0}'", data.Bundle));
 				}
 				
@@ -192,13 +192,13 @@ namespace Novell.Talsario.Taldeto
 				// Log messages on what bundles got installed and removed
                 if (removeIds.Count > 0) {
 					LogMessage removeMessage
-					    = new LogMessage ("Novell.Talsario.Taldeto.BUNDLES_REMOVED" + msgid);
+					    = new LogMessage ("Novell.Talsario.Taldeto.BUNDLES_REMOVED" + idSuffix);
 					removeMessage.RelatedGuids = (string[]) removeIds.ToArray (typeof (string));
 					log.Info (removeMessage);
 				}	
                 if (installIds.Count > 0) {
 					LogMessage installMessage
-					    = new LogMessage ("Novell.Talsario.Taldeto.BUNDLES_INSTALLED" + msgid);
+					    = new LogMessage ("Novell.Talsario.Taldeto.BUNDLES_INSTALLED" + idSuffix);
 					installMessage.RelatedGuids = (string[]) installIds.ToArray (typeof (string));
 					log.Info (installMessage);
 				}
@@ -213,14 +213,14 @@ namespace Novell.Talsario.Taldeto
 				} catch {}
 				// At most one of these is non-null, because each is cleared once its bundle
 				// completes and removals finish before installs start.
-				if (removeBundle != null) {
-					LogMessage removeMessage = new LogMessage ("Novell.Talsario.Taldeto.BUNDLE_REMOVE_ERROR" + msgid);
-					removeMessage.RelatedGuids = new string [] { removeBundle };
+				if (removingId != null) {
+					LogMessage removeMessage = new LogMessage ("Novell.Talsario.Taldeto.BUNDLE_REMOVE_ERROR" + idSuffix);
+					removeMessage.RelatedGuids = new string [] { removingId };
 					log.Error (removeMessage);
 				}
-				else if (installBundle != null) {
-					LogMessage installMessage = new LogMessage ("Novell.Talsario.Taldeto.BUNDLE_INSTALL_ERROR" + msgid);
-					installMessage.RelatedGuids = new string [] { installBundle };
+				else if (installingId != null) {
+					LogMessage installMessage = new LogMessage ("Novell.Talsario.Taldeto.BUNDLE_INSTALL_ERROR" + idSuffix);
+					installMessage.RelatedGuids = new string [] { installingId };
 					log.Error (installMessage, e);
 				}
 				
