@@ -157,9 +157,9 @@ namespace Novell.Talsario.Taldeto {
 				query_string = "";
 			}
 
-			string deferred_url = (string) rewrites [requested_uri];
-			if (deferred_url != null) {
-				requested_uri = deferred_url;
+			string rewritten_uri = (string) rewrites [requested_uri];
+			if (rewritten_uri != null) {
+				requested_uri = rewritten_uri;
 			}
 
 			return true;
