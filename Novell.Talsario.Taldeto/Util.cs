@@ -5,14 +5,13 @@ using ICSharpCode.SharpZipLib.BZip2;
 
 namespace Novell.Talsario.Taldeto {
 	public sealed class Util {
-		private static long secondsSinceEpoch = 0;
+		private static long epochTicks = 0;
 		private Util() {}
 		
 		static Util ()
 		{
-			// Despite its name, secondsSinceEpoch holds the epoch in ticks, not seconds.
 			System.DateTime unixTimeAt = new System.DateTime (1970, 1, 1, 0, 0, 0, 0);
-			secondsSinceEpoch = unixTimeAt.Ticks;
+			epochTicks = unixTimeAt.Ticks;
 		}
 
 		public static bool ToBoolean(string value)
@@ -41,12 +40,12 @@ namespace Novell.Talsario.Taldeto {
 		/// rather than UTC seconds.
 		/// </summary>
 		public static int DateTimeToUnixTime(DateTime time) {
-			return (int) ((time.Ticks - secondsSinceEpoch) / TimeSpan.TicksPerSecond); 
+			return (int) ((time.Ticks - epochTicks) / TimeSpan.TicksPerSecond); 
 		}
 
 		public static long TimeInMillisecs (System.DateTime dt)
 		{
-			return (dt.Ticks - secondsSinceEpoch) / TimeSpan.TicksPerMillisecond;
+			return (dt.Ticks - epochTicks) / TimeSpan.TicksPerMillisecond;
 		}
 		
 		public static long CurrentTimeInMillisecs ()
