@@ -96,7 +96,7 @@ namespace Novell.Talsario.Taldeto
 			cachedir = PreferenceManager.GetString ("cache-directory");
 		}
 
-		private static void OnMaxDownloadsChanged (object preg, EventArgs args)
+		private static void OnMaxDownloadsChanged (object pref, EventArgs args)
 		{
 			pool.MaxThreads = PreferenceManager.GetInteger ("max-downloads");
 		}
@@ -406,12 +406,12 @@ namespace Novell.Talsario.Taldeto
 
 		public string Download (DownloadProgress progress)
 		{
-			return Download (new Uri (progress.Uri), (string) null, progress);
+			return Download (new Uri (progress.Uri), null, progress);
 		}
 
 		public string Download (string uri, DownloadProgress progress)
 		{
-			return Download (new Uri (uri), (string) null, progress);
+			return Download (new Uri (uri), null, progress);
 		}
 
 		public string Download (string uri, string destinationPath, DownloadProgress progress)
@@ -638,18 +638,18 @@ namespace Novell.Talsario.Taldeto
 						return null;
 					}
 
-					int contentLength;
+					int readLength;
 					
 					// Reads stop at ContentLength, so the stream is not read past the body;
 					// streamReceived counts only this response.
 					if (webResponse.ContentLength > 0 && streamReceived + ChunkSize > (int) webResponse.ContentLength) {
-						contentLength = (int) webResponse.ContentLength - streamReceived;
+						readLength = (int) webResponse.ContentLength - streamReceived;
 					}
 					else {
-						contentLength = (int) ChunkSize;
+						readLength = ChunkSize;
 					}
 
-					int read = response.Read (readBuf, 0, (int) contentLength);
+					int read = response.Read (readBuf, 0, readLength);
 					if (read == 0) 
 						break;
 					
@@ -790,8 +790,8 @@ namespace Novell.Talsario.Taldeto
 
 			bool isDecoding = false;
 			if (webResponse.Headers ["Content-Encoding"] != null) {
-				string contentType = webResponse.Headers ["Content-Encoding"].ToLower().Trim();
-				if (contentType == "gzip") {
+				string contentEncoding = webResponse.Headers ["Content-Encoding"].ToLower().Trim();
+				if (contentEncoding == "gzip") {
 					response = new ICSharpCode.SharpZipLib.GZip.GZipInputStream 
 						(response);
 					isDecoding = true;
@@ -833,18 +833,18 @@ namespace Novell.Talsario.Taldeto
 						return null;
 					}
 
-					int contentLength;
+					int readLength;
 					
 					// For gzip, ContentLength counts compressed bytes, so full chunks are read
 					// until the decoder returns 0.
 					if (webResponse.ContentLength > 0 && streamReceived + ChunkSize > (int) webResponse.ContentLength && !isDecoding) {
-						contentLength = (int) webResponse.ContentLength - streamReceived;
+						readLength = (int) webResponse.ContentLength - streamReceived;
 					}
 					else {
-						contentLength = (int) ChunkSize;
+						readLength = ChunkSize;
 					}
 
-					int read = response.Read (readBuf, 0, (int) contentLength);
+					int read = response.Read (readBuf, 0, readLength);
 					if (read == 0) 
 						break;
 					
