@@ -25,7 +25,7 @@ namespace Novell.Talsario.Taldeto {
 
 			foreach (MarshalByRefObject m in objects) {
 				if (m is ZenMarshalByRefObject) {
-					zmros.Add ((ZenMarshalByRefObject) m);
+					zmros.Add (m);
 				}
 			}
 			
