@@ -23,7 +23,7 @@ namespace Novell.Talsario.Taldeto {
 		public Public.CatalogInfo SystemCatalog {
 			[Privilege("view")]
 			get {	
-				return GetCatalogInfo ((Catalog) BundleManager.SystemCatalog);
+				return GetCatalogInfo (BundleManager.SystemCatalog);
 			}
 		}
 
@@ -292,27 +292,27 @@ namespace Novell.Talsario.Taldeto {
 			return GetBundleLockInfoArray (BundleLockManager.List ());
 		}
 
-		public static Public.BundleLockInfo [] GetBundleLockInfoArray (BundleLock [] blocks)
+		public static Public.BundleLockInfo [] GetBundleLockInfoArray (BundleLock [] locks)
 		{
-			ArrayList bislocks = new ArrayList ();
+			ArrayList infos = new ArrayList ();
 
-			foreach (BundleLock block in blocks) {
-				bislocks.Add (GetBundleLockInfo (block));
+			foreach (BundleLock bundleLock in locks) {
+				infos.Add (GetBundleLockInfo (bundleLock));
 			}
 
-			return (Public.BundleLockInfo []) bislocks.ToArray (typeof (Public.BundleLockInfo));
+			return (Public.BundleLockInfo []) infos.ToArray (typeof (Public.BundleLockInfo));
 		}
 
-		public static Public.BundleLockInfo GetBundleLockInfo (BundleLock block)
+		public static Public.BundleLockInfo GetBundleLockInfo (BundleLock bundleLock)
 		{
-			if (block == null) {
+			if (bundleLock == null) {
 				return Public.BundleLockInfo.Empty;
 			}
 
 			return new Public.BundleLockInfo () {
-					Name = block.Name,
-					Version = block.Version,
-					CatalogName = block.CatalogName
+					Name = bundleLock.Name,
+					Version = bundleLock.Version,
+					CatalogName = bundleLock.CatalogName
 				};
 		}
 
