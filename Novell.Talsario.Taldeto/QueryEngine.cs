@@ -69,9 +69,7 @@ namespace Novell.Talsario.Taldeto
 				
 			// Every QueryPart subclass needs a constructor taking (Type, string, QueryType,
 			// object).
-			QueryPart part = (QueryPart)Activator.CreateInstance(partType, new object[] {type, name, queryType, value});
-			
-			return part;
+			return (QueryPart)Activator.CreateInstance(partType, new object[] {type, name, queryType, value});
 		}
 		
 		/// <summary>

@@ -43,9 +43,7 @@ namespace Novell.Talsario.Taldeto {
 		{
 			// The engine moves queryData forward and stores the match found; Current stays valid
 			// until the next call.
-			bool moved = engine.GetNextQueryMatch (queryData, this);
-
-			return moved;
+			return engine.GetNextQueryMatch (queryData, this);
 		}
 
 		public void Reset ()
