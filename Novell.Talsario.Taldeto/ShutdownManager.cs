@@ -64,14 +64,12 @@ namespace Novell.Talsario.Taldeto {
 		/// </summary>
 		public static event ShutdownHandler ShuttingDown {
 			add {	      
-				ArrayList l = handlers;
-				lock (l) {
+				lock (handlers) {
 					handlers.Insert (0, value);
 				}
 			}
 			remove {
-				ArrayList l = handlers;
-				lock (l) {
+				lock (handlers) {
 					handlers.Remove (value);
 				}
 			}
