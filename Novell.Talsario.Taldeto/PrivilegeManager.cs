@@ -65,9 +65,8 @@ namespace Novell.Talsario.Taldeto {
 						GettextCatalog.GetString (
 							"Invalid privilege"));
 			
-			long priv = 0;
 			// For example, "view" is registered first and gets 1L << 1 = 2, then "install" gets 4.
-			priv = 1L << priv_shift++;
+			long priv = 1L << priv_shift++;
 			
 			priv_hash [priv_name] = priv;
 			
@@ -129,15 +128,15 @@ namespace Novell.Talsario.Taldeto {
 
 		public string[] List ()
 		{
-			string[] L = new String[priv_hash.Count];
+			string[] names = new String[priv_hash.Count];
 			int i = 0;
 			
 			foreach (string s in priv_hash.Keys) {
-				L[i] = s;
+				names[i] = s;
 				i++;
 			}
 
-			return L;
+			return names;
 		}
 	}
 
