@@ -23,7 +23,7 @@ namespace Novell.Talsario.Taldeto
 		private Hashtable capRefreshes;
 		private string regcode;
 
-		private static Hashtable map;
+		private static Hashtable capabilityTypes;
 		private static ArrayList registrationInfoProviders;
 
 		public delegate void RegistrationInfoHandler (MessageRegistrationRequestDeviceInformation provider);
@@ -31,7 +31,7 @@ namespace Novell.Talsario.Taldeto
 		static ZenService ()
 		{
 			log = LogManager.GetLogger(typeof(ZenService));
-			map = new Hashtable ();
+			capabilityTypes = new Hashtable ();
 			registrationInfoProviders = new ArrayList ();
 		}
 
@@ -68,7 +68,7 @@ namespace Novell.Talsario.Taldeto
 
 		public static void RegisterCapability (string name, Type type)
 		{
-			map [name] = type;
+			capabilityTypes [name] = type;
 		}
 
 		private void DownloadTargets ()
@@ -123,10 +123,10 @@ namespace Novell.Talsario.Taldeto
 			registered = false;
 			progress = new MultiProgress ("Adding TalsaRio Service");
 
-			string type = properties ["device_type"] as string;
-			if (type != null && type.ToLower () != "workstation" && type.ToLower () != "server")
+			string deviceType = properties ["device_type"] as string;
+			if (deviceType != null && deviceType.ToLower () != "workstation" && deviceType.ToLower () != "server")
 			{
-				progress.Fail (string.Format (GettextCatalog.GetString ("Invalid device type '{0}'"), type));
+				progress.Fail (string.Format (GettextCatalog.GetString ("Invalid device type '{0}'"), deviceType));
 				return progress;
 			}
 
@@ -372,7 +372,7 @@ namespace Novell.Talsario.Taldeto
 
 		private ICapability CreateCapability (string name)
 		{
-			Type t = map [name] as Type;
+			Type t = capabilityTypes [name] as Type;
 			if (t == null)
 				return null;
 
