@@ -6,7 +6,7 @@ namespace Novell.Talsario.Taldeto
 		| AttributeTargets.Property )]
 	public class PrivilegeAttribute : Attribute {
 		/// <summary>
-		/// Holds a role string, presumably checked through IPrincipal.IsInRole.
+		/// The role a caller needs, checked through IPrincipal.IsInRole; without the attribute, superuser.
 		/// </summary>
 		public string RequiredRole;
 
