@@ -4,7 +4,6 @@ using System.Data;
 using System.Text;
 using System.Collections;
 using System.Reflection;
-using sispb=System.Reflection.BindingFlags;
 
 using Mono.Unix.Native;
 using Mono.Data.SqliteClient;

@@ -5,7 +5,6 @@ using System.Collections;
 
 using Novell.Talsario.Taldeto;
 using Novell.Talsario.Taldeto.Public;
-using PackPub=Novell.Talsario.Taldeto.Packaging.Public;
 
 namespace Novell.Talsario.Taldeto.Packaging
 {
