@@ -139,14 +139,14 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		public void LoadFromDatabase (Type type, ResolvableCatalog catalog)
 		{
 			ArrayList pkgs = SqlPackage.GetPackagesByCatalog (type, catalog);
-			Package[] array = new Package [pkgs.Count];
+			Package[] packages = new Package [pkgs.Count];
 			int i = 0;
 			foreach (Package package in pkgs) {
 				package.Catalog = catalog;
-				array [i++] = package;
+				packages [i++] = package;
 			}
 			
-			catalog.AddPackages (array);
+			catalog.AddPackages (packages);
 		}
 
 		static string QuoteArgument (string value)
@@ -207,12 +207,12 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			}
 			// A null result means the helper found no package for the path; only a found package
 			// is cached in localPackages, so the next call is answered from the cache.
-			Package package1 = SqlPackage.GetPackageByFileName (path);
-			if (package1 != null) {
-				package1.Catalog = localCatalog;
-				localPackages.AddPackage (package1);
+			Package found = SqlPackage.GetPackageByFileName (path);
+			if (found != null) {
+				found.Catalog = localCatalog;
+				localPackages.AddPackage (found);
 			}
-			return package1;
+			return found;
 		}
 
 		public override Package[] MountDirectory (Catalog catalog, string path, bool recursive)
@@ -227,13 +227,13 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			}
 
 			ArrayList pkgs = SqlPackage.GetPackagesByCatalog (catalog);
-			Package[] array = new Package [pkgs.Count];
+			Package[] packages = new Package [pkgs.Count];
 			int i = 0;
 			foreach (Package package in pkgs) {
 				package.Catalog = catalog;
-				array [i++] = package;
+				packages [i++] = package;
 			}
-			return array;
+			return packages;
 		}
 
 		public override void ParseMetadata (string type, Type resolvableType, string uri, string path, Catalog catalog)
@@ -316,13 +316,13 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				return null;
 			}
 
-			ArrayList a = new ArrayList ();
+			ArrayList pkgs = new ArrayList ();
 			foreach (long id in ids) {
 				foreach (Package pkg in PackageManager.Query ("Id", QueryType.EquAny, id)) {
-					a.Add (pkg);
+					pkgs.Add (pkg);
 				}
 			}
-			return (Package[])a.ToArray (typeof (Package));
+			return (Package[])pkgs.ToArray (typeof (Package));
 		}
 
 		public override PackageFile[] FileList (Package package)
@@ -687,16 +687,16 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			{
 				string[] pieces = line.Split ('|');
 
-				int tmpVal;
+				int code;
 				try {
-					tmpVal = Convert.ToInt32 (pieces [0]);
+					code = Convert.ToInt32 (pieces [0]);
 				} catch {
-					tmpVal = -1;
+					code = -1;
 				}
 
 				// A line that is not numeric becomes -1 (Unknown) and goes to the default branch.
 				// A number that is not a member of the enum reaches the default branch as well.
-				TransactionStatus status = (TransactionStatus) tmpVal;
+				TransactionStatus status = (TransactionStatus) code;
 
 				switch (status) {
 					case TransactionStatus.Start: 
@@ -808,22 +808,22 @@ namespace Novell.Talsario.Taldeto.Packaging {
 					log.Warn ("Can not parse transaction progress line");
 					return;
 				}
-				int val1, val2;
+				int done, total;
 				try {
-					val1 = Convert.ToInt32 (pieces [1]);
-					val2 = Convert.ToInt32 (pieces [2]);
+					done = Convert.ToInt32 (pieces [1]);
+					total = Convert.ToInt32 (pieces [2]);
 				} catch (Exception) {
 					log.Info ("Can not parse transaction progress line");
 					return;
 				}
  
-				log.Info ("Transaction progress.  " + val1 + " of " + val2);
+				log.Info ("Transaction progress.  " + done + " of " + total);
 
 				// Adds the fraction of the current step to the steps already done. For example,
 				// with steps 4, seqno 2, and 50 of 100 done, the result is 0.25 + 0.25 * 0.5 =
 				// 0.375, or 37.5 percent.
 				double progress = (double)(seqno - 1) / (double)steps;
-				progress += (1.0 / (double)steps) * ((double)val1 / (double)val2);
+				progress += (1.0 / (double)steps) * ((double)done / (double)total);
 				Update (progress * 100);
 			}
 
