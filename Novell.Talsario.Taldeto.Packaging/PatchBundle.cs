@@ -73,15 +73,15 @@ namespace Novell.Talsario.Taldeto.Packaging
 			// The child keys "patch" and "scripts" are looked up by name in PrepareFinished and
 			// must stay in step.
 			multiProgress.Add("patch", this.FetchFile(patchFileName, null));
-			MultiProgress multiProgress2 =
+			MultiProgress scriptsProgress =
 				new MultiProgress(GettextCatalog.GetString("Preparing Scripts"));
 			foreach (string scriptFile in scripts) {
-				multiProgress2.Add(cache.DownloadAsync(scriptFile));
+				scriptsProgress.Add(cache.DownloadAsync(scriptFile));
 			}
 			// The script group is started here because the outer Start may not start nested
 			// groups.
-			multiProgress2.Start();
-			multiProgress.Add("scripts", multiProgress2);
+			scriptsProgress.Start();
+			multiProgress.Add("scripts", scriptsProgress);
 			foreach (Package p in Packages) {
 				multiProgress.Add(p.Fetch());
 			}
@@ -240,11 +240,11 @@ namespace Novell.Talsario.Taldeto.Packaging
 			// Copy over package files
 
 			foreach (Package lPackage in Packages) {
-				string destFile2 =
+				string packageDest =
 					youBase + String.Format("/rpm/{0}/{1}",
 					ArchUtility.ToString(lPackage.Arch),
 						Path.GetFileName(lPackage.FileName));
-				Copy(lPackage.FileName, destFile2);
+				Copy(lPackage.FileName, packageDest);
 			}
 		}
 
@@ -262,8 +262,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 			string patchPath = ((DownloadProgress) multiProgress["patch"]).Path;
 			ArrayList scriptPaths = new ArrayList();
 
-			MultiProgress multiProgress2 = (MultiProgress) multiProgress["scripts"];
-			foreach (DownloadProgress downloadProgress in multiProgress2.Children) {
+			MultiProgress scriptsProgress = (MultiProgress) multiProgress["scripts"];
+			foreach (DownloadProgress downloadProgress in scriptsProgress.Children) {
 				scriptPaths.Add(downloadProgress.Path);
 			}
 
