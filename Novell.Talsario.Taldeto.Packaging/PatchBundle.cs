@@ -422,14 +422,10 @@ namespace Novell.Talsario.Taldeto.Packaging
 			while (!empty && reader.Read()) {
 				string localName = reader.LocalName;
 				if (reader.NodeType == XmlNodeType.Element) {
-					string text = localName;
-					if (text != null) {
-						// IsInterned returns null for strings not in the intern pool, and null
-						// matches none of the names.
-						text = String.IsInterned(text);
-						if (text == "name") {
+					if (localName != null) {
+						if (localName == "name") {
 							patchName = reader.ReadString();
-						} else if (text == "product") {
+						} else if (localName == "product") {
 							productName = reader.ReadString();
 							// Product lookup happens only once a target is known; otherwise
 							// CreateYOUFiles resolves it later.
@@ -439,13 +435,13 @@ namespace Novell.Talsario.Taldeto.Packaging
 									throw new ZenException("Invalid product '{0}' for this device", productName);
 								}
 							}
-						} else if (text == "filename") {
+						} else if (localName == "filename") {
 							patchFileName = reader.ReadString();
-						} else if (text == "prescript") {
+						} else if (localName == "prescript") {
 							// Pre- and post-scripts share one list and are fetched and copied
 							// alike.
 							scripts.Add(reader.ReadString());
-						} else if (text == "postscript") {
+						} else if (localName == "postscript") {
 							scripts.Add(reader.ReadString());
 						}
 					}
