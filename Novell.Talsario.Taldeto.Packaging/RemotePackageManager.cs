@@ -454,7 +454,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				info.Type = ResolvableType.Product;
 			}
 			else
-				info.Type = (ResolvableType) (-1);
+				info.Type = ResolvableType.Invalid;
 			info.Id = resolvable.Id;
 			info.Name = resolvable.Name;
 			info.Version = resolvable.VersionToString ();

@@ -352,7 +352,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				int lastPeriodIndex = uString.LastIndexOf('.');
 				if (lastPeriodIndex == -1) continue;
 				Arch arch = ArchUtility.FromString(uString.Substring(lastPeriodIndex + 1));
-				if (arch != (Arch)(-1)) return true;
+				if (arch != ArchUtility.Unknown) return true;
                         }
                 }
                 return false;
