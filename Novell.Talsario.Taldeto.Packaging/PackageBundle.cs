@@ -285,7 +285,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		{
 			foreach (Package p in ((ArrayList)pkgs.Clone()))
 			{
-				foreach (Bundle b in ((Catalog)BundleManager.SystemCatalog).Bundles)
+				foreach (Bundle b in BundleManager.SystemCatalog.Bundles)
 				{
 					PackageBundle pkgBundle = b as PackageBundle;
 					if (pkgBundle != null && pkgBundle.Id != Id)
@@ -305,7 +305,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		public override Progress Prepare(BundleTransactionFlags flags)
 		{
 			Progress progress = new Progress(String.Format(GettextCatalog.GetString("Preparing '{0}'"), Name));
-			PackageBundle installedBundle = (PackageBundle)((Catalog)BundleManager.SystemCatalog).LookupBundleById(Id);
+			PackageBundle installedBundle = (PackageBundle)BundleManager.SystemCatalog.LookupBundleById(Id);
 
 			// Nothing is prepared when the bundle is already installed, or when it has no package
 			// list and no installed version to diff against.

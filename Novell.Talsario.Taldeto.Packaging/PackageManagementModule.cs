@@ -46,7 +46,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 												    System.Runtime.Remoting.WellKnownObjectMode.Singleton);
 
 			Packaging.Backend.Current = new RedCarpetBackend ();
-			((Packaging.Backend.Current as RedCarpetBackend)).Initialize ();
+			(Packaging.Backend.Current as RedCarpetBackend).Initialize ();
 
 			// Bundle
 			BundleManager.Register (typeof (PackageBundle), "package");

@@ -279,7 +279,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 						pkg.arch = ArchUtility.FromString (reader.ReadString ());
 					} else if (node_name == "install_only") {
 						int ival = XmlConvert.ToInt32 (reader.ReadString ());
-						pkg.installOnly = ((ival == 0 ? false : true));
+						pkg.installOnly = ival != 0;
 					} else if (node_name == "history") {
 						// ParseHistory stops on the history end tag, so parsing continues with
 						// that package's following siblings.

@@ -443,7 +443,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 				resCommand.ExecuteNonQuery ();
 				package.id = resCommand.LastInsertRowID ();
 
-				resolvableId.Value = (long) package.Id;
+				resolvableId.Value = package.Id;
 				summary.Value = package.Summary;
 				description.Value = package.Description;
 				if (package is SqlPackage) {
