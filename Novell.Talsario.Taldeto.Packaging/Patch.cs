@@ -204,8 +204,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		{
 			string[] fields = GetSqlFields();
 						
-			string query = String.Format("SELECT {0} FROM patches", String.Join(", ", fields));
-			return query;
+			return String.Format("SELECT {0} FROM patches", String.Join(", ", fields));
 		}
 
 		private static string[] GetSqlFields()

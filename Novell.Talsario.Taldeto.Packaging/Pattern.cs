@@ -127,8 +127,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		{
 			string[] fields = GetSqlFields();
 						
-			string query = String.Format("SELECT {0} FROM patterns", String.Join(", ", fields));
-			return query;
+			return String.Format("SELECT {0} FROM patterns", String.Join(", ", fields));
 		}
 
 		private static string[] GetSqlFields()

@@ -117,8 +117,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		{
 			string[] fields = GetSqlFields();
 						
-			string query = String.Format("SELECT {0} FROM products", String.Join(", ", fields));
-			return query;
+			return String.Format("SELECT {0} FROM products", String.Join(", ", fields));
 		}
 
 		private static string[] GetSqlFields()
