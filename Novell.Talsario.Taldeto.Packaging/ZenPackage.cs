@@ -221,7 +221,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				return;
 			}
 
-			ResolvableDepCollection al = new ResolvableDepCollection ();
+			ResolvableDepCollection deps = new ResolvableDepCollection ();
 			while (reader.Read ()) {
 				string name = reader.LocalName;
 
@@ -236,17 +236,17 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				if (! reader.HasAttributes)
 					continue;
 
-				string relation_str;
+				string attr;
 				ResolvableOperation relation = ResolvableOperation.Any;
-				relation_str = reader ["op"];
-				if (relation_str != null)
-					relation = ResolvableDep.OperationFromString (relation_str);
+				attr = reader ["op"];
+				if (attr != null)
+					relation = ResolvableDep.OperationFromString (attr);
 
 				bool epoch_set = false;
 				int epoch = 0;
-				relation_str = reader ["epoch"];
-				if (relation_str != null) {
-					epoch = XmlConvert.ToInt32 (relation_str);
+				attr = reader ["epoch"];
+				if (attr != null) {
+					epoch = XmlConvert.ToInt32 (attr);
 					epoch_set = true;
 				}
 				
@@ -265,10 +265,10 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				
 				p.Operation = relation;
 				
-				al.Add (p);
+				deps.Add (p);
 			}
 
-			list = al.ToArray (); 
+			list = deps.ToArray (); 
 		}
 	}
 }
