@@ -95,7 +95,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		/// </summary>
 		private ResolvableDep[] ReadDependencies (SqlDep type)
 		{
-			string command =
+			string sql =
 				String.Format ("SELECT name, version, release, epoch, " +
 					       "arch, relation, dep_target " +
 					       "FROM dependencies WHERE resolvable_id = {0} " +
@@ -103,7 +103,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			ResolvableDepCollection deps = new ResolvableDepCollection ();
 
 			IDbCommand cmd = Database.Connection.CreateCommand ();
-			cmd.CommandText = command;
+			cmd.CommandText = sql;
 			// Held for the whole read loop and released in finally so a failing query or bad
 			// column type cannot leave the lock taken.
 			Database.GetLock (true);
