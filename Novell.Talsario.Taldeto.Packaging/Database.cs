@@ -454,7 +454,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		/// Every failure is ignored whatever the flag is, so callers never see SQL errors from this
 		/// path.
 		/// </summary>
-		private static void ExecNonQuery (string sql, bool ingoreErrors)
+		private static void ExecNonQuery (string sql, bool ignoreErrors)
 		{
 			IDbCommand command = Connection.CreateCommand ();
 			command.CommandText = sql;

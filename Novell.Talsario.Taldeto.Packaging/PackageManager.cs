@@ -372,16 +372,16 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
                     // Output only the highest versioned, highest ranked 
                     // package for each pkg.Name.
-                    Package existingPkg2 = installableHash [pkg.Name] as Package;
-                    if (existingPkg2 == null) {
+                    Package installablePkg = installableHash [pkg.Name] as Package;
+                    if (installablePkg == null) {
                             installableHash [pkg.Name] = pkg;
                             continue;
                     }
 
                     int existingPkgArch = ArchUtility.GetCompatability (DaemonProperties.Arch, 
-                                               existingPkg2.Arch);
+                                               installablePkg.Arch);
                     if (packageArch == 0 && existingPkgArch == 0 ) {
-                            if (pkg.CompareTo (existingPkg2) > 0)
+                            if (pkg.CompareTo (installablePkg) > 0)
                                     installableHash [pkg.Name] = pkg;
                     } else {
                             if (packageArch == 0) {
@@ -392,7 +392,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
                             if (existingPkgArch != 0) {
                                     installableHash [pkg.Name] = 
                                             ((packageArch > existingPkgArch ||
-                                              packageArch == existingPkgArch && pkg.CompareTo (existingPkg2) > 0) ? pkg : existingPkg2);
+                                              packageArch == existingPkgArch && pkg.CompareTo (installablePkg) > 0) ? pkg : installablePkg);
                             }
                     }
             } // foreach (IResolvable res in list)

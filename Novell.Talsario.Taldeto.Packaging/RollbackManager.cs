@@ -102,8 +102,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 				switch (entry.Operation) {
 				case PackageOperation.Install:
 					// Whichever build of the name is installed now, it was not there at the date.
-					foreach (Package location in PackageManager.InstalledPackages.LookupPackagesByName (entry.Name))
-						removals.AddPackage (location);
+					foreach (Package current in PackageManager.InstalledPackages.LookupPackagesByName (entry.Name))
+						removals.AddPackage (current);
 					break;
 				
 				case PackageOperation.Removal:
