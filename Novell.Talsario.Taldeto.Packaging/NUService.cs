@@ -197,7 +197,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		/// </summary>
 		public static ResolvableCatalog[] ResolvableCatalogFromXml (XmlTextReader reader, string baseUrl)
 		{
-			ArrayList al = new ArrayList ();
+			ArrayList repos = new ArrayList ();
 
 			reader.MoveToContent ();
 			reader.ReadStartElement ("repoindex");
@@ -223,10 +223,10 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				// The merged URL also serves as the catalog Id.
 				rc.Id = rc.Url;
 
-				al.Add (rc);
+				repos.Add (rc);
 			}
 
-			return (ResolvableCatalog []) al.ToArray (typeof (ResolvableCatalog));
+			return (ResolvableCatalog []) repos.ToArray (typeof (ResolvableCatalog));
 		}
 
 		private void AddCatalog (ResolvableCatalog catalog)

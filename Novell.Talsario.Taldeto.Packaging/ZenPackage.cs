@@ -171,12 +171,12 @@ namespace Novell.Talsario.Taldeto.Packaging {
 						ResolvableDep [] provides = null;
 						ParseDeps (out provides, reader, "provides");
 
-						ArrayList alist = new ArrayList ();
+						ArrayList merged = new ArrayList ();
 						if (package.provides != null)
-							alist.AddRange (package.provides);
+							merged.AddRange (package.provides);
 
-						alist.AddRange (provides);
-						package.provides = (ResolvableDep []) alist.ToArray(typeof (ResolvableDep));
+						merged.AddRange (provides);
+						package.provides = (ResolvableDep []) merged.ToArray(typeof (ResolvableDep));
 					} else if (name == "filename") {
 						package.remoteFileName = reader.ReadString ();
 					}
