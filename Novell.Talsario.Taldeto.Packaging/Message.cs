@@ -27,11 +27,11 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 		public static Message GetById (long id)
 		{
-			string condition = string.Format ("{0} WHERE id = {1}",
+			string sql = string.Format ("{0} WHERE id = {1}",
 							  GetSqlQuery (),
 							  id);
 
-			Message[] msgs = GetMessages (condition);
+			Message[] msgs = GetMessages (sql);
 			if (msgs.Length > 0) {
 				return msgs [0];
 			}
