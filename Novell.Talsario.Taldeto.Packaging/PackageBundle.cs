@@ -365,7 +365,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			// Without ALLOW_REMOVALS, the only removals allowed are the ones we asked for
 			// ourselves, namely packages dropped from the installed bundle's older version. Any
 			// removal the resolver adds beyond those fails the prepare.
-			if (result.Removals.Length > 0 && (flags & BundleTransactionFlags.ALLOW_REMOVALS) != BundleTransactionFlags.ALLOW_REMOVALS)
+			if (result.Removals.Length > 0 && (flags & BundleTransactionFlags.Removals) != BundleTransactionFlags.Removals)
 			{
 				foreach (Package p in result.Removals)
 				{
@@ -417,7 +417,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 		private void PrepareFinished(Progress progress)
 		{
-			if (progress.Status != ProgressStatus.SUCCEEDED)
+			if (progress.Status != ProgressStatus.Succeeded)
 			{
 				log.Info(String.Format("Failed to prepare '{0}': {1}", Name, progress.GetError()));
 			}
@@ -458,7 +458,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			// If we have nothing to do, don't bother with the transaction
 			if ((installing && (toInstall == null && toRemove == null)) || (!installing && packages.Count == 0))
 			{
-				Status = installing ? BundleStatus.INSTALLED : BundleStatus.NOTINSTALLED;
+				Status = installing ? BundleStatus.Installed : BundleStatus.Unknown;
 				prepared = false;
 
 				// Clear out our resolver results
@@ -476,7 +476,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 				if (installedPkgs.Count == 0)
 				{
-					Status = BundleStatus.NOTINSTALLED;
+					Status = BundleStatus.Unknown;
 					progress.Finish();
 					OnTransacted();
 					return;
@@ -500,7 +500,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			}
 
 			TransactionFlags zpmFlags = 0;
-			if ((flags & BundleTransactionFlags.DOWNLOAD_ONLY) == BundleTransactionFlags.DOWNLOAD_ONLY)
+			if ((flags & BundleTransactionFlags.DownloadOnly) == BundleTransactionFlags.DownloadOnly)
 			{
 				zpmFlags |= TransactionFlags.DOWNLOAD_ONLY;
 			}
@@ -513,13 +513,13 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 			// On failure, prepared and the resolver lists are kept, so the same prepared
 			// transaction can be retried.
-			if (progress.Status == ProgressStatus.SUCCEEDED)
+			if (progress.Status == ProgressStatus.Succeeded)
 			{
 				// A download-only transaction succeeds without changing Status, but it still
 				// clears the prepared results, so a later install must prepare again.
-				if ((flags & BundleTransactionFlags.DOWNLOAD_ONLY) == 0)
+				if ((flags & BundleTransactionFlags.DownloadOnly) == 0)
 				{
-					Status = installing ? BundleStatus.INSTALLED : BundleStatus.NOTINSTALLED;
+					Status = installing ? BundleStatus.Installed : BundleStatus.Unknown;
 				}
 
 				OnTransacted();
@@ -642,7 +642,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		{
 			// No check is made during a transaction, because packages are changing and a partial
 			// state would be reported as MISSING_PACKAGES.
-			if (Status == BundleStatus.NOTINSTALLED || transacting)
+			if (Status == BundleStatus.Unknown || transacting)
 			{
 				return Status;
 			}
@@ -662,11 +662,11 @@ namespace Novell.Talsario.Taldeto.Packaging
 
 			if (installedPkgs.Count < wanted)
 			{
-				Status = BundleStatus.MISSING_PACKAGES;
+				Status = BundleStatus.Incomplete;
 			}
 			else
 			{
-				Status = BundleStatus.INSTALLED;
+				Status = BundleStatus.Installed;
 			}
 
 			return Status;

@@ -366,7 +366,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				ProgressStatus status = rrp.WaitForStop ();
 				Database.ReleaseLock (false);
 				releaseDBLock = false;
-				if (status == ProgressStatus.Finished) {
+				if (status == ProgressStatus.Succeeded) {
 					result = SqlTransaction.GetResult ();
 				} else
 					result = new ResolverResult (rrp.Message);
@@ -397,7 +397,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				ProgressStatus status = rrp.WaitForStop ();
 				Database.ReleaseLock (false);
 				releaseDBLock = false;
-				if (status == ProgressStatus.Finished) {
+				if (status == ProgressStatus.Succeeded) {
 					result = SqlTransaction.GetResult ();
 				} else
 					result = new ResolverResult (rrp.Message);

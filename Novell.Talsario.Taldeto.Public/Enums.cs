@@ -3,8 +3,7 @@ using System;
 namespace Novell.Talsario.Taldeto.Public
 {
 	/// <summary>
-	/// State of a Progress. The success and abort values are spelled several ways by the
-	/// callers; each spelling is the same value.
+	/// State of a Progress.
 	/// </summary>
 	[Serializable]
 	public enum ProgressStatus
@@ -13,12 +12,7 @@ namespace Novell.Talsario.Taldeto.Public
 		Running,
 		Succeeded,
 		Failed,
-		Aborted,
-		Success = Succeeded,
-		Successful = Succeeded,
-		SUCCEEDED = Succeeded,
-		Finished = Succeeded,
-		Cancelled = Aborted
+		Aborted
 	}
 
 	[Serializable]
@@ -31,7 +25,7 @@ namespace Novell.Talsario.Taldeto.Public
 
 	/// <summary>
 	/// Unknown is a bundle that is not installed, Incomplete one that misses some of its
-	/// packages; the upper-case names of the package bundles are the same values.
+	/// packages.
 	/// </summary>
 	[Serializable]
 	public enum BundleStatus
@@ -40,10 +34,7 @@ namespace Novell.Talsario.Taldeto.Public
 		Installed,
 		Succeeded,
 		Corrupt,
-		Incomplete,
-		NOTINSTALLED = Unknown,
-		INSTALLED = Installed,
-		MISSING_PACKAGES = Incomplete
+		Incomplete
 	}
 
 	[Flags]
@@ -54,8 +45,6 @@ namespace Novell.Talsario.Taldeto.Public
 		DryRun = 1 << 0,
 		Freshen = 1 << 1,
 		Removals = 1 << 2,
-		DownloadOnly = 1 << 3,
-		ALLOW_REMOVALS = Removals,
-		DOWNLOAD_ONLY = DownloadOnly
+		DownloadOnly = 1 << 3
 	}
 }

@@ -36,7 +36,7 @@ namespace Novell.Talsario.Taldeto
 
 		private void OnRefreshFinish(Progress p)
 		{
-			if (p.Status != ProgressStatus.Success)
+			if (p.Status != ProgressStatus.Succeeded)
 				Console.WriteLine(p.Status + ": " + p.Message);
 			else
 				Console.WriteLine(p.Status + ": " + (p as DownloadProgress).Path);

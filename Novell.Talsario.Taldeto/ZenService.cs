@@ -185,7 +185,7 @@ namespace Novell.Talsario.Taldeto
 					Progress capp = Refresh (cap);
 					pp.Chain (capp);
 					capp.WaitForStop ();
-					if (capp.Status == ProgressStatus.Success)
+					if (capp.Status == ProgressStatus.Succeeded)
 						log.Info (String.Format (
 									"Successfully refreshed capability '{0}'",
 									cap.Name));
@@ -264,7 +264,7 @@ namespace Novell.Talsario.Taldeto
 
 		private void OnServiceInfoFinish (Progress progress)
 		{
-			if (progress.Status == ProgressStatus.Success)
+			if (progress.Status == ProgressStatus.Succeeded)
 				ZenThreadPool.SharedPool.RunThread (new WaitCallback (LoadServiceInfo), (progress as DownloadProgress).Path);
 			else
 			{
@@ -320,7 +320,7 @@ namespace Novell.Talsario.Taldeto
 					Progress p = cap.Mount (this, name, (string []) l.ToArray (typeof (string)));
 
 					ProgressStatus stat = p.WaitForStop ();
-					if (stat == ProgressStatus.Success)
+					if (stat == ProgressStatus.Succeeded)
 						log.Info (string.Format ("Added capability '{0}'", cap.Name));
 					else
 						log.Info (string.Format (

@@ -171,7 +171,7 @@ namespace Novell.Talsario.Taldeto
 		
 		private void RefreshFinished(Progress progress)
 		{
-			if (progress.Status == Novell.Talsario.Taldeto.Public.ProgressStatus.Finished)
+			if (progress.Status == Novell.Talsario.Taldeto.Public.ProgressStatus.Succeeded)
 				log.Info("Bundle refresh completed");
 			else
 				log.Info("Bundle refresh failed: " + progress.Message);
@@ -179,7 +179,7 @@ namespace Novell.Talsario.Taldeto
 		
 		private void BundleDownloadFinished(Progress progress)
 		{
-			if (progress.Status == Novell.Talsario.Taldeto.Public.ProgressStatus.Finished)
+			if (progress.Status == Novell.Talsario.Taldeto.Public.ProgressStatus.Succeeded)
 			{
 				log.Info("Bundle metadata download completed");
 				

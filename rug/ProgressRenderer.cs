@@ -18,8 +18,8 @@ namespace Novell.Talsario.Rug {
 		// Checks whether this task is in a "stopped" state (for whatever reason)
 		public static bool IsStopped(Pk.ProgressStatus status)
 		{
-			if (status == Pk.ProgressStatus.Finished ||
-			    status == Pk.ProgressStatus.Cancelled ||
+			if (status == Pk.ProgressStatus.Succeeded ||
+			    status == Pk.ProgressStatus.Aborted ||
 			    status == Pk.ProgressStatus.Failed) {
 				return true;
 			}
@@ -63,7 +63,7 @@ namespace Novell.Talsario.Rug {
 
 			// A full final bar is drawn only on success; a cancelled or failed task leaves the
 			// last partial bar.
-			if (! Rug.QuietOutput && status == Pk.ProgressStatus.Finished) {
+			if (! Rug.QuietOutput && status == Pk.ProgressStatus.Succeeded) {
 				WriteStatus(progress, true);
 			}
 
@@ -98,7 +98,7 @@ namespace Novell.Talsario.Rug {
 				status = progress.Status;
 			}
 
-			if (! Rug.QuietOutput && status == Pk.ProgressStatus.Finished) {
+			if (! Rug.QuietOutput && status == Pk.ProgressStatus.Succeeded) {
 				WriteStatus (progress, true);
 			}
 

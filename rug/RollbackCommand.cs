@@ -186,13 +186,13 @@ namespace Novell.Talsario.Rug {
 
 			// Installation progress is rendered only after the download stage reports Finished.
 			ProgressStatus status = ProgressRenderer.Render (trans.DownloadProgress);
-			if (status != ProgressStatus.Finished) {
+			if (status != ProgressStatus.Succeeded) {
 				Console.WriteLine (GetString("Download failed: ") + trans.DownloadProgress.Message);
 				return;
 			}
 
 			status = ProgressRenderer.RenderTransaction (trans);
-			if (status == ProgressStatus.Finished) {
+			if (status == ProgressStatus.Succeeded) {
 				Console.WriteLine (GetString ("Transaction Finished"));
 			} else {
 				Console.WriteLine (GetString ("Transaction failed: ") + trans.TransactionProgress.Message);

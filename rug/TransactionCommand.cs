@@ -265,14 +265,14 @@ namespace Novell.Talsario.Rug {
 
 			// A failed download returns without clearing the field, so it still refers to the
 			// stopped transaction.
-			if (status != ProgressStatus.Successful) {
+			if (status != ProgressStatus.Succeeded) {
 				Console.WriteLine(GetString("Download failed: ") + transaction.DownloadProgress.Message);
 				return;
 			}
 
 			status = ProgressRenderer.RenderTransaction(transaction);
 
-			if (status == ProgressStatus.Successful) {
+			if (status == ProgressStatus.Succeeded) {
 				Console.WriteLine(GetString("Transaction Finished"));
 			} else {
 				Console.WriteLine(GetString("Transaction failed: ") + transaction.TransactionProgress.Message);
