@@ -13,7 +13,6 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
 		Language   = 7,
 		Atom       = 8,
 		SrcPackage = 9,
-		Source     = SrcPackage,
 		/// <summary>
 		/// Invalid is -1 so that 0 stays Package, the default for uninitialised fields.
 		/// </summary>
@@ -28,10 +27,5 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
 		Unneeded     = 1,
 		Satisfied    = 2,
                 Broken       = 3,
-		// The names rug shows for a patch's status.
-		NotApplicable = Unneeded,
-		Needed        = Broken,
-		// An applied patch, as the packaging module names it.
-		Installed     = Satisfied,
 	};
 }

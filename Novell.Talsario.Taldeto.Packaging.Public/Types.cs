@@ -12,14 +12,7 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
 	None = 0,
         DryRun = 1 << 0,
         DownloadOnly = 1 << 1,
-	AllowReinstalls = 1 << 2,
-	// The names the packaging module uses for the same meanings: a dry run keeps no history.
-	Test = DryRun,
-	DryDown = DryRun,
-	NoHistory = DryRun,
-	DOWNLOAD_ONLY = DownloadOnly,
-	Verify = DownloadOnly,
-	Force = AllowReinstalls
+	AllowReinstalls = 1 << 2
     };
 
 
@@ -31,8 +24,7 @@ namespace Novell.Talsario.Taldeto.Packaging.Public
         /// them by position.
         /// </summary>
         Upgrade = 2,
-        Remove = 1,
-        Removal = Remove
+        Remove = 1
     };
 
     [Serializable]

@@ -502,7 +502,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			TransactionFlags zpmFlags = 0;
 			if ((flags & BundleTransactionFlags.DownloadOnly) == BundleTransactionFlags.DownloadOnly)
 			{
-				zpmFlags |= TransactionFlags.DOWNLOAD_ONLY;
+				zpmFlags |= TransactionFlags.DownloadOnly;
 			}
 
 			Transaction transaction = PackageManager.CreateTransaction((Package[])toInstall.ToArray(typeof(Package)), (Package[])toUpgrade.ToArray(typeof(Package)), (Package[])toRemove.ToArray(typeof(Package)), zpmFlags);

@@ -111,7 +111,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 
                 // An installed candidate takes the name unless a newer candidate already has it;
                 // a newer one read later replaces it, so row order does not matter.
-                if (p.Status == ResolvableStatus.Installed) {
+                if (p.Status == ResolvableStatus.Satisfied) {
                     if (u == null || p.CompareTo(u) > 0) {
                         updates[p.Name] = p;
                     }

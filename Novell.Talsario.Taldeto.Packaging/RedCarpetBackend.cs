@@ -635,9 +635,9 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				} else if (success) {
 					Update (99, "Finishing...");
 					
-					// Test and dry runs leave the installed set unchanged, so no refresh is
+					// A dry run leaves the installed set unchanged, so no refresh is
 					// triggered.
-					if (transFlags != TransactionFlags.Test && transFlags != TransactionFlags.DryDown) {
+					if (transFlags != TransactionFlags.DryRun) {
 						Backend.Current.OnInstalledPackagesChanged ();
 					}
 					
@@ -657,7 +657,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 					argsBuilder.Append (" --nosignature");
 				}
 				
-				if (flags == TransactionFlags.Test) {
+				if (flags == TransactionFlags.DryRun) {
 					argsBuilder.Append (" --test");
 				} else if ( ! PreferenceManager.GetBoolean ("run-transaction-test") ) {
 					argsBuilder.Append (" --nopretest");

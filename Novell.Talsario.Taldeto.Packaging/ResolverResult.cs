@@ -47,7 +47,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		}
 
 		public IResolvable[] Removals {
-			get { return GetResolvablesByType (ResolvedItemType.Removal); }
+			get { return GetResolvablesByType (ResolvedItemType.Remove); }
 		}
 		
 		/// <summary>

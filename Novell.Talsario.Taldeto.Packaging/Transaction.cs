@@ -225,8 +225,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 		// No need to install packages that are already installed
 		private void CheckInstalledPackages ()
 		{
-			// Force skips the check, allowing reinstalls.
-			if ((flags & TransactionFlags.Force) != 0)
+			// AllowReinstalls skips the check.
+			if ((flags & TransactionFlags.AllowReinstalls) != 0)
 				return;
 			
 			if (installs != null) {
@@ -319,8 +319,8 @@ namespace Novell.Talsario.Taldeto.Packaging
 		private void OnDownloadFinish (Progress progress)
 		{
 			if (progress.Status == ProgressStatus.Succeeded) {
-				// Verify stops after downloading; the backend transaction never runs.
-				if ((flags & TransactionFlags.Verify) > 0)
+				// A download-only transaction stops after downloading; the backend transaction never runs.
+				if ((flags & TransactionFlags.DownloadOnly) > 0)
 					transactionProgress.Finish();
 				else
 					ZenThreadPool.SharedPool.RunThread (new ThreadStart (Transact));
@@ -336,7 +336,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 				// disable further shutdown requests
 				ShutdownManager.Block ();
 
-				if ((flags & TransactionFlags.NoHistory) == 0)
+				if ((flags & TransactionFlags.DryRun) == 0)
 					BuildLogEntries ();
 
 				// Run the backend transaction
@@ -345,7 +345,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			
 				// Always some cleanup work on success.  Rollback on failure when enabled.
 				if (status == ProgressStatus.Succeeded) {
-					if ((flags & TransactionFlags.NoHistory) == 0) {
+					if ((flags & TransactionFlags.DryRun) == 0) {
 						if (RollbackEnabled)
 							RollbackManager.RestoreFiles (restoreFiles);					
 						CommitLogEntries();
@@ -356,7 +356,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 					log.Info ("Transaction finished");
 					
 					// Restart on success
-					if (RestartIsNeeded () && (flags & TransactionFlags.NoHistory) == 0) {
+					if (RestartIsNeeded () && (flags & TransactionFlags.DryRun) == 0) {
 						log.Info ("Transaction requires a restart.  TALDETO will restart in 30 seconds");
 						// This sleeps the pool thread, and shutdown stays blocked until Restart is
 						// asked for.

@@ -175,17 +175,17 @@ namespace Novell.Talsario.Rug {
 		public static string GetResolvableStatus (Novell.Talsario.Taldeto.Packaging.Public.ResolvableInfo res)
 		{
 			// The same Status value reads differently depending on whether the item is installed.
-			// For example, Needed means "Broken" if installed but "Needed" if not. Any status not
+			// For example, Broken reads "Broken" if installed but "Needed" if not. Any status not
 			// listed gives an empty string.
 			if (res.IsInstalled) {
 				switch (res.Status) {
 				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Undetermined:
 					return GetString ("Installed");
-				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.NotApplicable:
+				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Unneeded:
 					return GetString ("No longer applicable");
 				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Satisfied:
 					return GetString ("Applied");
-				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Needed:
+				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Broken:
 					return GetString ("Broken");
 				default:
 					return String.Empty;
@@ -194,11 +194,11 @@ namespace Novell.Talsario.Rug {
 				switch (res.Status) {
 				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Undetermined:
 					return GetString ("Uninstalled");
-				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.NotApplicable:
+				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Unneeded:
 					return GetString ("Not Applicable");
 				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Satisfied:
 					return GetString ("Not needed");
-				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Needed:
+				case Novell.Talsario.Taldeto.Packaging.Public.ResolvableStatus.Broken:
 					return GetString ("Needed");
 				default:
 					return String.Empty;
@@ -330,7 +330,7 @@ namespace Novell.Talsario.Rug {
 			case Novell.Talsario.Taldeto.Packaging.Public.ResolvableType.Atom:
 				tgt = tgt + GetString ("atom: ");
 				break;
-			case Novell.Talsario.Taldeto.Packaging.Public.ResolvableType.Source:
+			case Novell.Talsario.Taldeto.Packaging.Public.ResolvableType.SrcPackage:
 				tgt = tgt + GetString ("source: "); 
 				break;
 			}
