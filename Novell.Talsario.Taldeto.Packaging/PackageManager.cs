@@ -48,7 +48,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 	public static IEnumerable GetAvailablePackages (Catalog catalog)
 	{
-	    return Query ("Catalog", QueryType.EqualTo, catalog.Name);
+	    return Query ("Catalog", QueryType.Equal, catalog.Name);
 	}
 	
 	public static void AddAvailablePackages (ResolvableCatalog pkgs)
@@ -90,9 +90,9 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 	    IEnumerable availableList;
 	    if (catalog == null) {
-		availableList = Query ("IsInstalled", QueryType.EqualTo, false,
+		availableList = Query ("IsInstalled", QueryType.Equal, false,
 				       QueryType.And,
-				       "IsSubscribed", QueryType.EqualTo, true);
+				       "IsSubscribed", QueryType.Equal, true);
 	    } else
 		availableList = GetAvailablePackages (catalog);
 

@@ -69,7 +69,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		public static Patch GetLatestPatch(string name, bool subscribedOnly)
 		{
 			Patch latest = null;
-			foreach (Patch p in Query(new object[] {"Name", QueryType.equal, name})) {
+			foreach (Patch p in Query(new object[] {"Name", QueryType.Equal, name})) {
 				if (subscribedOnly && !p.Catalog.IsSubscribed) {
 					continue;
 				}

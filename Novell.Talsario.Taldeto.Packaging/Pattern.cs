@@ -49,7 +49,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		public static Pattern GetLatestPattern(string name, bool subscribedOnly)
 		{
 			Pattern latest = null;
-			foreach (Pattern p in Query(new object[] {"Name", QueryType.equal, name})) {
+			foreach (Pattern p in Query(new object[] {"Name", QueryType.Equal, name})) {
 				if (subscribedOnly && !p.Catalog.IsSubscribed) {
 					continue;
 				}

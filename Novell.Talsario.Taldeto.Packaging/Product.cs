@@ -49,7 +49,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		public static Product GetLatestProduct(string name, bool subscribedOnly)
 		{
 			Product latest = null;
-			foreach (Product p in Query(new object[] {"Name", QueryType.equal, name})) {
+			foreach (Product p in Query(new object[] {"Name", QueryType.Equal, name})) {
 				if (subscribedOnly && !p.Catalog.IsSubscribed) {
 					continue;
 				}

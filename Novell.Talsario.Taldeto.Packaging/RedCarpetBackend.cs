@@ -318,7 +318,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 			ArrayList pkgs = new ArrayList ();
 			foreach (long id in ids) {
-				foreach (Package pkg in PackageManager.Query ("Id", QueryType.EquAny, id)) {
+				foreach (Package pkg in PackageManager.Query ("Id", QueryType.Equal, id)) {
 					pkgs.Add (pkg);
 				}
 			}
@@ -1101,7 +1101,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 				// Resolvables already loaded in memory are preferred, so the result refers to the
 				// objects other code already holds. Otherwise the lookup falls back to the
 				// package, patch, message and script stores in that order.
-				foreach (Package p in PackageManager.Query ("Id", QueryType.EquAny, id)) {
+				foreach (Package p in PackageManager.Query ("Id", QueryType.Equal, id)) {
 					return p;
 				}
 	

@@ -642,18 +642,18 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			}
 
 			// Check if we already have a package with that Id.
-			foreach (Package old_package in PackageManager.Query("Id", QueryType.Is, info.Id))
+			foreach (Package old_package in PackageManager.Query("Id", QueryType.Equal, info.Id))
 				return old_package;
 			
 			// Lookup the package.
 			Arch arch = ArchUtility.FromString (info.Arch);
 			ResolvableDep dep = ResolvableDep.VersionFromString (info.Version);
 			foreach (Package package in PackageManager.Query (
-				"Name", QueryType.Is, info.Name, QueryType.And,
-				"Version", QueryType.Is, dep.Version, QueryType.And,
-				"Release", QueryType.Is, dep.Release, QueryType.And,
-				"Epoch", QueryType.Is, dep.Epoch, QueryType.And,
-				"Arch", QueryType.Is, arch))
+				"Name", QueryType.Equal, info.Name, QueryType.And,
+				"Version", QueryType.Equal, dep.Version, QueryType.And,
+				"Release", QueryType.Equal, dep.Release, QueryType.And,
+				"Epoch", QueryType.Equal, dep.Epoch, QueryType.And,
+				"Arch", QueryType.Equal, arch))
 				return package;
 			
 			// We don't have a local package for that PackageInfo.
@@ -663,17 +663,17 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		public static Package GetPackage(ResolvableInfo info)
 		{
 			foreach (Package package in PackageManager.Query (
-				"Id", QueryType.Is, info.Id))
+				"Id", QueryType.Equal, info.Id))
 				return package;
 
 			Arch arch = ArchUtility.FromString (info.Arch);
 			ResolvableDep dep = ResolvableDep.VersionFromString (info.Version);
 			foreach (Package package in PackageManager.Query (
-				"Name", QueryType.Is, info.Name, QueryType.And,
-				"Version", QueryType.Is, dep.Version, QueryType.And,
-				"Release", QueryType.Is, dep.Release, QueryType.And,
-				"Epoch", QueryType.Is, dep.Epoch, QueryType.And,
-				"Arch", QueryType.Is, arch))
+				"Name", QueryType.Equal, info.Name, QueryType.And,
+				"Version", QueryType.Equal, dep.Version, QueryType.And,
+				"Release", QueryType.Equal, dep.Release, QueryType.And,
+				"Epoch", QueryType.Equal, dep.Epoch, QueryType.And,
+				"Arch", QueryType.Equal, arch))
 				return package;
 
 			return null;

@@ -224,12 +224,12 @@ namespace Novell.Talsario.Taldeto.Packaging {
 		    if (o == null)
 			return false;
 
-		    if (queryType == QueryType.EqualTo) {
+		    if (queryType == QueryType.Equal) {
 			if (value) {
 			    return res.IsInstalled == value && res.Catalog == BundleManager.SystemCatalog;
 			}
 			return res.IsInstalled == value;
-		    } else if (queryType == QueryType.NotEqualTo) {
+		    } else if (queryType == QueryType.NotEqual) {
 			if (! value) {
 			    return res.IsInstalled != value && res.Catalog == BundleManager.SystemCatalog;
 			}
@@ -266,7 +266,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 
 		public override bool IsMatch (object o)
 		{
-		    if (queryType == QueryType.NotEqualTo)
+		    if (queryType == QueryType.NotEqual)
 			return value != (Arch) GetValue (o);
 		    return value == (Arch) GetValue (o);
 		}

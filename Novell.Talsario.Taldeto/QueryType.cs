@@ -1,7 +1,6 @@
 namespace Novell.Talsario.Taldeto {
 	/// <summary>
-	/// Operators of query terms. The packaging code spells equality several ways; each spelling
-	/// is the same value.
+	/// Operators of query terms.
 	/// </summary>
 	public enum QueryType {
 		Equal,
@@ -15,11 +14,6 @@ namespace Novell.Talsario.Taldeto {
 		GreaterThanOrEqualTo,
 		LessThanOrEqualTo,
 		And,
-		Or,
-		Is = Equal,
-		EqualTo = Equal,
-		equal = Equal,
-		EquAny = Equal,
-		NotEqualTo = NotEqual
+		Or
 	}
 }
