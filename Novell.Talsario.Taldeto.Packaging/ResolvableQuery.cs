@@ -149,7 +149,7 @@ namespace Novell.Talsario.Taldeto.Packaging {
 			if (value.Name != dep.Name)
 			    continue;
 
-			if (value.Operation == ResolvableOperation.Empty)
+			if (value.Operation == ResolvableOperation.Any)
 			    return true;
 
 			current.ResolvableDep = dep;

@@ -110,10 +110,6 @@ namespace Novell.Talsario.Taldeto.Packaging
 		/// </summary>
 		None,
 		/// <summary>
-		/// A dependency with no version to compare, the same as Any.
-		/// </summary>
-		Empty			= Any,
-		/// <summary>
 		/// Invalid is -1, outside the 0–7 range of real operators.
 		/// </summary>
 		Invalid			= -1
