@@ -252,9 +252,9 @@ namespace Novell.Talsario.Taldeto
 				lock(bundles)
 				{
 					ArrayList results = new ArrayList();
-					foreach(ArrayList ids in bundles.Values)
+					foreach(ArrayList versions in bundles.Values)
 					{
-						foreach(Bundle bundle in ids)
+						foreach(Bundle bundle in versions)
 						{
 							results.Add(bundle);
 						}
@@ -376,11 +376,11 @@ namespace Novell.Talsario.Taldeto
 				if(disposing)
 				{
 					// Dispose all managed resources.
-					foreach(ArrayList ids in bundles.Values)
+					foreach(ArrayList versions in bundles.Values)
 					{
 						// Each bundle drops its link back to this catalog; the catalog's own table
 						// is left as it is.
-						foreach(Bundle bundle in ids)
+						foreach(Bundle bundle in versions)
 						{
 							bundle.RemoveCatalog(this);
 						}
@@ -423,16 +423,16 @@ namespace Novell.Talsario.Taldeto
 				
 				// Bundles are grouped by id, one list entry per version, so a missing list means
 				// this is the first version of that id.
-				ArrayList ids = (ArrayList) bundles[bundle.Id];
+				ArrayList versions = (ArrayList) bundles[bundle.Id];
 				
 				// if nobody else in the catalog has put this id in yet
-				if(ids == null)
+				if(versions == null)
 				{
-					ids = new ArrayList();
-					bundles[bundle.Id] = ids;
+					versions = new ArrayList();
+					bundles[bundle.Id] = versions;
 				}
 				
-				ids.Add(bundle);
+				versions.Add(bundle);
 			}
 			
 			// Runs outside the lock; notify is false when the bundle itself started the link,
@@ -472,17 +472,17 @@ namespace Novell.Talsario.Taldeto
 					return;
 				}
 				
-				ArrayList ids = (ArrayList) bundles[bundle.Id];
+				ArrayList versions = (ArrayList) bundles[bundle.Id];
 				
-				if(ids == null)
+				if(versions == null)
 				{
 					return;
 				}
 				
-				ids.Remove(bundle);
+				versions.Remove(bundle);
 				// Empty lists are dropped so that the keys are only ids that still have at least
 				// one bundle.
-				if(ids.Count == 0)
+				if(versions.Count == 0)
 				{
 					bundles.Remove(bundle.Id);
 				}
@@ -515,16 +515,16 @@ namespace Novell.Talsario.Taldeto
 		{
 			lock(bundles)
 			{
-				ArrayList ids = (ArrayList) bundles[needle.Id];
+				ArrayList versions = (ArrayList) bundles[needle.Id];
 				
-				if(ids == null)
+				if(versions == null)
 				{
 					return false;
 				}
 				
 				// Contains goes by Bundle.Equals, so the match may be looser than the id and
 				// version check in Add.
-				return ids.Contains(needle);
+				return versions.Contains(needle);
 			}
 		}
 		#endregion
@@ -547,9 +547,9 @@ namespace Novell.Talsario.Taldeto
 			// Look for ones with the same name and version
 			lock(bundles)
 			{
-				foreach(ArrayList ids in bundles.Values)
+				foreach(ArrayList versions in bundles.Values)
 				{
-					foreach(Bundle bundle in ids)
+					foreach(Bundle bundle in versions)
 					{
 						// use the name if no displayName
 						string bundleName = bundle.Name;
@@ -590,9 +590,9 @@ namespace Novell.Talsario.Taldeto
 			// Look for ones with the same name and a higher version
 			lock(bundles)
 			{
-				foreach(ArrayList ids in bundles.Values)
+				foreach(ArrayList versions in bundles.Values)
 				{
-					foreach(Bundle bundle in ids)
+					foreach(Bundle bundle in versions)
 					{
 						// use the name if no displayName
 						string bundleName = bundle.Name;
