@@ -345,8 +345,8 @@ namespace Novell.Talsario.Taldeto.Packaging {
                             continue;
 
                     // Ignore the entries that are not compatible with the arch.
-                    int packageArch = ArchUtility.GetCompatability (DaemonProperties.Arch, pkg.Arch);
-                    if (packageArch < 0)
+                    int packageArchScore = ArchUtility.GetCompatability (DaemonProperties.Arch, pkg.Arch);
+                    if (packageArchScore < 0)
                             continue;
 
                     // Classify the pkg to status.
@@ -378,21 +378,21 @@ namespace Novell.Talsario.Taldeto.Packaging {
                             continue;
                     }
 
-                    int existingPkgArch = ArchUtility.GetCompatability (DaemonProperties.Arch, 
+                    int existingPkgArchScore = ArchUtility.GetCompatability (DaemonProperties.Arch, 
                                                installablePkg.Arch);
-                    if (packageArch == 0 && existingPkgArch == 0 ) {
+                    if (packageArchScore == 0 && existingPkgArchScore == 0 ) {
                             if (pkg.CompareTo (installablePkg) > 0)
                                     installableHash [pkg.Name] = pkg;
                     } else {
-                            if (packageArch == 0) {
+                            if (packageArchScore == 0) {
                                     installableHash [pkg.Name] = pkg;	
                                     continue;
                             }
 
-                            if (existingPkgArch != 0) {
+                            if (existingPkgArchScore != 0) {
                                     installableHash [pkg.Name] = 
-                                            ((packageArch > existingPkgArch ||
-                                              packageArch == existingPkgArch && pkg.CompareTo (installablePkg) > 0) ? pkg : installablePkg);
+                                            ((packageArchScore > existingPkgArchScore ||
+                                              packageArchScore == existingPkgArchScore && pkg.CompareTo (installablePkg) > 0) ? pkg : installablePkg);
                             }
                     }
             } // foreach (IResolvable res in list)
