@@ -362,7 +362,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 				return progress;
 			}
 
-			// Without ALLOW_REMOVALS, the only removals allowed are the ones we asked for
+			// Without the Removals flag, the only removals allowed are the ones we asked for
 			// ourselves, namely packages dropped from the installed bundle's older version. Any
 			// removal the resolver adds beyond those fails the prepare.
 			if (result.Removals.Length > 0 && (flags & BundleTransactionFlags.Removals) != BundleTransactionFlags.Removals)
@@ -378,7 +378,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 			}
 
 			// Resolver removals that hit one of our own members are refused outright. This runs
-			// whatever the ALLOW_REMOVALS flag says, because a bundle cannot remove its own
+			// whatever the Removals flag says, because a bundle cannot remove its own
 			// packages.
 			foreach (Package p in result.Removals)
 			{
@@ -641,7 +641,7 @@ namespace Novell.Talsario.Taldeto.Packaging
 		public override BundleStatus Verify()
 		{
 			// No check is made during a transaction, because packages are changing and a partial
-			// state would be reported as MISSING_PACKAGES.
+			// state would be reported as Incomplete.
 			if (Status == BundleStatus.Unknown || transacting)
 			{
 				return Status;
